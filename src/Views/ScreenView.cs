@@ -1,0 +1,3 @@
+namespace Astronomy.Views;
+/// <summary>What the camera looks along.</summary>
+public enum ScreenView { SameAsApp, Panorama, Zenith }
