@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Show the sky at a specific time and zoom into one object.</summary>
-    public void ShowSkyAt(DateTime utc, SkySelection target)
+    public void ShowSkyAt(DateTime utc, SkySelection? target)
     {
         NavSky.IsChecked = true;
         Navigate("Sky");

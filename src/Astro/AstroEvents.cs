@@ -87,22 +87,22 @@ public static class AstroEvents
     }
 
     private static double SunLonJ2000(DateTime utc)
-        => AstroMath.EquatorialToEcliptic(-SolarSystem.EarthHelio(T(utc))).ToSpherical().Lon;
+        => AstroMath.EquatorialToEcliptic(-SolarSystem.EarthHelio(T(utc))).ToSpherical().lon;
 
     private static double Separation(Vec3 a, Vec3 b)
-        => Math.Acos(Math.Clamp(a.Normalized().Dot(b.Normalized()), -1, 1)) * AstroMath.Rad2Deg;
+        => Math.Acos(Math.Clamp(a.Normalized().Dot(b.Normalized()), -1, 1)) * AstroMath.Rad;
 
     private static BodyState Body(BodyInfo b, DateTime utc) => SolarSystem.ComputeBody(b, T(utc));
 
     /// <summary>Sun's sunrise/sunset at a city, using its horizontal position (so local time).</summary>
     private static RiseSetResult SunRiseSet(DateTime localDate, City city)
         => RiseSet.Compute(localDate, city.Lat, city.Lon,
-            fr => SkyFrame.AltAz(fr.ToHorizon(SolarSystem.ComputeBody(SolarSystem.Sun, fr.T).Geo.Normalized())).AltDeg, -0.833);
+            fr => SkyFrame.AltAz(fr.ToHorizon(SolarSystem.ComputeBody(SolarSystem.Sun, fr.T).Geo.Normalized())).altDeg, -0.833);
 
     private static double AltOf(BodyInfo b, DateTime utc, City city)
     {
         var fr = new SkyFrame(utc, city.Lat, city.Lon);
-        return SkyFrame.AltAz(Topocentric.Horizon(SolarSystem.ComputeBody(b, fr.T), fr)).AltDeg;
+        return SkyFrame.AltAz(Topocentric.Horizon(SolarSystem.ComputeBody(b, fr.T), fr)).altDeg;
     }
 
     /// <summary>Local wall-clock instant → UTC, even when it falls in a daylight-saving gap.</summary>
@@ -160,7 +160,7 @@ public static class AstroEvents
             foreach (var when in Crossings(u => AstroMath.Norm180(SolarSystem.MoonPhaseAngle(T(u)) - target), from, to, TimeSpan.FromHours(6)))
             {
                 var mp = SolarSystem.MoonEclipticOfDate(T(when));
-                double diff = mp.EclipticLatDeg, dist = mp.DistanceKm;
+                double diff = mp.lat, dist = mp.km;
                 string ex = target == 0 ? "Månen står mellan jorden och solen och syns inte. Bra tid för att se svaga objekt som galaxer och nebulosor." :
                             target == 90 ? "Halvmåne på kvällshimlen. Längs gränsen mellan ljus och skugga syns kratrarna allra bäst i kikare." :
                             target == 180 ? "Månen står mitt emot solen och lyser hela natten." : "Halvmåne på morgonhimlen.";
@@ -174,7 +174,7 @@ public static class AstroEvents
                 }
 
                 var rs = RiseSet.Compute(TimeZoneInfo.ConvertTimeFromUtc(when, TimeZoneInfo.Local), city.Lat, city.Lon,
-                    fr => SkyFrame.AltAz(fr.ToHorizon(SolarSystem.ComputeBody(SolarSystem.Moon, fr.T).Geo.Normalized())).AltDeg, +0.125);
+                    fr => SkyFrame.AltAz(fr.ToHorizon(SolarSystem.ComputeBody(SolarSystem.Moon, fr.T).Geo.Normalized())).altDeg, +0.125);
                 string detail = target == 0 ? "Syns inte." : $"Månen går upp {rs.Rise?.ToString("HH:mm", Sv) ?? "–"} och ned {rs.Set?.ToString("HH:mm", Sv) ?? "–"} i {city.Name}.";
                 // the phase instant is geocentric; select the Moon at its transit over the city instead
                 DateTime selected = target == 0 ? when : (rs.Transit is DateTime tr ? LocalToUtc(tr) : when);
@@ -223,7 +223,7 @@ public static class AstroEvents
             var sun = SolarSystem.ComputeBody(SolarSystem.Sun, fr.T);
             var moon = SolarSystem.ComputeBody(SolarSystem.Moon, fr.T);
             Vec3 hs = Topocentric.Horizon(sun, fr), hm = Topocentric.Horizon(moon, fr);
-            double alt = SkyFrame.AltAz(hs).AltDeg;
+            double alt = SkyFrame.AltAz(hs).altDeg;
             // Samples are skipped when the Sun is below −0.8°, roughly refraction plus
             // semidiameter, so only an eclipse on a visible Sun counts.
             if (alt < -0.8) continue;
@@ -231,8 +231,8 @@ public static class AstroEvents
             // The Moon's distance is reduced by Earth's equatorial radius times the sine of its
             // altitude. This gives the observer's distance approximately, and the nearer Moon
             // looks larger, which decides total versus annular coverage.
-            double d = moon.DistanceKm - 6378.137 * Math.Sin(SkyFrame.AltAz(hm).AltDeg * AstroMath.Deg2Rad);
-            double mr = Math.Asin(1737.4 / d) * AstroMath.Rad2Deg;
+            double d = moon.DistanceKm - 6378.137 * Math.Sin(SkyFrame.AltAz(hm).altDeg * AstroMath.Deg);
+            double mr = Math.Asin(1737.4 / d) * AstroMath.Rad;
             double sep = Separation(hs, hm);
             // Coverage is measured as a fraction of the Sun's diameter. With sr = 0.27°, mr =
             // 0.28° and sep = 0.1°, it comes to (0.55 − 0.1) / 0.54 ≈ 0.83. The value can exceed 1
@@ -304,8 +304,8 @@ public static class AstroEvents
                 // A frame at latitude 90°, longitude 0 has altitude equal to declination. So 90 −
                 // latitude + declination is the altitude at meridian transit, for example 90 − 59
                 // + 20 = 51°. It is clamped to 0–90° for display.
-                double alt = 90 - city.Lat + SkyFrame.AltAz(new SkyFrame(when, 90, 0).ToHorizon(b.Geo.Normalized())).AltDeg;
-                list.Add(new AstroEvent(when, EventCategory.Planet, p.Name + " i opposition",
+                double alt = 90 - city.Lat + SkyFrame.AltAz(new SkyFrame(when, 90, 0).ToHorizon(b.Geo.Normalized())).altDeg;
+                list.Add(new AstroEvent(when, EventCategory.Planets, p.Name + " i opposition",
                     $"{p.Name} står mitt emot solen: närmast jorden ({N(b.DistanceAu, 2)} AU), ljusast (magnitud {N(b.Magnitude, 1)}) och syns hela natten.",
                     $"Högst på himlen runt midnatt, ≈ {N(Math.Max(0, Math.Min(90, alt)), 0)}° över horisonten i {city.Name}.",
                     new SkySelection(null, p), LocalToUtc(night), "opposition"));
@@ -329,7 +329,7 @@ public static class AstroEvents
                 DateTime look = east ? (rs.Set is DateTime s ? LocalToUtc(s.AddMinutes(40)) : when)
                                      : (rs.Rise is DateTime r ? LocalToUtc(r.AddMinutes(-40)) : when);
                 double alt = AltOf(p, look, city);
-                list.Add(new AstroEvent(when, EventCategory.Planet, p.Name + " längst från solen (" + (east ? "kvällshimlen" : "morgonhimlen") + ")",
+                list.Add(new AstroEvent(when, EventCategory.Planets, p.Name + " längst från solen (" + (east ? "kvällshimlen" : "morgonhimlen") + ")",
                     $"{p.Name} står {N(sep, 0)}° {(east ? "öster" : "väster")} om solen – största elongation – och lyser med magnitud {N(b.Magnitude, 1)}.",
                     alt > 0 ? $"Titta lågt i {(east ? "väster efter solnedgången" : "öster före soluppgången")}: {N(alt, 0)}° över horisonten kl. {Clock(look)} i {city.Name}."
                             : "Står tyvärr under horisonten i skymningen från " + city.Name + " den här gången.",
@@ -356,7 +356,7 @@ public static class AstroEvents
                     var rs = SunRiseSet(TimeZoneInfo.ConvertTimeFromUtc(when, TimeZoneInfo.Local), city);
                     DateTime look = east ? (rs.Set is DateTime s ? LocalToUtc(s.AddMinutes(45)) : when)
                                          : (rs.Rise is DateTime r ? LocalToUtc(r.AddMinutes(-45)) : when);
-                    list.Add(new AstroEvent(when, EventCategory.Planet, a.Name + " och " + bb.Name + " nära varandra",
+                    list.Add(new AstroEvent(when, EventCategory.Planets, a.Name + " och " + bb.Name + " nära varandra",
                         $"Planeterna står bara {N(sep, 1)}° från varandra på himlen ({N(sep * 2, 0)} måndiametrar) – en konjunktion. I verkligheten är de {N((ba.Geo - bbb.Geo).Length, 1)} AU från varandra; de råkar bara ligga i samma riktning.",
                         "Syns " + (east ? "på kvällshimlen efter solnedgången" : "på morgonhimlen före soluppgången") + ".",
                         new SkySelection(null, a), look, "conjunction"));
@@ -390,7 +390,7 @@ public static class AstroEvents
                 double alt = AltOf(SolarSystem.Moon, when, city);
                 // The illuminated fraction is (1 − cos phase) / 2. This gives 0 at new moon, 0.5
                 // at 90° and 1 at full moon.
-                double illum = (1 - Math.Cos(phase * AstroMath.Deg2Rad)) / 2;
+                double illum = (1 - Math.Cos(phase * AstroMath.Deg)) / 2;
                 string head = sep < 0.6 ? "Månen kan täcka " + name : "Månen nära " + name;
                 string text = sep < 0.6
                     ? $"Månen passerar {name} på bara {N(sep, 1)}° (sett från jordens mitt). Från vissa platser på jorden täcks {name} helt – en ockultation."
@@ -417,14 +417,14 @@ public static class AstroEvents
                 DateTime peak = sh.Name == "Geminiderna" ? night.AddHours(-1) : night.AddHours(4);
                 DateTime utcPeak = LocalToUtc(peak);
                 var fr = new SkyFrame(utcPeak, city.Lat, city.Lon);
-                double radAlt = SkyFrame.AltAz(fr.ToHorizon(Vec3.FromSpherical(sh.RaDeg, sh.DecDeg))).AltDeg;
+                double radAlt = SkyFrame.AltAz(fr.ToHorizon(Vec3.FromSpherical(sh.RaDeg, sh.DecDeg))).altDeg;
                 double phase = SolarSystem.MoonPhaseAngle(T(utcPeak));
-                double illum = (1 - Math.Cos(phase * AstroMath.Deg2Rad)) / 2;
+                double illum = (1 - Math.Cos(phase * AstroMath.Deg)) / 2;
                 double moonAlt = AltOf(SolarSystem.Moon, utcPeak, city), sunAlt = AltOf(SolarSystem.Sun, utcPeak, city);
                 // The hourly rate is scaled by the sine of the radiant's altitude, so it is 0
                 // below the horizon. A risen Moon reduces it by up to 60 % at full. For example,
                 // 100 × sin 50° × (1 − 0.6 × 0.5) ≈ 54.
-                double zhr = sh.Zhr * Math.Max(0, Math.Sin(radAlt * AstroMath.Deg2Rad)) * (moonAlt > 0 ? 1 - 0.6 * illum : 1.0);
+                double zhr = sh.Zhr * Math.Max(0, Math.Sin(radAlt * AstroMath.Deg)) * (moonAlt > 0 ? 1 - 0.6 * illum : 1.0);
                 string vis = moonAlt > 0 && illum > 0.3 ? "Månen (" + N(illum * 100, 0) + " % belyst) är uppe och stör." : "Månen stör inte.";
                 // A dark enough sky is taken as the Sun at or below −12°, nautical twilight.
                 string loc = sunAlt <= -12

@@ -44,8 +44,6 @@ public static class Topocentric
     public static Vec3? J2000Of(SkySelection sel) => sel.Star is { } s ? s.Dir : sel.Dso is { } d ? d.Dir : sel.Constellation?.Center;
 }
 
-public enum SmallKind { Comet, Asteroid }
-
 /// <summary>
 /// A tiny body's orbit — keplerian elements only.
 /// </summary>

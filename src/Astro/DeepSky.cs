@@ -115,7 +115,7 @@ public static class DeepSky
                     "GC" => DsoKind.GlobularCluster,
                     "OC" => DsoKind.OpenCluster,
                     "PN" => DsoKind.PlanetaryNebula,
-                    "Neb" => m == 1 ? DsoKind.SupernovaRemnant : DsoKind.EmissionNebula,
+                    "Neb" => m == 1 ? DsoKind.SupernovaRemnant : DsoKind.Nebula,
                     "OC+Neb" => DsoKind.ClusterNebula,
                     "GxyCld" => DsoKind.StarCloud,
                     "Ast" => DsoKind.Asterism,

@@ -1,11 +1,5 @@
 namespace Astronomy.Astro;
 
-public enum DsoKind
-{
-    Galaxy, GlobularCluster, OpenCluster, PlanetaryNebula,
-    Nebula, ClusterNebula, SupernovaRemnant, StarCloud, Asterism, DoubleStar
-}
-
 /// <summary>Ett objekt i djuprymds-katalogen (Messier-baserad).</summary>
 public sealed class DeepSkyObject
 {

@@ -10,7 +10,7 @@ public static class Journey
     public const double KmPerAu = 1.495978707e8;
     private static readonly System.Globalization.CultureInfo Sv = new("sv-SE");
 
-    public static JourneyTarget? Create(SkySelection sel, IReadOnlyList<BodyState> bodies, ObjectInfo info)
+    public static JourneyTarget? Create(SkySelection sel, IReadOnlyList<BodyState> bodies, ObjectInfo? info = null)
     {
         var desc = info?.Description ?? "";
         var facts = info?.Facts ?? [];

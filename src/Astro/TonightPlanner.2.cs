@@ -6,7 +6,7 @@ namespace Astronomy.Astro;
 
 public static class TonightPlanner
 {
-    private static double SunAlt(SkyFrame f) => SkyFrame.AltAz(Topocentric.Horizon(SolarSystem.ComputeBody(SolarSystem.Sun, f.T),f)).alt;
+    private static double SunAlt(SkyFrame f) => SkyFrame.AltAz(Topocentric.Horizon(SolarSystem.ComputeBody(SolarSystem.Sun, f.T),f)).altDeg;
 
     public static TonightPlan Compute(City city, DateTime nowUtc, IEnumerable<SmallState>? comets = null)
     {
@@ -40,7 +40,7 @@ public static class TonightPlanner
         {
             // moonPhase keeps the value from the last dark sample.
             var st = SolarSystem.ComputeBody(SolarSystem.Moon, dark[i].T); moonPhase = st.Illuminated;
-            double alt = SkyFrame.AltAz(Topocentric.Horizon(st, dark[i])).alt;
+            double alt = SkyFrame.AltAz(Topocentric.Horizon(st, dark[i])).altDeg;
             moonCulminationAlt = Math.Max(moonCulminationAlt, alt);
             bool above = alt>0; if (above) moonAbove++;
             // Rise and set are counted only on a change after the first sample, so a body already
@@ -83,7 +83,7 @@ public static class TonightPlanner
             var body = c.Body; var dir = c.Dir;
             var (culm, bestAlt, bestAz, riseU, setU) = Scan(fr => fr.ToHorizon(dir));
             if (bestAlt<10) continue;
-            smalls.Add(new TonightItem(body.Name, body.Kind==SmallKind.Comet?"Komet":body.Kind==SmallKind.DwarfPlanet?"Dvärgplanet":"Asteroid", c.Magnitude, culm, bestAlt, bestAz, riseU, setU, SeeWith(c.Magnitude), new SkySelection(null,null,null,null,null,body)));
+            smalls.Add(new TonightItem(body.Name, body.Kind==SmallKind.Comet?"Komet":body.Kind==SmallKind.Dwarf?"Dvärgplanet":"Asteroid", c.Magnitude, culm, bestAlt, bestAz, riseU, setU, SeeWith(c.Magnitude), new SkySelection(null,null,null,null,null,body)));
         }
 
         // Stjärnhimlen höjdpunkter (med namn)

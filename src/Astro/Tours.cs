@@ -28,19 +28,19 @@ public static class Tours
                     () => Local(NextYear(1), 1, 15, 22), () => Con("Ori"), 60),
                 new TourStep("Födelsen: Orionnebulosan (M42)",
                     "Under Orions bälte hänger svärdet, och i det en suddig fläck: Orionnebulosan. Här drar gravitationen ihop gas till nya stjärnor. De fyra heta stjärnorna i mitten, Trapezet, är bara omkring en miljon år gamla och får gasen att lysa med sitt ultravioletta ljus. Ett gasmoln kollapsar om det är tyngre än Jeansmassan – då vinner gravitationen över gasens tryck.",
-                    () => Local(NextYear(1), 1, 15, 22), () => M(42), 6, zoom: true),
+                    () => Local(NextYear(1), 1, 15, 22), () => M(42), 6, OfferFly: true),
                 new TourStep("Ungdomen: Plejaderna (M45)",
                     "Plejaderna, Sjustjärnan, är en ung stjärnhop – omkring 100 miljoner år. Stjärnorna föddes ur samma moln och är fortfarande nära varandra. De är heta och blåvita: de tyngsta stjärnorna har ännu inte hunnit åldras. Om några hundra miljoner år har hopen löst upp sig.",
-                    () => Local(NextYear(1), 1, 15, 22), () => M(45), 8, zoom: true),
+                    () => Local(NextYear(1), 1, 15, 22), () => M(45), 8, OfferFly: true),
                 new TourStep("Medelåldern: solen",
                     "Vår sol är 4,6 miljarder år och ungefär halvvägs genom sitt liv på huvudserien. I kärnan smälts väte till helium; varje sekund omvandlas fyra miljoner ton massa till energi enligt E = mc². Solen kommer att lysa stadigt i ytterligare fem miljarder år.",
                     () => Local(NextYear(6), 6, 21, 13), () => new SkySelection(null, SolarSystem.Sun), 60),
                 new TourStep("Ålderdomen: Betelgeuse",
                     "Betelgeuse i Orions axel är en röd superjätte – så stor att den skulle nå ut i asteroidbältet om den låg där solen är. Den är bara omkring tio miljoner år, men tunga stjärnor lever fort. Betelgeuse har bränt sitt väte och smälter nu tyngre grundämnen i kärnan. Inom de närmaste hundratusen åren exploderar den som en supernova – och kommer då att synas på dagen.",
-                    () => Local(NextYear(1), 1, 15, 22), () => Star("Betelgeuse"), 25, zoom: true),
+                    () => Local(NextYear(1), 1, 15, 22), () => Star("Betelgeuse"), 25, OfferFly: true),
                 new TourStep("Döden: Krabbnebulosan (M1)",
                     "År 1054 såg kinesiska astronomer en ny stjärna i Oxen, så ljus att den syntes på dagen i tre veckor. I dag ser vi resterna: Krabbnebulosan, ett moln som expanderar med 1 500 km/s. I mitten snurrar en neutronstjärna – en atomkärna stor som en stad – 30 varv i sekunden. Grundämnena som slungades ut blir en dag del av nya stjärnor och planeter – så som järnet i ditt blod en gång bildades i en stjärna.",
-                    () => Local(NextYear(1), 1, 15, 22), () => M(1), 4, zoom: true),
+                    () => Local(NextYear(1), 1, 15, 22), () => M(1), 4, OfferFly: true),
             }),
 
         new Tour("Vintergatan – vår galax",
@@ -59,7 +59,7 @@ public static class Tours
                     () => Local(NextYear(8), 8, 20, 22), () => Con("Sgr"), 60),
                 new TourStep("Andromedagalaxen (M31)",
                     "Det suddiga ljuset i Andromeda är en annan galax, 2,5 miljoner ljusår bort – det mest avlägsna du kan se med blotta ögat. Ljuset lämnade den när de första människoarterna levde. Andromeda och Vintergatan närmar sig varandra med 110 km/s och smälter troligen samman om några miljarder år.",
-                    () => Local(NextYear(10), 10, 15, 22), () => M(31), 10, zoom: true),
+                    () => Local(NextYear(10), 10, 15, 22), () => M(31), 10, OfferFly: true),
             }),
 
         new Tour("Varför har vi årstider?",
@@ -85,19 +85,19 @@ public static class Tours
             {
                 new TourStep("Månen – 1,3 ljussekunder",
                     "Månen är 384 000 km bort. Ljuset behöver 1,3 sekunder – du ser månen som den var för en dryg sekund sedan. Apollo-astronauterna behövde tre dygn.",
-                    () => DateTime.UtcNow, () => new SkySelection(null, SolarSystem.Moon), 30, zoom: true),
+                    () => DateTime.UtcNow, () => new SkySelection(null, SolarSystem.Moon), 30, OfferFly: true),
                 new TourStep("Jupiter – 40 ljusminuter",
                     "Jupiter är omkring 700 miljoner km bort. Ljuset tar 35–50 minuter. När sonden Juno ska styras får man vänta nästan en och en halv timme på svar.",
-                    () => DateTime.UtcNow, () => new SkySelection(null, SolarSystem.Jupiter), 30, zoom: true),
+                    () => DateTime.UtcNow, () => new SkySelection(null, SolarSystem.Jupiter), 30, OfferFly: true),
                 new TourStep("Sirius – 8,6 ljusår",
                     "Sirius är natthimlens ljusaste stjärna och en av de närmaste: 8,6 ljusår. Ljuset du ser i kväll lämnade den för knappt nio år sedan. Med Voyager 1:s fart skulle resan ta 150 000 år.",
-                    () => Local(NextYear(2), 2, 1, 21), () => Star("Sirius"), 40, zoom: true),
+                    () => Local(NextYear(2), 2, 1, 21), () => Star("Sirius"), 40, OfferFly: true),
                 new TourStep("Orionnebulosan – 1 300 ljusår",
                     "Ljuset från Orionnebulosan lämnade den på vikingatiden. Ändå är den en granne i Vintergatan, som är 100 000 ljusår bred.",
-                    () => Local(NextYear(1), 1, 15, 22), () => M(42), 8, zoom: true),
+                    () => Local(NextYear(1), 1, 15, 22), () => M(42), 8, OfferFly: true),
                 new TourStep("Andromeda – 2,5 miljoner ljusår",
                     "Andromedagalaxen är så långt bort att ljuset lämnade den innan det fanns människor av vår art. Och den är en av de närmaste galaxerna – det observerbara universum är 93 miljarder ljusår tvärs över.",
-                    () => Local(NextYear(10), 10, 15, 22), () => M(31), 12, zoom: true),
+                    () => Local(NextYear(10), 10, 15, 22), () => M(31), 12, OfferFly: true),
             }),
     };
 
@@ -135,6 +135,6 @@ public static class Tours
         // The first constellation with a matching Abbr is used; no match gives null rather than an
         // exception.
         var c = Constellations.All.FirstOrDefault(x => x.Abbr == abbr);
-        return c == null ? null : new SkySelection(Con: c);
+        return c == null ? null : new SkySelection(Constellation: c);
     }
 }

@@ -128,7 +128,7 @@ public sealed class OrbitCanvas : FrameworkElement
         // 0.42, moons at 0.025, and planets at 0.07·(R/R_earth)^0.45. A Jupiter-sized radius of
         // about 11.2 Earth radii gives roughly 0.07·2.97 ≈ 0.21.
         double bodyAU = b.RadiusKm / 1.495978707e8;
-        double planetAU = b.Kind == BodyKind.Star ? 0.42 : b.Kind == BodyKind.Moon ? 0.025 : 0.07 * Math.Pow(b.RadiusKm / 6371.0, 0.45);
+        double planetAU = b.Kind == BodyKind.Sun ? 0.42 : b.Kind == BodyKind.Moon ? 0.025 : 0.07 * Math.Pow(b.RadiusKm / 6371.0, 0.45);
         return bodyAU + (planetAU - bodyAU) * _readable;
     }
 

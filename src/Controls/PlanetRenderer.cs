@@ -111,7 +111,7 @@ public static class PlanetRenderer
         if (texRings) DrawRings(dc, b.Id, center, radius, pole, toSun, project, back: true, p);
 
         // Real imagery when available.
-        if (pr >= 4 && SphereTextures.DrawPlanet(dc, b.Id, p, pr, camRight, camUp, toCam, pole, toSun, withClouds: b.Id == "saturn"))
+        if (pr >= 4 && SphereTextures.DrawPlanet(dc, b.Id, p, pr, camRight, camUp, toCam, pole, toSun, ringShadow: b.Id == "saturn"))
         {
             if (b.Id == "earth" && pr > 6) EarthGlow(dc, p, pr);
             // The textured path returns early and skips the procedural disc, limb and night side,

@@ -81,7 +81,7 @@ public static class Screenshots
             var m31 = DeepSky.All.FirstOrDefault(d => d.M == 31);
             await Shot(main, "04_himlen_andromeda", () =>
             {
-                main.ShowSkyAt(akt(2027, 10, 15, 22), m31 is null ? null : new SkySelection(deepsky: m31));
+                main.ShowSkyAt(akt(2027, 10, 15, 22), m31 is null ? null : new SkySelection(Dso: m31));
                 var c = SkyCanvasOf(main);
                 if (c is not null) c.Fov = 12;
             });
@@ -90,7 +90,7 @@ public static class Screenshots
             var m42 = DeepSky.All.FirstOrDefault(d => d.M == 42);
             await Shot(main, "05_himlen_orionnebulosan", () =>
             {
-                main.ShowSkyAt(akt(2027, 1, 15, 22), m42 is null ? null : new SkySelection(deepsky: m42));
+                main.ShowSkyAt(akt(2027, 1, 15, 22), m42 is null ? null : new SkySelection(Dso: m42));
                 var c = SkyCanvasOf(main);
                 if (c is not null) c.Fov = 8;
             });
@@ -98,7 +98,7 @@ public static class Screenshots
             // Jupiter i närbild.
             await Shot(main, "05b_himlen_jupiter", () =>
             {
-                main.ShowSkyAt(akt(2027, 1, 15, 23), new SkySelection(body: SolarSystem.Jupiter));
+                main.ShowSkyAt(akt(2027, 1, 15, 23), new SkySelection(Body: SolarSystem.Jupiter));
                 var c = SkyCanvasOf(main);
                 if (c is not null) c.Fov = 1.0;
             });
@@ -113,19 +113,19 @@ public static class Screenshots
                 });
 
             await teleskop("05c_teleskop_jupiter", akt(2027, 1, 15, 23),
-                new SkySelection(body: SolarSystem.Jupiter), mr("Teleskop 200 mm, 10"));
+                new SkySelection(Body: SolarSystem.Jupiter), mr("Teleskop 200 mm, 10"));
             await teleskop("05d_teleskop_saturnus", akt(2026, 11, 15, 19),
-                new SkySelection(body: SolarSystem.Saturn), mr("Teleskop 200 mm, 10"));
+                new SkySelection(Body: SolarSystem.Saturn), mr("Teleskop 200 mm, 10"));
             await teleskop("05e_teleskop_manen", akt(2026, 11, 26, 18),
-                new SkySelection(body: SolarSystem.Moon), mr("Teleskop 114"));
+                new SkySelection(Body: SolarSystem.Moon), mr("Teleskop 114"));
             var plejader = DeepSky.All.FirstOrDefault(d => d.M == 45);
             if (plejader is not null)
                 await teleskop("05f_kikare_plejaderna", akt(2026, 12, 1, 22),
-                    new SkySelection(deepsky: plejader), mr("Kikare 10"));
+                    new SkySelection(Dso: plejader), mr("Kikare 10"));
 
             // Dagtid: Jupiter på dagshimlen genom 114 mm-teleskopet.
             await teleskop("05g_teleskop_dagtid", akt(2026, 11, 15, 8),
-                new SkySelection(body: SolarSystem.Jupiter), mr("Teleskop 114"));
+                new SkySelection(Body: SolarSystem.Jupiter), mr("Teleskop 114"));
             // Clears the eyepiece left by the last telescope image, so the later sky views are
             // drawn without it.
             if (SkyCanvasOf(main) is { } sk) sk.Eyepiece = null;
@@ -189,30 +189,30 @@ public static class Screenshots
                 catch (Exception e) { LogText.AppendLine($"{name}: FEL {e}"); }
             }
 
-            await Fly("30_flyg_jupiter", new SkySelection(body: SolarSystem.Jupiter));
-            await Fly("31_flyg_saturnus", new SkySelection(body: SolarSystem.Saturn));
-            await Fly("32_flyg_saturnus_snett", new SkySelection(body: SolarSystem.Saturn),
+            await Fly("30_flyg_jupiter", new SkySelection(Body: SolarSystem.Jupiter));
+            await Fly("31_flyg_saturnus", new SkySelection(Body: SolarSystem.Saturn));
+            await Fly("32_flyg_saturnus_snett", new SkySelection(Body: SolarSystem.Saturn),
                 yaw: 2.4, pitch: 0.45);
-            await Fly("33_flyg_mars", new SkySelection(body: SolarSystem.Mars));
-            await Fly("34_flyg_manen", new SkySelection(body: SolarSystem.Moon));
-            await Fly("35_flyg_venus", new SkySelection(body: SolarSystem.Venus));
-            await Fly("36_flyg_solen", new SkySelection(body: SolarSystem.Sun));
+            await Fly("33_flyg_mars", new SkySelection(Body: SolarSystem.Mars));
+            await Fly("34_flyg_manen", new SkySelection(Body: SolarSystem.Moon));
+            await Fly("35_flyg_venus", new SkySelection(Body: SolarSystem.Venus));
+            await Fly("36_flyg_solen", new SkySelection(Body: SolarSystem.Sun));
             if (star("Betelgeuse") is { } be)
-                await Fly("37_flyg_betelgeuse", new SkySelection(star: be));
+                await Fly("37_flyg_betelgeuse", new SkySelection(Star: be));
             if (star("Vega") is { } vega)
-                await Fly("38_flyg_vega", new SkySelection(star: vega));
+                await Fly("38_flyg_vega", new SkySelection(Star: vega));
             if (star("Rigel") is { } rigel)
-                await Fly("39_flyg_rigel", new SkySelection(star: rigel));
+                await Fly("39_flyg_rigel", new SkySelection(Star: rigel));
             if (m31 is not null)
-                await Fly("40_flyg_andromeda", new SkySelection(deepsky: m31));
+                await Fly("40_flyg_andromeda", new SkySelection(Dso: m31));
             if (m42 is not null)
-                await Fly("41_flyg_orionnebulosan", new SkySelection(deepsky: m42));
+                await Fly("41_flyg_orionnebulosan", new SkySelection(Dso: m42));
             // ett klotformat stjärnsamhälle
             var m13 = DeepSky.All.FirstOrDefault(d => d.M == 13);
             if (m13 is not null)
-                await Fly("42_flyg_m13", new SkySelection(deepsky: m13));
+                await Fly("42_flyg_m13", new SkySelection(Dso: m13));
             if (star("Sirius") is { } sirius)   // halvvägs
-                await Fly("43_flyg_halvvags_sirius", new SkySelection(star: sirius), u: 0.5);
+                await Fly("43_flyg_halvvags_sirius", new SkySelection(Star: sirius), u: 0.5);
             // Exoplanetsystem: alla systemets planeter i bild
             foreach (var exoStar in new[] { "TRAPPIST-1", "Kepler-90" })
             {

@@ -342,7 +342,7 @@ Från jorden 11,2 km/s, från månen bara 2,4 km/s – därför kunde Apollos li
             // The element's last line is the one shown, so every element must have at least one
             // line.
             var main = el.Lines[^1];
-            msg += $"\nLinjen vid {main.Nm.ToString("0.0", Sv)} nm{(main.Label.Length > 0 ? " (" + main.Label + ")" : "")} hamnar vid {(main.Nm * (1 + z)).ToString("0.0", Sv)} nm.";
+            msg += $"\nLinjen vid {main.NmAir.ToString("0.0", Sv)} nm{(main.Line.Length > 0 ? " (" + main.Line + ")" : "")} hamnar vid {(main.NmAir * (1 + z)).ToString("0.0", Sv)} nm.";
         }
         SpResult.Text = msg;
     }

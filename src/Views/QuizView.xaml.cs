@@ -146,7 +146,7 @@ public partial class QuizView : UserControl
         if (_topic == "mix") return "Blandat";
         // The default tuple has a null Title when the key is unknown, so the result falls back to
         // an empty string.
-        return QuizBank.Topics.FirstOrDefault(t => t.Key == _topic).Title ?? "";
+        return QuizBank.Topics.FirstOrDefault(t => t.Slug == _topic).Title ?? "";
     }
 
     private void Answer(int choice, List<Button> buttons)

@@ -83,7 +83,7 @@ public partial class SatellitesView : UserControl
         if (_ready) UpdateAll();
     }
 
-    private void Refresh_Click(object sender, RoutedEventArgs e) => SatelliteService.Instance.EnsureLoadedAsync(forceRefetch: true);
+    private void Refresh_Click(object sender, RoutedEventArgs e) => SatelliteService.Instance.EnsureLoadedAsync(forceDownload: true);
 
     private void UpdateAll()
     {

@@ -78,7 +78,7 @@ public sealed class SkyScreenWindow : Window
             // Only the interactive view takes over the app's clock and rate. The wallpaper always
             // shows real time, as Recompute reads DateTime.UtcNow for it.
             var clock = SkyScreens.AppClock?.Invoke();
-            if (clock is not null) { _startUtc = clock.Value.startUtc; _rate = clock.Value.rate; }
+            if (clock is not null) { _startUtc = clock.Value.utc; _rate = clock.Value.speed; }
         }
         _clockWatch.Start();
 

@@ -897,7 +897,7 @@ public partial class SkyView : UserControl
             _sunRs = RiseSet.Compute(dtLocal, _city.Lat, _city.Lon, fr =>
             {
                 var sun = SolarSystem.ComputeBody(SolarSystem.Sun, fr.T);
-                return SkyFrame.AltAz(fr.ToHorizon(sun.Geo.Normalized())).Alt;
+                return SkyFrame.AltAz(fr.ToHorizon(sun.Geo.Normalized())).altDeg;
             }, -0.833);
         }
         var rs = _sunRs;

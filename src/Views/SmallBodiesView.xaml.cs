@@ -129,11 +129,11 @@ namespace Astronomy.Views
 
             var extra = new WrapPanel { Margin = new Thickness(0, 12, 0, 4) };
             var showBtn = new Button { Content = "Visa på himlen", Style = (Style)FindResource("ToolButton"), Margin = new Thickness(0, 0, 6, 6) };
-            showBtn.Click += (_, _) => MainWindow.Instance.ShowSkyAt(DateTime.UtcNow, new SkySelection(SmallBody: b));
+            showBtn.Click += (_, _) => MainWindow.Instance.ShowSkyAt(DateTime.UtcNow, new SkySelection(Small: b));
             extra.Children.Add(showBtn);
 
             // The fly-to button appears only when a trip can be created for this body.
-            var trip = Journey.Create(new SkySelection(SmallBody: b), SolarSystem.Compute(frame.T), info);
+            var trip = Journey.Create(new SkySelection(Small: b), SolarSystem.Compute(frame.T), info);
             if (trip != null)
             {
                 var fly = new Button { Content = "Flyg dit", Style = (Style)FindResource("PrimaryButton"), Margin = new Thickness(0, 0, 6, 6) };

@@ -165,19 +165,19 @@ public partial class StarsView
         {
             Title = st.Name,
             Subtitle = $"Skede {idx + 1} av {_stages.Count} · stjärna med {_mass.ToString("0.##", Sv)} solmassor",
-            Accent = st.Kind == StageKind.MolecularCloud ? Color.FromRgb(150, 110, 200)
+            Accent = st.Kind == StageKind.Cloud ? Color.FromRgb(150, 110, 200)
                    : st.Kind == StageKind.BlackHole ? Color.FromRgb(255, 160, 80)
                    : StarPhysics.ColorFromTemperature(T > 0 ? T : 5772)
         };
         info.Rows.Add(("Ålder", age < 1 ? "nyss bildad" : StellarEvolution.Years(age)));
         info.Rows.Add(("Skedet varar", StellarEvolution.Years(st.Years) + (st.Kind is StageKind.WhiteDwarf or StageKind.NeutronStar or StageKind.BlackHole ? " och längre" : "")));
-        if (st.Kind == StageKind.MolecularCloud)
+        if (st.Kind == StageKind.Cloud)
             info.Rows.Add(("Temperatur", "10–20 K (−260 °C)"));
         else if (st.Kind != StageKind.BlackHole)
         {
             // The temperature is rounded to tens only from 1000 K up. Below that it is shown
             // whole, and from 100 000 K up it is shown only as a bound.
-            info.Rows.Add(("Yttemperatur", T >= 100000 ? "över 100 000" : (Math.Round(T / 10.0) * 10) >= 1000 ? (Math.Round(T / 10.0) * 10).ToString("N0", Sv) : T.ToString("0", Sv)) + " K");
+            info.Rows.Add(("Yttemperatur", (T >= 100000 ? "över 100 000" : (Math.Round(T / 10.0) * 10) >= 1000 ? (Math.Round(T / 10.0) * 10).ToString("N0", Sv) : T.ToString("0", Sv)) + " K"));
             if (!st.OffDiagram) info.Rows.Add(("Utstrålning", FormatNum(L) + " × solens"));
             // Radii under 0.05 solar radii are shown in km, using 696 340 km per solar radius, so
             // compact remnants do not read as 0,00.
