@@ -52,6 +52,9 @@ public sealed class AppSettings
     /// </summary>
     public string ServerUrl { get; set; } = "";
 
+    /// <summary><paramref name="url"/> as is, or with its scheme and host replaced by <see cref="ServerUrl"/> when that is set.</summary>
+    public string Route(string url) => string.IsNullOrWhiteSpace(ServerUrl) ? url : ServerUrl.Trim().TrimEnd('/') + new Uri(url).PathAndQuery;
+
     public Dictionary<string, int> QuizBest { get; set; } = new();
 
     private static AppSettings Load()

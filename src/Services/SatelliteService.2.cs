@@ -58,7 +58,7 @@ public sealed class SatelliteService
             {
                 try
                 {
-                    string t = await http.GetStringAsync(string.Format(Url, group)).ConfigureAwait(false);
+                    string t = await http.GetStringAsync(AppSettings.Current.Route(string.Format(Url, group))).ConfigureAwait(false);
                     // The cache is overwritten only when the reply parses into at least one
                     // element set. An error page or an empty reply therefore leaves the older file
                     // in place.

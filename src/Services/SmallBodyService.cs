@@ -76,7 +76,7 @@ public sealed class SmallBodyService
                 try
                 {
                     string url = "https://ssd-api.jpl.nasa.gov/sbdb.api?sstr=" + sstr + "&phys-par=1&full-prec=1";
-                    string json = await http.GetStringAsync(url).ConfigureAwait(false);
+                    string json = await http.GetStringAsync(AppSettings.Current.Route(url)).ConfigureAwait(false);
                     // The reply is written to disk only when it holds usable q, e and tp values.
                     if (ParseSbdb(json, name, kind, about) != null)
                         await File.WriteAllTextAsync(file, json).ConfigureAwait(false);
@@ -96,7 +96,7 @@ public sealed class SmallBodyService
         {
             try
             {
-                string text = await http.GetStringAsync("https://minorplanetcenter.net/iau/MPCORB/CometEls.txt").ConfigureAwait(false);
+                string text = await http.GetStringAsync(AppSettings.Current.Route("https://minorplanetcenter.net/iau/MPCORB/CometEls.txt")).ConfigureAwait(false);
                 // The comet file is replaced only when the download parses into more than 50
                 // comets. This guards against saving a truncated or error reply.
                 if (ParseComets(text).Count > 50) await File.WriteAllTextAsync(cfile, text).ConfigureAwait(false);

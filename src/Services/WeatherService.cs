@@ -24,8 +24,8 @@ public static class WeatherService
 
         try
         {
-            List<CloudHour> smhi = ParseSmhi(await http.GetStringAsync(
-                $"https://opendata-download-metfcst.smhi.se/api/category/snow1g/version/1/geotype/point/lon/{lon}/lat/{lat}/data.json").ConfigureAwait(false));
+            List<CloudHour> smhi = ParseSmhi(await http.GetStringAsync(AppSettings.Current.Route(
+                $"https://opendata-download-metfcst.smhi.se/api/category/snow1g/version/1/geotype/point/lon/{lon}/lat/{lat}/data.json")).ConfigureAwait(false));
             if (smhi.Count > 0)
             {
                 Cache[key] = (DateTime.UtcNow, smhi, "SMHI");
@@ -39,8 +39,8 @@ public static class WeatherService
 
         try
         {
-            List<CloudHour> met = ParseMet(await http.GetStringAsync(
-                $"https://api.met.no/weatherapi/locationforecast/2.0/compact?lat={lat}&lon={lon}")
+            List<CloudHour> met = ParseMet(await http.GetStringAsync(AppSettings.Current.Route(
+                $"https://api.met.no/weatherapi/locationforecast/2.0/compact?lat={lat}&lon={lon}"))
                 .ConfigureAwait(false));
             if (met.Count > 0)
             {
