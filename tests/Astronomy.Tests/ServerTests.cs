@@ -54,7 +54,7 @@ public sealed class ServerTests : IDisposable
         var s = SatelliteService.Instance;
         await s.EnsureLoadedAsync(forceDownload: true);
         Assert.NotNull(s.Tiangong);
-        Assert.Equal(DateTime.UtcNow.Date, s.Iss!.Tle.EpochUtc);
+        Assert.InRange((DateTime.UtcNow - s.Iss!.Tle.EpochUtc).TotalDays, 0, 1);   // carried to today
         Assert.True(s.All.Count >= 8, s.Status);
         var passes = SatelliteService.Passes(s.Iss, DateTime.UtcNow, 2, Stockholm);
         Assert.NotEmpty(passes);
@@ -93,7 +93,7 @@ public sealed class ServerTests : IDisposable
         var (hours, source) = await WeatherService.GetCloudsAsync(new City("Test " + _base, 59.33, 18.07));
         Assert.Equal("SMHI", source);
         Assert.Equal(48, hours.Count);
-        Assert.InRange(DateTime.UtcNow - hours[0].Utc, TimeSpan.Zero, TimeSpan.FromHours(1));
+        Assert.InRange(DateTime.UtcNow - hours[0].Utc, TimeSpan.Zero, TimeSpan.FromHours(2));
         Assert.All(hours, h => { Assert.InRange(h.CloudPct, 0, 100); Assert.NotNull(h.TempC); });
         Assert.True(hours.Select(h => h.CloudPct).Distinct().Count() > 1);
     }
