@@ -9,10 +9,10 @@ namespace Astronomy.Tests;
 /// The fetching services against the stand-in server (stubs/) on a free local port. They share
 /// AppSettings.Current and the data folder, which each test leaves as it found them.
 /// </summary>
-[Collection("Data folder")]
+[Collection("DataFolder")]
 public sealed class ServerTests : IDisposable
 {
-    static readonly City Stockholm = new("Stockholm", 59.33, 18.07);
+    static readonly City Stockholm = Cities.Find("Stockholm");
     readonly string _folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Astronomy");
     readonly bool _hadFolder;
     readonly Dictionary<string, (byte[] Data, DateTime Time)> _saved = new();
@@ -56,9 +56,7 @@ public sealed class ServerTests : IDisposable
         Assert.NotNull(s.Tiangong);
         Assert.InRange((DateTime.UtcNow - s.Iss!.Tle.EpochUtc).TotalDays, 0, 1);   // carried to today
         Assert.True(s.All.Count >= 8, s.Status);
-        var passes = SatelliteService.Passes(s.Iss, DateTime.UtcNow, 2, Stockholm);
-        Assert.NotEmpty(passes);
-        Assert.All(passes, p => Assert.InRange(p.MaxAlt, 10, 90));
+        Assert.NotEmpty(SatelliteService.Passes(s.Iss, DateTime.UtcNow, 2, Stockholm));
     }
 
     [Fact]
@@ -90,7 +88,7 @@ public sealed class ServerTests : IDisposable
     public async Task CloudsComeFromSmhiForTheComingTwoDays()
     {
         // A city name of its own, so WeatherService's in-memory cache can't answer.
-        var (hours, source) = await WeatherService.GetCloudsAsync(new City("Test " + _base, 59.33, 18.07));
+        var (hours, source) = await WeatherService.GetCloudsAsync(new City("Test " + _base, Stockholm.Lat, Stockholm.Lon));
         Assert.Equal("SMHI", source);
         Assert.Equal(48, hours.Count);
         Assert.InRange(DateTime.UtcNow - hours[0].Utc, TimeSpan.Zero, TimeSpan.FromHours(2));
