@@ -49,7 +49,7 @@ public static class Server
                 "/NORAD/elements/gp.php" => Tle(q["GROUP"] ?? ""),
                 "/sbdb.api" => Sbdb(q["sstr"] ?? ""),
                 "/iau/MPCORB/CometEls.txt" => Comets(),
-                "/version.json" => JsonSerializer.Serialize(new
+                "/version.json" or "/program/astronomy/version.json" => JsonSerializer.Serialize(new
                 {
                     version,
                     url = $"https://downloads.example/program/astronomy/Astronomy-Setup-{version}.exe",

@@ -31,8 +31,8 @@ public static class Updater
             }
             else
             {
-                yield return RalroDex;
-                yield return GitHub;
+                yield return AppSettings.Current.Route(RalroDex);
+                yield return AppSettings.Current.Route(GitHub);
             }
         }
     }

@@ -99,7 +99,8 @@ public sealed class ServerTests : IDisposable
     [Fact]
     public async Task UpdateCheckFindsANewerVersionAndNoneForOurOwn()
     {
-        AppSettings.Current.UpdateUrl = _base + "/version.json";
+        // With only ServerUrl set, the default version file is asked for at the stand-in.
+        (AppSettings.Current.ServerUrl, AppSettings.Current.UpdateUrl) = (_base, null);
         var info = await Updater.CheckAsync();
         Assert.Equal("2.0.0", info!.Version);
         Assert.StartsWith("https://", info.DownloadUrl);
