@@ -122,19 +122,19 @@ public sealed class TimelineCanvas : CosmosCanvasBase
             dc.DrawLine(Pn(sel ? Accent : A(Muted, 0.5), sel ? 1.5 : 1), new Point(x, axisY + (above ? -8 : 8)), anchor);
             dc.DrawText(t, new Point(lx - t.MaxTextWidth / 2, ly));
             dc.DrawEllipse(S(sel ? Accent : Colors.White), Pn(Colors.Black, 1.5), new Point(x, axisY), sel ? 7 : 4.5, sel ? 7 : 4.5);
-            _hit[i] = new Rect(lx - slot / 2, Math.Min(ly, axisY) - 4, slot, Math.Abs(ly - axisY) + t.Height + 8);
+            _hit[i] = new Rect(lx - t.Width / 2 - 4, ly - 4, t.Width + 8, t.Height + 8);
         }
     }
 
     protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
     {
         var p = e.GetPosition(this);
-        double left = Left, width = ActualWidth - Left - 30;
-        // A click on a label selects it; otherwise the epoch nearest on the axis is taken.
-        int i = Array.FindIndex(_hit, r => r.Contains(p));
-        if (i < 0)
-            i = Enumerable.Range(0, Epochs.Count).MinBy(k => Math.Abs(left + Frac(Epochs[k].Seconds) * width - p.X));
-        if (i == _selected) return;
+        double left = Left, width = ActualWidth - Left - 30, axisY = ActualHeight * 0.5;
+        // On the axis band the nearest epoch is taken; elsewhere the click must hit a label.
+        int i = Math.Abs(p.Y - axisY) < 12
+            ? Enumerable.Range(0, Epochs.Count).MinBy(k => Math.Abs(left + Frac(Epochs[k].Seconds) * width - p.X))
+            : Array.FindIndex(_hit, r => r.Contains(p));
+        if (i < 0 || i == _selected) return;
         _selected = i;
         InvalidateVisual();
         SelectionChanged?.Invoke(i);
