@@ -121,7 +121,7 @@ public sealed class ExoSystemCanvas : FrameworkElement
             {
                 dc.DrawEllipse(null, Pn(Accent, 2), pos, size + 5, size + 5);
                 var t = T($"{p.Name} · {Au(p.A)}", 12.5, Colors.White, true);
-                dc.DrawText(t, new Point(Math.Clamp(pos.X - t.Width / 2, 4, b.Width - t.Width - 4), pos.Y + size + 7));
+                dc.DrawText(t, new Point(Math.Min(pos.X + size + 8, b.Width - t.Width - 4), pos.Y - t.Height / 2));
             }
             else
                 dc.DrawText(T(label, 11, A(Colors.White, 0.75)), new Point(pos.X + size + 3, pos.Y - size - 8));

@@ -67,9 +67,11 @@ public sealed class ExpansionCanvas : CosmosCanvasBase
         {
             var p = P(d, v);
             dc.DrawEllipse(S(Color.FromRgb(0xFF, 0xC8, 0x6E)), Pn(Colors.Black, 1), p, 4.5, 4.5);
-            // Names go to the right of the points, except the two close ones at the bottom left.
+            // Names go to the right of the points; two that crowd a neighbour go to the left, and
+            // the two close ones at the bottom left are nudged apart.
             var t = T(name, 10.5, A(Colors.White, 0.75));
-            dc.DrawText(t, d < 18 ? new Point(p.X + 4, p.Y + 6) : new Point(p.X + 7, p.Y - t.Height / 2 + (d < 20 ? -10 : 0)));
+            dc.DrawText(t, name is "Centaurushopen" or "Abell 1367" ? new Point(p.X - t.Width - 7, p.Y - t.Height / 2)
+                : d < 18 ? new Point(p.X + 4, p.Y + 6) : new Point(p.X + 7, p.Y - t.Height / 2 + (d < 20 ? -10 : 0)));
         }
         var legend = new Point(plot.Left + 12, plot.Top + 24);
         dc.DrawLine(Pn(Accent, 2.5), legend, new Point(legend.X + 24, legend.Y));

@@ -100,6 +100,9 @@ public sealed class RotationCanvas : CosmosCanvasBase
         var c = new Point(16 + rad, 50 + rad);
         double k = rad / RMax;
         dc.DrawText(T("Galaxen uppifrån · 1 s = 20 miljoner år", 13, Colors.White, true), new Point(16, 14));
+        var disc = new RadialGradientBrush(A(Color.FromRgb(0x8C, 0xA0, 0xE6), 0.35), A(Color.FromRgb(0x8C, 0xA0, 0xE6), 0));
+        disc.Freeze();
+        dc.DrawEllipse(disc, null, c, 16 * k, 16 * k);
         var bulge = new RadialGradientBrush(A(Color.FromRgb(0xFF, 0xE8, 0xC0), 0.9), A(Color.FromRgb(0xFF, 0xC8, 0x80), 0));
         bulge.Freeze();
         dc.DrawEllipse(bulge, null, c, 3.5 * k, 3.5 * k);

@@ -77,7 +77,7 @@ public sealed class TimelineCanvas : CosmosCanvasBase
             }
         curve.Freeze();
         var warm = Color.FromRgb(0xFF, 0x9A, 0x50);
-        dc.DrawGeometry(null, Pn(A(warm, 0.45), 2), curve);
+        dc.DrawGeometry(null, Pn(A(warm, 0.3), 1.5), curve);
         foreach (var (lg, label) in new[] { (30, "10³⁰ K"), (20, "10²⁰ K"), (10, "10¹⁰ K"), (0, "1 K") })
             dc.DrawText(T(label, 10.5, A(warm, 0.6)), new Point(4, TY(lg) - 7));
         dc.DrawText(T("Temperatur", 11, A(warm, 0.7)), new Point(left + 8, TY(31) - 18));
