@@ -38,7 +38,7 @@ public static class StellarEvolution
         Add(StageKind.Protostar, "Protostjärna", "Ingen fusion ännu – värmen kommer från sammandragningen",
             "Molnets täta kärna har blivit ett glödande klot, omgivet av en snurrande skiva av gas och stoft. Det lyser av värmen från sammandragningen, inte av fusion, och är ofta ljusare än det blir på huvudserien.",
             "När gasen faller inåt blir lägesenergi värme (Kelvin–Helmholtz-sammandragning): enligt virialsatsen värmer hälften gasen och hälften strålas ut. Stjärnan går först nästan rakt nedåt i diagrammet (Hayashispåret, helt konvektiv) och sedan åt vänster (Henyeyspåret) när strålningen börjar bära ut energin. Vid omkring 10 miljoner K i centrum tänds vätet.",
-            tz, lz, 4e7 / (m * m));
+            tz, lz, Math.Min(8e8, 4e7 / (m * m)));
 
         bool cno = m > 1.3;
         Add(StageKind.MainSequence, "Huvudserien", "Väte fuserar till helium" + (cno ? " (CNO-cykeln)" : " (proton–protonkedjan)"),
@@ -102,12 +102,12 @@ public static class StellarEvolution
             Add(StageKind.BlueSupergiant, "Blå superjätte", "Helium fuserar i kärnan; väte i ett skal",
                 "Vätet i kärnan är slut, och stjärnan sväller till en blå superjätte, tiotusentals gånger ljusare än solen. Rigel i Orion är en sådan.",
                 "I så tunga stjärnor tänds heliumet utan dramatik, långt innan kärnan blir degenererad. Stjärnan rör sig åt höger i diagrammet nästan utan att ändra ljusstyrka, eftersom utstrålningen bestäms av kärnan och inte av höljets storlek. Vindar drivna av strålningstrycket blåser hela tiden bort massa.",
-                tEnd * 0.5, lEnd * 1.3, 0.05 * tms);
+                Math.Max(6500, tEnd * 0.3), lEnd * 1.5, 0.05 * tms);
             if (m < 40)
                 Add(StageKind.RedSupergiant, "Röd superjätte", "Helium fuserar till kol och syre",
                     "Höljet har svällt till en röd superjätte, så stor att den skulle nå förbi Mars bana om den låg där solen är. Betelgeuse i Orion är en röd superjätte.",
                     "Trots den låga yttemperaturen, omkring 3 500 K, är stjärnan enormt ljusstark tack vare sin yta. Höljet är tunnare än luften på jorden, och jättelika konvektionsceller bubblar genom det. Stjärnan förlorar en solmassa på några tiotusen år.",
-                    3600, L * 1.3, 0.07 * tms);
+                    3600, L * 1.8, 0.07 * tms);
             if (hole)
                 Add(StageKind.WolfRayet, "Wolf–Rayet-stjärna", "Helium och kol fuserar; vätet är borta",
                     "Vindarna har blåst bort hela vätehöljet, och den nakna, heta kärnan syns. Den blåser ut massa i vindar med flera tusen km/s.",
@@ -161,15 +161,16 @@ public static class StellarEvolution
         : "ett svart hål efter en supernova";
 
     /// <summary>
-    /// Läget längs skedets kurva. Log T och log L interpoleras; protostjärnan går först nedåt och
-    /// sedan åt vänster, och kärnan i den planetariska nebulosan åt vänster innan den slocknar.
+    /// Läget längs skedets kurva. Log T och log L interpoleras; protostjärnan och jätten efter
+    /// heliumflashen går först nedåt och sedan åt vänster, och kärnan i den planetariska
+    /// nebulosan åt vänster innan den slocknar.
     /// </summary>
     public static (double T, double L) PointAt(Stage stage, double frac)
     {
         double f = Math.Clamp(frac, 0, 1);
         var (ft, fl) = stage.Kind switch
         {
-            StageKind.Protostar => (f * f, Math.Sqrt(f)),
+            StageKind.Protostar or StageKind.HeliumFlash => (f * f, Math.Sqrt(f)),
             StageKind.PlanetaryNebula => (Math.Sqrt(f), f * f * f),
             _ => (f, f)
         };
@@ -188,7 +189,8 @@ public static class StellarEvolution
 
     /// <summary>
     /// Massa och skede för en katalogstjärna: den modellbana (massa 0,1–50 M☉) som går närmast
-    /// stjärnans läge i diagrammet, med log T vägd fem gånger så tungt som log L.
+    /// stjärnans läge i diagrammet, med log T vägd fem gånger så tungt som log L. Långa skeden
+    /// föredras lite, eftersom en stjärna oftare befinner sig i dem.
     /// </summary>
     public static (double mass, StageKind kind, string note) Estimate(Star s)
     {
@@ -204,7 +206,7 @@ public static class StellarEvolution
                 for (int i = 0; i <= 10; i++)
                 {
                     var (t, l) = PointAt(st, i / 10.0);
-                    double d = Math.Pow(5 * (Math.Log10(t) - lt), 2) + Math.Pow(Math.Log10(l) - ll, 2);
+                    double d = Math.Pow(5 * (Math.Log10(t) - lt), 2) + Math.Pow(Math.Log10(l) - ll, 2) - 0.005 * Math.Log10(st.Years);
                     if (d < best) { best = d; mass = m; kind = st.Kind; name = st.Name; }
                 }
             }
