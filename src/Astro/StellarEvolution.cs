@@ -156,7 +156,7 @@ public static class StellarEvolution
     public static double MainSequenceYears(double massSolar) => 1e10 * Math.Pow(massSolar, -2.5);
 
     public static string Fate(double massSolar) => massSolar < 0.5 ? "en blå dvärg och till sist en vit dvärg av helium"
-        : massSolar <= 8 ? "en vit dvärg i en planetarisk nebulosa"
+        : massSolar <= 8 ? "en vit dvärg, efter att ha blåst bort en planetarisk nebulosa"
         : massSolar <= 25 ? "en neutronstjärna efter en supernova"
         : "ett svart hål efter en supernova";
 
