@@ -220,7 +220,7 @@ public sealed class GravityCanvas : FrameworkElement
 
         // The trail fades towards its old end, drawn in eight pieces.
         int chunk = Math.Max(2, _trail.Count / 8 + 1);
-        for (int i = 0, k = 0; i < _trail.Count - 1; i += chunk - 1, k++)
+        for (int i = 0; i < _trail.Count - 1; i += chunk - 1)
         {
             var g = new StreamGeometry();
             using (var ctx = g.Open())
@@ -243,12 +243,12 @@ public sealed class GravityCanvas : FrameworkElement
         // Arrows: velocity as the way travelled in a time τ, force as the fall in τ, with τ tied to
         // the view so a circular orbit gets arrows about a third of the radius long.
         var pl = P((Point)_p);
-        double tau = 0.25 * Math.Sqrt(half * half * half / GM);
+        double tau = 0.35 * Math.Sqrt(half * half * half / GM);
         double r = _p.Length, cap = 0.45 * half * scale;
         if (!_crashed)
         {
-            Arrow(dc, pl, _v * tau * scale, Math.Min(cap, _v.Length * tau * scale), Velocity);
-            Arrow(dc, pl, -_p, Math.Min(Math.Min(cap, 0.7 * r * scale), 2 * GM / (r * r) * tau * tau * scale), Force);
+            Arrow(dc, pl, new Vector(_v.X, -_v.Y), Math.Min(cap, _v.Length * tau * scale), Velocity);
+            Arrow(dc, pl, new Vector(-_p.X, _p.Y), Math.Min(Math.Min(cap, 0.7 * r * scale), 2 * GM / (r * r) * tau * tau * scale), Force);
         }
         dc.DrawEllipse(S(_crashed ? Force : Color.FromRgb(0x9F, 0xD8, 0xFF)), null, pl, 5, 5);
 
@@ -256,6 +256,7 @@ public sealed class GravityCanvas : FrameworkElement
         dc.DrawText(T("→ Gravitationskraft", 12, Force, true), new Point(12, 10));
         dc.DrawText(T("→ Hastighet", 12, Velocity, true), new Point(12, 28));
         dc.DrawText(T("t = " + _t.ToString("0.00", sv) + " år", 12, Muted), new Point(12, 46));
+        if (_showSectors) dc.DrawText(T("Varje färgad yta sveps på 1/12 år", 12, Accent), new Point(12, 64));
         if (_crashed)
         {
             var ft = T("Planeten störtade in i stjärnan", 14, Force, true);
