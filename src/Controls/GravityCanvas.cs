@@ -253,8 +253,10 @@ public sealed class GravityCanvas : FrameworkElement
         dc.DrawEllipse(S(_crashed ? Force : Color.FromRgb(0x9F, 0xD8, 0xFF)), null, pl, 5, 5);
 
         var sv = CultureInfo.GetCultureInfo("sv-SE");
-        dc.DrawText(T("→ Gravitationskraft", 12, Force, true), new Point(12, 10));
-        dc.DrawText(T("→ Hastighet", 12, Velocity, true), new Point(12, 28));
+        Arrow(dc, new Point(12, 19), new Vector(1, 0), 20, Force);
+        Arrow(dc, new Point(12, 37), new Vector(1, 0), 20, Velocity);
+        dc.DrawText(T("Gravitationskraft", 12, Force, true), new Point(38, 10));
+        dc.DrawText(T("Hastighet", 12, Velocity, true), new Point(38, 28));
         dc.DrawText(T("t = " + _t.ToString("0.00", sv) + " år", 12, Muted), new Point(12, 46));
         if (_showSectors) dc.DrawText(T("Varje färgad yta sveps på 1/12 år", 12, Accent), new Point(12, 64));
         if (_crashed)
