@@ -21,6 +21,27 @@ public abstract class CosmosCanvasBase : FrameworkElement
         => new(s, Sv, FlowDirection.LeftToRight, new Typeface(new FontFamily("Segoe UI Variable Display, Segoe UI"), FontStyles.Normal, bold ? FontWeights.SemiBold : FontWeights.Normal, FontStretches.Normal),
                size, S(c), VisualTreeHelper.GetDpi(this).PixelsPerDip);
 
+    /// <summary>Rutnät med skalvärden och axelrubriker för ett diagram med origo nere till vänster;
+    /// <paramref name="p"/> ger punkten för ett värdepar.</summary>
+    protected void Axes(DrawingContext dc, Rect plot, Func<double, double, Point> p, double xMax, double xTo, double xStep,
+        double yMax, double yTo, double yStep, string yFormat, string xTitle, string yTitle)
+    {
+        for (double x = 0; x <= xTo; x += xStep)
+        {
+            dc.DrawLine(Pn(A(Muted, 0.25), 1), p(x, 0), p(x, yMax));
+            var t = T(x.ToString(Sv), 11, Muted);
+            dc.DrawText(t, new Point(p(x, 0).X - t.Width / 2, plot.Bottom + 4));
+        }
+        for (double y = 0; y <= yTo; y += yStep)
+        {
+            dc.DrawLine(Pn(A(Muted, 0.25), 1), p(0, y), p(xMax, y));
+            var t = T(y.ToString(yFormat, Sv), 11, Muted);
+            dc.DrawText(t, new Point(plot.Left - t.Width - 6, p(0, y).Y - t.Height / 2));
+        }
+        dc.DrawText(T(xTitle, 12, Muted), new Point(plot.Left, plot.Bottom + 22));
+        dc.DrawText(T(yTitle, 12, Muted), new Point(plot.Left + 6, plot.Top - 4));
+    }
+
     /// <summary>Den mörka bakgrunden som universumbilderna delar.</summary>
     protected static readonly Brush Back = S(Color.FromRgb(0x03, 0x05, 0x0C));
 }

@@ -45,20 +45,7 @@ public sealed class ExpansionCanvas : CosmosCanvasBase
         Point P(double d, double v) => new(plot.Left + d / DMax * plot.Width, plot.Bottom - v / VMax * plot.Height);
 
         dc.DrawText(T("Hubbles lag: v = H₀ · d", 18, Colors.White, true), new Point(plot.Left - 44, 14));
-        for (int d = 0; d <= 150; d += 50)
-        {
-            dc.DrawLine(Pn(A(Muted, 0.25), 1), P(d, 0), P(d, VMax));
-            var t = T(d.ToString(Sv), 11, Muted);
-            dc.DrawText(t, new Point(P(d, 0).X - t.Width / 2, plot.Bottom + 4));
-        }
-        for (int v = 0; v <= 12_000; v += 4_000)
-        {
-            dc.DrawLine(Pn(A(Muted, 0.25), 1), P(0, v), P(DMax, v));
-            var t = T(v.ToString("N0", Sv), 11, Muted);
-            dc.DrawText(t, new Point(plot.Left - t.Width - 6, P(0, v).Y - t.Height / 2));
-        }
-        dc.DrawText(T("Avstånd (miljoner parsec, Mpc)", 12, Muted), new Point(plot.Left, plot.Bottom + 22));
-        dc.DrawText(T("Flykthastighet (km/s)", 12, Muted), new Point(plot.Left + 6, plot.Top - 4));
+        Axes(dc, plot, P, DMax, 150, 50, VMax, 12_000, 4_000, "N0", "Avstånd (miljoner parsec, Mpc)", "Flykthastighet (km/s)");
 
         dc.DrawLine(Pn(Accent, 2.5), P(0, 0), P(Math.Min(DMax, VMax / _h0), Math.Min(VMax, _h0 * DMax)));
         double fit = FitH0();

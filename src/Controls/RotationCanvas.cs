@@ -125,20 +125,7 @@ public sealed class RotationCanvas : CosmosCanvasBase
         const double VMax = 300;
         Point P(double r, double v) => new(plot.Left + r / RMax * plot.Width, plot.Bottom - v / VMax * plot.Height);
         dc.DrawText(T("Rotationskurva", 15, Colors.White, true), new Point(plot.Left, 14));
-        for (int r = 0; r <= 30; r += 5)
-        {
-            dc.DrawLine(Pn(A(Muted, 0.25), 1), P(r, 0), P(r, VMax));
-            var t = T(r.ToString(Sv), 11, Muted);
-            dc.DrawText(t, new Point(P(r, 0).X - t.Width / 2, plot.Bottom + 4));
-        }
-        for (int v = 0; v <= 300; v += 50)
-        {
-            dc.DrawLine(Pn(A(Muted, 0.25), 1), P(0, v), P(RMax, v));
-            var t = T(v.ToString(Sv), 11, Muted);
-            dc.DrawText(t, new Point(plot.Left - t.Width - 6, P(0, v).Y - t.Height / 2));
-        }
-        dc.DrawText(T("Avstånd från centrum (kpc, 1 kpc = 3 260 ljusår)", 12, Muted), new Point(plot.Left, plot.Bottom + 22));
-        dc.DrawText(T("Fart (km/s)", 12, Muted), new Point(plot.Left + 6, plot.Top - 4));
+        Axes(dc, plot, P, RMax, 30, 5, VMax, 300, 50, "", "Avstånd från centrum (kpc, 1 kpc = 3 260 ljusår)", "Fart (km/s)");
         dc.DrawLine(Pn(A(yellow, 0.7), 1.2, true), P(8, 0), P(8, VMax));
         dc.DrawLine(Pn(A(red, 0.7), 1.2, true), P(25, 0), P(25, VMax));
 
