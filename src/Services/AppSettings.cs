@@ -47,12 +47,13 @@ public sealed class AppSettings
     public string? SkippedVersion { get; set; }
     public string? UpdateUrl { get; set; }
     /// <summary>
-    /// When set (for example http://127.0.0.1:8765), satellite, small-body and weather requests go
-    /// to this address, keeping the real address's path and query.
+    /// När den är satt (till exempel http://127.0.0.1:8765) går alla hämtningar hit med den riktiga
+    /// adressens sökväg och fråga: satellitbanor (CelesTrak), småkroppar (JPL och Minor Planet Center),
+    /// molnprognoser (SMHI och MET Norway) och uppdateringskontrollens förvalda versionsfiler.
     /// </summary>
     public string ServerUrl { get; set; } = "";
 
-    /// <summary><paramref name="url"/> as is, or with its scheme and host replaced by <see cref="ServerUrl"/> when that is set.</summary>
+    /// <summary><paramref name="url"/> som den är, eller med schema och värd utbytta mot <see cref="ServerUrl"/> när den är satt.</summary>
     public string Route(string url) => string.IsNullOrWhiteSpace(ServerUrl) ? url : ServerUrl.Trim().TrimEnd('/') + new Uri(url).PathAndQuery;
 
     public Dictionary<string, int> QuizBest { get; set; } = new();

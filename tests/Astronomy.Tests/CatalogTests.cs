@@ -37,6 +37,15 @@ public class CatalogTests
     }
 
     [Fact]
+    public void SelectingVegaOverStockholmShowsItsDistanceAndThatItNeverSets()
+    {
+        var f = new SkyFrame(new DateTime(2026, 8, 1, 20, 0, 0, DateTimeKind.Utc), Stockholm.Lat, Stockholm.Lon);
+        var info = ObjectInfoBuilder.ForStar(Named("Vega"), f, Stockholm);
+        Assert.StartsWith("25,0 ljusår", info.Facts.Single(r => r.Name == "Avstånd").Value);
+        Assert.Contains("går aldrig ned", info.Rows.Single(r => r.Name == "Upp och ned").Value);
+    }
+
+    [Fact]
     public void SearchFindsMessierObjectsAndFiguresJoinCatalogueStars()
     {
         Assert.Equal(DsoKind.Nebula, DeepSky.Find("m 42")!.Kind);
@@ -90,6 +99,17 @@ public class CatalogTests
         Assert.InRange(trip.DistanceLy, 40, 41);
         Assert.True(ExoplanetCatalog.All.Single(p => p.Name == "Kepler-16 b").Circumbinary);
         Assert.Equal(8, ExoplanetCatalog.All.Count(p => p.Star == "Kepler-90"));
+    }
+
+    [Fact]
+    public void AFlightToSiriusTakesLightEightYearsAndVoyagerAHundredAndFiftyThousand()
+    {
+        var t = new SkyFrame(new DateTime(2026, 12, 14, 0, 0, 0, DateTimeKind.Utc), Stockholm.Lat, Stockholm.Lon).T;
+        var trip = Journey.Create(new SkySelection(Star: Named("Sirius")), SolarSystem.Compute(t))!;
+        Assert.Equal(8.6, trip.DistanceLy, 1);
+        var times = Journey.TravelTimes(trip).ToDictionary(r => r.Label.Split('\n')[0], r => r.Value);
+        Assert.Equal("8,6 år", times["Ljuset"]);
+        Assert.InRange(double.Parse(string.Concat(times["Voyager 1"].Where(char.IsDigit))), 140_000, 160_000);
     }
 
     [Fact]

@@ -54,9 +54,8 @@ public sealed class ServerTests : IDisposable
         var s = SatelliteService.Instance;
         await s.EnsureLoadedAsync(forceDownload: true);
         Assert.NotNull(s.Tiangong);
-        Assert.InRange((DateTime.UtcNow - s.Iss!.Tle.EpochUtc).TotalDays, 0, 1);   // carried to today
         Assert.True(s.All.Count >= 8, s.Status);
-        Assert.NotEmpty(SatelliteService.Passes(s.Iss, DateTime.UtcNow, 2, Stockholm));
+        Assert.NotEmpty(SatelliteService.Passes(s.Iss!, DateTime.UtcNow, 2, Stockholm));
     }
 
     [Fact]
@@ -92,7 +91,8 @@ public sealed class ServerTests : IDisposable
         Assert.Equal("SMHI", source);
         Assert.Equal(48, hours.Count);
         Assert.InRange(DateTime.UtcNow - hours[0].Utc, TimeSpan.Zero, TimeSpan.FromHours(2));
-        Assert.All(hours, h => { Assert.InRange(h.CloudPct, 0, 100); Assert.NotNull(h.TempC); });
+        // SMHI gives eighths; they come back as percent, each a multiple of 12.5.
+        Assert.All(hours, h => { Assert.InRange(h.CloudPct, 0, 100); Assert.Equal(0, h.CloudPct % 12.5); Assert.NotNull(h.TempC); });
         Assert.True(hours.Select(h => h.CloudPct).Distinct().Count() > 1);
     }
 

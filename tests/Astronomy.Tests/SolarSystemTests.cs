@@ -15,6 +15,17 @@ public class SolarSystemTests
     }
 
     [Fact]
+    public void MarsComesWithinPointSixEightAuOfTheEarthAtItsOpposition2027()
+    {
+        // 2027-02-20: Mars at 101.4 million km = 0.678 AU, both in the sky and in the 3-D view.
+        var t = new SkyFrame(new DateTime(2027, 2, 20, 0, 0, 0, DateTimeKind.Utc), Stockholm.Lat, Stockholm.Lon).T;
+        Assert.Equal(0.678, SolarSystem.Compute(t).Single(b => b.Info == SolarSystem.Mars).DistanceAu, 3);
+        var info = ObjectInfoBuilder.ForOrbitView(SolarSystem.Mars, t,
+            SolarSystem.Mars.Orbit.HeliocentricEcliptic(t), SolarSystem.Earth.Orbit.HeliocentricEcliptic(t));
+        Assert.Equal("0,678 AU", info.Rows.Single(r => r.Name == "Avstånd till jorden").Value);
+    }
+
+    [Fact]
     public void HorizonFrameHasNorthEastAndTheMeridianRight()
     {
         var f = new SkyFrame(new DateTime(2026, 3, 1, 22, 0, 0, DateTimeKind.Utc), Stockholm.Lat, Stockholm.Lon);
