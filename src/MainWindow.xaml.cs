@@ -147,6 +147,7 @@ public partial class MainWindow : Window
         try
         {
             var info = await Updater.CheckAsync();
+            if (_installing) return "En uppdatering installeras redan.";
             if (info is null) return $"Du har den senaste versionen ({AppInfo.Version}).";
             // A skipped version is hidden only from automatic checks; a manual check still offers
             // it.

@@ -27,10 +27,11 @@ public static class AstroEvents
         var list = new List<DateTime>();
         DateTime t0 = from;
         double v0 = f(t0);
-        // The samples include 'from' but only reach 'to' when the span is a whole number of steps,
-        // so a crossing in the last partial step is not found.
-        for (DateTime t1 = from + step; t1 <= to; t1 += step)
+        // The samples include 'from' and 'to'; the last step is shortened when the span is not a
+        // whole number of steps.
+        for (DateTime t1 = from + step; t0 < to; t1 += step)
         {
+            if (t1 > to) t1 = to;
             double v1 = f(t1);
             // A ±180°-wrapped function jumps from about +180 to about −180 once per cycle, and
             // that jump is no real crossing. Only a rise of less than 90° inside one step counts,
@@ -61,6 +62,7 @@ public static class AstroEvents
         // sample at the coarse grid first
         var grid = new List<DateTime>();
         for (var t = from; t <= to; t += step) grid.Add(t);
+        if (grid[^1] < to) grid.Add(to);
         double[] s = grid.Select(t => sign * g(t)).ToArray(); // +1/−1 gives a minimum/maximum
         for (int i = 1; i + 1 < s.Length; i++)
         {
@@ -294,7 +296,7 @@ public static class AstroEvents
         var planets = new[] { SolarSystem.Mars, SolarSystem.Jupiter, SolarSystem.Saturn, SolarSystem.Uranus, SolarSystem.Neptune };
         foreach (var p in planets)
         {
-            foreach (var when in Crossings(u => AstroMath.Norm180(Body(p, u).EclipticLongitude - SunLonJ2000(u) - 180), from, to, TimeSpan.FromDays(1)))
+            foreach (var when in Crossings(u => AstroMath.Norm180(SunLonJ2000(u) + 180 - Body(p, u).EclipticLongitude), from, to, TimeSpan.FromDays(1)))
             {
                 var b = Body(p, when);
                 var tl = TimeZoneInfo.ConvertTimeFromUtc(when, TimeZoneInfo.Local);
@@ -386,7 +388,7 @@ public static class AstroEvents
                 double phase = SolarSystem.MoonPhaseAngle(T(when));
                 // Passes within 20° of new or full Moon are skipped. In phase angle, 20° is about
                 // 1.6 days.
-                if (Math.Min(phase, 360 - phase) < 20) continue; // a new/full Moon crosses everything – already listed
+                if (Math.Min(phase, 360 - phase) < 20 || Math.Abs(phase - 180) < 20) continue; // a new/full Moon crosses everything – already listed
                 double alt = AltOf(SolarSystem.Moon, when, city);
                 // The illuminated fraction is (1 − cos phase) / 2. This gives 0 at new moon, 0.5
                 // at 90° and 1 at full moon.

@@ -265,11 +265,11 @@ public static class Journey
             return $"Ljuset från {t.Name} behöver {Duration(s)} för att nå oss – så ser vi {t.Name} som den var för {Duration(s)} sedan.";
         double ly = t.DistanceLy;
         // The light's departure year is this year minus the distance in light years, rounded.
-        // Values of zero or below are shown as an absolute year followed by "f.Kr.".
+        // There is no year zero: 0 is 1 f.Kr., −1 is 2 f.Kr. and so on.
         int year = DateTime.Now.Year - (int)Math.Round(ly);
         // From 3000 ly onward, the elapsed time is shown instead of a calendar year.
         return ly < 3000
-            ? $"Ljuset du ser från {t.Name} i kväll lämnade den år {Math.Abs(year).ToString(System.Globalization.CultureInfo.InvariantCulture)}{(year <= 0 ? " f.Kr." : "")}."
+            ? $"Ljuset du ser från {t.Name} i kväll lämnade den år {(year <= 0 ? 1 - year : year).ToString(System.Globalization.CultureInfo.InvariantCulture)}{(year <= 0 ? " f.Kr." : "")}."
             : $"Ljuset du ser från {t.Name} i kväll lämnade den för {Years(ly)} sedan.";
     }
 }

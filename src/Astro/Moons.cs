@@ -241,7 +241,7 @@ public static class Moons
         {
             double dia = m.RadiusKm * 2;
             string size =
-                dia > 4782.4 ? $"{N(dia, 0)} km i diameter – större än Merkurius"
+                dia > 4879.4 ? $"{N(dia, 0)} km i diameter – större än Merkurius"
               : dia > 3126.6 ? $"{N(dia, 0)} km i diameter – ungefär som vår måne"
               : $"{N(dia, 0)} km i diameter";
             // Periods under two days are shown in hours using the absolute value, so Phobos at

@@ -19,10 +19,10 @@ public static class RiseSet
         // Den lokala kalenderdagens midnatt blir en UTC‑grund.
         DateTime midnight = DateTime.SpecifyKind(localDate.Date, DateTimeKind.Unspecified);
         DateTime t0;
-        // Midnight is interpreted in the machine's local zone; if the conversion throws, the local
-        // date is treated as UTC midnight.
+        // Midnight is interpreted in the machine's local zone; where daylight saving skips it, the
+        // day starts an hour later.
         try { t0 = TimeZoneInfo.ConvertTimeToUtc(midnight, TimeZoneInfo.Local); }
-        catch { t0 = DateTime.SpecifyKind(midnight, DateTimeKind.Utc); }
+        catch { t0 = TimeZoneInfo.ConvertTimeToUtc(midnight.AddHours(1), TimeZoneInfo.Local); }
 
         const int n = 144;
         var alt = new double[n + 1];

@@ -202,7 +202,10 @@ public sealed class OrbitCanvas : FrameworkElement
         // it is within 0.001.
         if (Math.Abs(_readable - _readableTarget) > 0.001) { _readable += (_readableTarget - _readable) * 0.12; busy = true; }
         else _readable = _readableTarget;
-        if (Follow && _selected != null && (SceneOf(_selected) - _target).Length > 1e-4) busy = true;
+        // The follow easing runs in OnRender, so a hidden or collapsed canvas stops the loop here;
+        // its next render starts it again.
+        if (Follow && _selected != null && IsVisible && ActualWidth >= 2 && ActualHeight >= 2
+            && (SceneOf(_selected) - _target).Length > 1e-4) busy = true;
         InvalidateVisual();
         if (!busy)
         {

@@ -228,8 +228,8 @@ public static class PlanetRenderer
         // pole and ax are both unit and perpendicular, so ay is already unit length without
         // normalizing.
         var ay = pole.Cross(ax);
-        // Days since J2000.0.
-        double nowDays = (DateTime.UtcNow - new DateTime(2000, 1, 1, 12, 0, 0, DateTimeKind.Utc)).TotalDays;
+        // Days since J2000.0 at the shown date.
+        double nowDays = jdTt - 2451545.0;
         if (!project(center, out var pcPlanet, out var planetDepth)) return;
         foreach (var m in moons)
         {
@@ -237,8 +237,7 @@ public static class PlanetRenderer
             // 0..2π, so the same name gets the same offset on every call. For example a masked
             // value of 16384 gives 0.25 × 2π = π/2.
             double phase0 = ((m.Name.GetHashCode(StringComparison.Ordinal) & 0xFFFF) / 65536.0) * Math.PI * 2;
-            // The angle advances with wall-clock time (UtcNow), not with jdTt, so non-Galilean
-            // moons do not follow the simulated date.
+            // The angle advances with jdTt, so non-Galilean moons follow the simulated date.
             double ang = 2 * Math.PI * nowDays / m.PeriodDays + phase0;
             var world = center + (ax * Math.Cos(ang) + ay * Math.Sin(ang)) * (m.DistanceKm * worldPerKm);
             int gi = gal is null ? -1 : Array.IndexOf(Moons.GalileanNames, m.Name);

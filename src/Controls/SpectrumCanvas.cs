@@ -160,7 +160,7 @@ public sealed class SpectrumCanvas : FrameworkElement
 
         // Hydrogen gets its energy level diagram; other elements their description.
         if (_element == 0)
-            DrawBohr(dc, new Rect(left, obsStrip.Bottom + 52, width, r.Height - obsStrip.Bottom - 62));
+            DrawBohr(dc, new Rect(left, obsStrip.Bottom + 52, width, Math.Max(0, r.Height - obsStrip.Bottom - 62)));
         else
         {
             var ft = T(el.About, 13, A(Colors.White, .8));
@@ -234,7 +234,7 @@ public sealed class SpectrumCanvas : FrameworkElement
         var label = Color.FromRgb(0x8E, 0x99, 0xB8);
         dc.DrawText(T("Var kommer linjerna ifrån? Energinivåer i väteatomen", 12, Color.FromRgb(0xE8, 0xEC, 0xF8), true), new Point(r.Left, r.Top));
 
-        var area = new Rect(r.Left + 130, r.Top + 26, Math.Min(r.Width - 140, 560), r.Height - 32);
+        var area = new Rect(r.Left + 130, r.Top + 26, Math.Clamp(r.Width - 140, 0, 560), r.Height - 32);
         // The energy axis runs from −3.7 to 0.1 eV, so it starts just below n = 2 (−3.40 eV) and
         // leaves room above the 0 eV ionisation line; n = 1 (−13.6 eV) is off the diagram.
         double eMax = 0.1, eMin = -3.7;

@@ -116,6 +116,8 @@ public static class SphereTextures
         return (C(0), C(1), C(2));
     }
 
+    // One bitmap per id and size, up to 2.3 MB each. A smooth zoom passes through hundreds of
+    // sizes, so the cache starts over once it holds 32 bitmaps; a frame draws far fewer.
     private static readonly Dictionary<string, (WriteableBitmap Bmp, double Sig)> Cache = [];
 
     /// <summary>
@@ -149,6 +151,7 @@ public static class SphereTextures
                 : new WriteableBitmap((int)dim, (int)dim, 96, 96, PixelFormats.Pbgra32, null);
             RenderPlanet(bmp, m, id, camRight, camUp, toCam, pole, toSun, ringShadow);
             entry = (bmp, sig);
+            if (!Cache.ContainsKey(key) && Cache.Count >= 32) Cache.Clear();
             Cache[key] = entry;
         }
 
@@ -287,6 +290,7 @@ public static class SphereTextures
                 : new WriteableBitmap((int)dim, (int)dim, 96, 96, PixelFormats.Pbgra32, null);
             RenderStar(bmp, m, color, cellScale, seed, sunColors);
             entry = (bmp, sig);
+            if (!Cache.ContainsKey(key) && Cache.Count >= 32) Cache.Clear();
             Cache[key] = entry;
         }
 

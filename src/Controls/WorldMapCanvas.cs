@@ -74,8 +74,8 @@ public sealed class WorldMapCanvas : FrameworkElement
    {
       Rect full = new(0, 0, ActualWidth, ActualHeight);
       dc. DrawRectangle(S(Color. FromRgb(4, 6, 14)), null, full);
-      // Below 100 px wide only the background is drawn and _map keeps its last value.
-      if (full. Width < 100) return;
+      // Below 100 px wide or 20 px tall only the background is drawn and _map keeps its last value.
+      if (full. Width < 100 || full. Height < 20) return;
       // ekvirektangulär projektion
       double size = Math. Min(full. Width - 20, (full. Height - 20) * 2);
       _map = new Rect((full. Width - size) / 2, (full. Height - size / 2) / 2, size, size / 2);

@@ -165,12 +165,13 @@ public static class Screenshots
             async Task Fly(string name, SkySelection sel, double yaw = 0, double pitch = 0,
                 double dist = 1.0, double u = 1.0)
             {
+                Window? w = null;
                 try
                 {
                     var target = Journey.Create(sel, bodies);
                     if (target is null) { LogText.AppendLine($"{name}: inget resmål"); return; }
                     var canvas = new FlyCanvas();
-                    var w = new Window
+                    w = new Window
                     {
                         Width = 1600, Height = 900, Left = 0, Top = 0,
                         WindowStyle = WindowStyle.None,
@@ -186,7 +187,7 @@ public static class Screenshots
                     Save(canvas, name);
                     w.Close();
                 }
-                catch (Exception e) { LogText.AppendLine($"{name}: FEL {e}"); }
+                catch (Exception e) { w?.Close(); LogText.AppendLine($"{name}: FEL {e}"); }
             }
 
             await Fly("30_flyg_jupiter", new SkySelection(Body: SolarSystem.Jupiter));
@@ -222,10 +223,11 @@ public static class Screenshots
                 // message.
                 var target = Journey.ForExoSystem(exo);
                 if (target is null) { LogText.AppendLine($"{exoStar}: saknas i katalogen"); continue; }
+                Window? w = null;
                 try
                 {
                     var canvas = new FlyCanvas();
-                    var w = new Window
+                    w = new Window
                     {
                         Width = 1600, Height = 900, Left = 0, Top = 0,
                         WindowStyle = WindowStyle.None,
@@ -239,7 +241,7 @@ public static class Screenshots
                     Save(canvas, "47_flyg_" + exoStar.ToLowerInvariant());
                     w.Close();
                 }
-                catch (Exception e) { LogText.AppendLine($"{exoStar}: FEL {e}"); }
+                catch (Exception e) { w?.Close(); LogText.AppendLine($"{exoStar}: FEL {e}"); }
             }
             // Dvärgplaneter och kometer ur småkroppstjänsten
             await Astronomy.Services.SmallBodyService.Instance.EnsureLoadedAsync(false);
@@ -266,7 +268,7 @@ public static class Screenshots
             if (ceresState is not null)
                 LogText.AppendLine($"Ceres: mag {ceresState.Magnitude:0.0}, "
                     + $"r {ceresState.SunDistance:0.000}, Δ {ceresState.EarthDistance:0.000}, "
-                    + $"RA/Dek {Math.Atan2(ceresState.Dir.Y, ceresState.Dir.X) * 180 / Math.PI / 15:0.000} h / "
+                    + $"RA/Dek {AstroMath.Norm360(Math.Atan2(ceresState.Dir.Y, ceresState.Dir.X) * 180 / Math.PI) / 15:0.000} h / "
                     + $"{Math.Asin(ceresState.Dir.Z) * 180 / Math.PI:0.00}°");
             LogText.AppendLine("Klart.");
         }

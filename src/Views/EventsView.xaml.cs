@@ -100,6 +100,7 @@ public partial class EventsView : UserControl
         catch (Exception ex)
         {
             Log.Error("Händelserna kunde inte räknas fram", ex);
+            if (id != _computeId) return;
             BusyText.Text = "Händelserna kunde inte räknas fram. Se loggen under Om Astronomy.";
         }
     }

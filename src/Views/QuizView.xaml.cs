@@ -58,8 +58,8 @@ public partial class QuizView : UserControl
                         new TextBlock { Text = title, FontSize = 17, FontWeight = FontWeights.SemiBold },
                         new TextBlock { Text = desc, Style = St("Muted"), FontSize = 12.5, Margin = new Thickness(0, 4, 0, 10),
                             TextWrapping = TextWrapping.Wrap, Height = 36 },
-                        new TextBlock { Text = best > 0 ? $"Bästa resultat: {best} av 10" : $"{count} frågor i banken",
-                            FontSize = 12, Foreground = best >= 8 ? Br("GoodBrush") : Br("MutedBrush") }
+                        new TextBlock { Text = best > 0 ? $"Bästa resultat: {best} av {Math.Min(count, 10)}" : $"{count} frågor i banken",
+                            FontSize = 12, Foreground = best >= Math.Min(count, 10) * 0.8 ? Br("GoodBrush") : Br("MutedBrush") }
                     }
                 }
             };

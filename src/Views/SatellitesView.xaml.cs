@@ -177,7 +177,13 @@ public partial class SatellitesView : UserControl
             });
             foreach (var p in passes) PassList.Children.Add(PassRow(p));
         }
-        catch (Exception ex) { Log.Error("Överflygningar kunde inte räknas", ex); }
+        catch (Exception ex)
+        {
+            Log.Error("Överflygningar kunde inte räknas", ex);
+            if (id != _passId) return;
+            PassList.Children.Clear();
+            PassList.Children.Add(new TextBlock { Text = "Överflygningarna kunde inte räknas ut.", Style = (Style)FindResource("Muted"), Margin = new Thickness(6) });
+        }
     }
 
     private Border PassRow(SatPass p)

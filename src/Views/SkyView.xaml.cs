@@ -196,12 +196,12 @@ public partial class SkyView : UserControl
             try { _simUtc = _simUtc.AddSeconds(dt.TotalSeconds * _speed); }
             catch (ArgumentOutOfRangeException) { SetPlaying(false); }
             // Playback is clamped to the years 1600–2400, the same range DateInput_KeyDown
-            // accepts. Running past 2400 stops at 2400-01-01 00:00 UTC.
+            // accepts. Running past 2400 stops at 2400-12-31 23:59:59 UTC.
             if (_simUtc.Year < 1600 || _simUtc.Year > 2400)
             {
                 _simUtc = _simUtc.Year < 1600
                     ? new DateTime(1600, 1, 1, 0, 0, 0, DateTimeKind.Utc)
-                    : new DateTime(2400, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                    : new DateTime(2400, 12, 31, 23, 59, 59, DateTimeKind.Utc);
                 SetPlaying(false);
             }
         }

@@ -87,12 +87,13 @@ public partial class SolarSystemView : UserControl
             try { _simUtc = _simUtc.AddDays(dt * _daysPerSecond); }
             catch (ArgumentOutOfRangeException) { SetPlaying(false); }
             // Playback halts at these bounds and pins the date to the edge it crossed. For
-            // example, running backwards past 1700 stops on 1 January 1700 UTC.
+            // example, running backwards past 1700 stops on 1 January 1700 UTC, and forwards past
+            // 2300 on its last second.
             if (_simUtc.Year < 1700 || _simUtc.Year > 2300)
             {
                 SetPlaying(false);
                 _simUtc = _simUtc.Year < 1700 ? new DateTime(1700, 1, 1, 0, 0, 0, DateTimeKind.Utc)
-                                               : new DateTime(2300, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                                               : new DateTime(2300, 12, 31, 23, 59, 59, DateTimeKind.Utc);
             }
         }
         else return;

@@ -85,11 +85,11 @@ public partial class TonightView : UserControl
         }
         catch (Exception ex)
         {
-            SubText.Text = "Kvällen kunde inte räknas ut: " + ex.Message;
+            if (id == _runId) SubText.Text = "Kvällen kunde inte räknas ut: " + ex.Message;
             return;
         }
         // Checked only after both awaits, so a superseded run leaves the panel to the newer run;
-        // the exception path above still writes to SubText.
+        // the exception path above checks it too.
         if (id != _runId) return;
 
         var dark0 = TimeZoneInfo.ConvertTimeFromUtc(plan.DarkStartUtc, TimeZoneInfo.Local);

@@ -113,6 +113,14 @@ public class CatalogTests
     }
 
     [Fact]
+    public void AtJupiterOnlyGanymedeIsCalledLargerThanMercury()
+    {
+        var lines = Moons.Describe("jupiter", "Jupiter").Split('\n');
+        Assert.EndsWith("större än Merkurius", lines.Single(l => l.StartsWith("Ganymedes –")));
+        Assert.DoesNotContain("Merkurius", lines.Single(l => l.StartsWith("Callisto –")));
+    }
+
+    [Fact]
     public void TheMoonCoversAntaresMonthByMonthIn2026()
     {
         // Antares lies in a series of lunar occultations from 2023 to 2028.

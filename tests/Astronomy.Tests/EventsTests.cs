@@ -33,6 +33,16 @@ public class EventsTests
     }
 
     [Fact]
+    public void OuterPlanetsReachOppositionOnTheirPublishedDays()
+    {
+        foreach (var (planet, month, day) in new[] { ("Jupiter", 1, 10), ("Neptunus", 9, 26), ("Saturnus", 10, 4), ("Uranus", 11, 25) })
+        {
+            var e = Year2026.Single(e => e.Title == planet + " i opposition");
+            Assert.InRange(e.Utc, new DateTime(2026, month, day - 1), new DateTime(2026, month, day + 1));
+        }
+    }
+
+    [Fact]
     public void AnEclipseNotVisibleFromTheCityIsSaidSo()
     {
         // The total solar eclipse of 2026-02-17 is seen only from Antarctica.
