@@ -13,8 +13,8 @@ public static class TonightPlanner
         var localNow = TimeZoneInfo.ConvertTimeFromUtc(nowUtc, TimeZoneInfo.Local);
         // Anchors the scan at local noon of the evening that began the current night, so before
         // noon it uses the previous day's noon.
-        DateTime sunriseLocal = (localNow.Hour >= 12 ? localNow.Date : localNow.Date.AddDays(-1)).AddHours(12);
-        DateTime start = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(sunriseLocal, DateTimeKind.Unspecified), TimeZoneInfo.Local);
+        DateTime noonLocal = (localNow.Hour >= 12 ? localNow.Date : localNow.Date.AddDays(-1)).AddHours(12);
+        DateTime start = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(noonLocal, DateTimeKind.Unspecified), TimeZoneInfo.Local);
 
         // 144 steps of 10 minutes cover 24 hours, from noon to the next noon.
         const int steps = 144; var track = new DateTime[steps+1]; var sun = new double[steps+1];
@@ -35,13 +35,13 @@ public static class TonightPlanner
         if (dark.Count==0) dark.Add(new SkyFrame(darkStart, city.Lat, city.Lon));
 
         // Kan månen störa? högsta höjd under natten + illumineringsfraktion
-        double moonCulminationAlt = -90; DateTime? moonUpStart=null, moonDownStart=null; bool moonPrev=false; double moonPhase=0; int moonAbove=0;
+        double moonMaxAlt = -90; DateTime? moonUpStart=null, moonDownStart=null; bool moonPrev=false; double moonIllum=0; int moonAbove=0;
         for (int i=0;i<dark.Count;i++)
         {
-            // moonPhase keeps the value from the last dark sample.
-            var st = SolarSystem.ComputeBody(SolarSystem.Moon, dark[i].T); moonPhase = st.Illuminated;
+            // moonIllum keeps the value from the last dark sample.
+            var st = SolarSystem.ComputeBody(SolarSystem.Moon, dark[i].T); moonIllum = st.Illuminated;
             double alt = SkyFrame.AltAz(Topocentric.Horizon(st, dark[i])).altDeg;
-            moonCulminationAlt = Math.Max(moonCulminationAlt, alt);
+            moonMaxAlt = Math.Max(moonMaxAlt, alt);
             bool above = alt>0; if (above) moonAbove++;
             // Rise and set are counted only on a change after the first sample, so a body already
             // up at dusk gets no rise time. Only the first change is kept.
@@ -88,7 +88,7 @@ public static class TonightPlanner
 
         // Stjärnhimlen höjdpunkter (med namn)
         var stars = new List<TonightItem>();
-        // Only named stars brighter than 1.3 are listed, and line 88 keeps the 8 brightest.
+        // Only named stars brighter than 1.3 are listed, and the return keeps the 8 brightest.
         foreach (var st in StarCatalog.Instance.Stars.Where(x=>x.Mag<1.3 && x.Proper.Length>0))
         {
             var (culm, bestAlt, bestAz, riseU, setU) = Scan(fr => fr.ToHorizon(st.Dir));
@@ -97,7 +97,7 @@ public static class TonightPlanner
         }
 
         // The last number is the share of dark samples with the moon above the horizon.
-        return new TonightPlan(darkStart, darkEnd, kind, moonPhase, moonUpStart, moonDownStart, moonCulminationAlt, (double)moonAbove/dark.Count,
+        return new TonightPlan(darkStart, darkEnd, kind, moonIllum, moonUpStart, moonDownStart, moonMaxAlt, (double)moonAbove/dark.Count,
             planets, dso, smalls, stars.OrderBy(s=>s.Magnitude).Take(8).ToList());
 
         string SeeWith(double mag) => mag<4.5 ? "blotta ögat" : mag<7.5 ? "kikare" : mag<11 ? "litet teleskop" : "större teleskop";
