@@ -274,9 +274,9 @@ public static class SolarSystem
         double mp = 134.9633964 + 477198.8675055 * t + 0.0087414 * t2;
         double f = 93.2720950 + 483202.0175233 * t - 0.0036539 * t2;
 
-        double bigAdd11 = 119.75 + 131.849 * t;
-        double bigAdd12 = 53.09 + 479264.29 * t;
-        double bigAdd13 = 313.45 + 481266.484 * t;
+        double a1 = 119.75 + 131.849 * t;
+        double a2 = 53.09 + 479264.29 * t;
+        double a3 = 313.45 + 481266.484 * t;
         // This is the eccentricity factor of Earth's orbit and drops slightly per century.
         double e = 1 - 0.002516 * t - 0.0000074 * t2;
 
@@ -298,11 +298,11 @@ public static class SolarSystem
 
         // These are the additive corrections for Venus, Jupiter and Earth's flattening. They are
         // in the same millionths of a degree as the table.
-        sumL += 3958 * AstroMath.SinD(bigAdd11)
+        sumL += 3958 * AstroMath.SinD(a1)
               + 1962 * AstroMath.SinD(lp - f)
-              + 318 * AstroMath.SinD(bigAdd12);
-        sumB += -2235 * AstroMath.SinD(lp) + 382 * AstroMath.SinD(bigAdd13)
-              + 175 * AstroMath.SinD(bigAdd11 - f) + 175 * AstroMath.SinD(bigAdd11 + f)
+              + 318 * AstroMath.SinD(a2);
+        sumB += -2235 * AstroMath.SinD(lp) + 382 * AstroMath.SinD(a3)
+              + 175 * AstroMath.SinD(a1 - f) + 175 * AstroMath.SinD(a1 + f)
               + 127 * AstroMath.SinD(lp - mp) - 115 * AstroMath.SinD(lp + mp);
 
         // The table sums are in millionths of a degree. The first term contributes up to
