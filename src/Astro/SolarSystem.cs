@@ -177,7 +177,7 @@ public static class SolarSystem
             phase = Angle(toEarth, toSun);
             // Illuminated fraction is (1 + cos i)/2. A phase angle of 0° gives 1, 90° gives 0.5
             // and 180° gives 0.
-            illum = (1 + Math.Cos(phase * (Math.PI / 180))) / 2;
+            illum = (1 + Math.Cos(phase * AstroMath.Deg)) / 2;
             elongation = Angle(geo, sunGeo);
         }
 
@@ -192,7 +192,7 @@ public static class SolarSystem
         // The angular radius is asin(R/d) with d converted to km. For the Sun at 1 AU: 696 340 /
         // 149 597 870.7 ≈ 0.004655 rad ≈ 0.2667°. Min(1, …) keeps Asin defined when the distance
         // is smaller than the radius.
-        double ang = Math.Asin(Math.Min(1, info.RadiusKm / (dGeo * 149_597_870.7))) * (180 / Math.PI);
+        double ang = Math.Asin(Math.Min(1, info.RadiusKm / (dGeo * AstroMath.AuKm))) * AstroMath.Rad;
         var ecl = AstroMath.EquatorialToEcliptic(geo).ToSpherical();
 
         return new BodyState
@@ -207,7 +207,7 @@ public static class SolarSystem
 
     /// <summary>Vinkeln mellan två vektorer i grader.</summary>
     static double Angle(Vec3 a, Vec3 b) =>
-        Math.Acos(Math.Clamp(a.Dot(b) / (a.Length * b.Length), -1, 1)) * (180 / Math.PI);
+        Math.Acos(Math.Clamp(a.Dot(b) / (a.Length * b.Length), -1, 1)) * AstroMath.Rad;
 
     /// <summary>Magnitud enligt Mallama &amp; Hilton 2018 för de yttre planeterna.</summary>
     static double PlanetMagnitude(string id, double r, double d, double i) => id switch
@@ -394,7 +394,7 @@ public sealed class Star
     /// <summary>
     /// One parsec is 3.26156 light years, so 10 pc gives about 32.6 ly.
     /// </summary>
-    public double DistLy => DistPc * 3.26156;
+    public double DistLy => DistPc * AstroMath.LyPerPc;
 
     /// <summary>Bayer-beteckning med grekisk bokstav, t.ex. "α² Cen".</summary>
     public string BayerName
