@@ -12,7 +12,7 @@ public static class Topocentric
             // Distance in Earth equatorial radii; scaling the geocentric direction by it and
             // subtracting the unit up-vector moves the origin to the observer's spot on the
             // surface.
-            double d = b.DistanceKm / 6378.137;
+            double d = b.DistanceKm / AstroMath.EarthRadiusKm;
             // Example: at 60 radii the Moon's direction shifts by up to about 1/60 rad (≈ 1°) near
             // the horizon.
             z = (z * d - new Vec3(0, 0, 1)).Normalized();
@@ -126,7 +126,7 @@ public sealed class SmallBody
         }
 
         // Degrees to radians.
-        double op = Peri * 0.017453292519943295, o = Node * 0.017453292519943295, i2 = I * 0.017453292519943295;
+        double op = Peri * AstroMath.Deg, o = Node * AstroMath.Deg, i2 = I * AstroMath.Deg;
         double cp = Math.Cos(op), sp = Math.Sin(op), co = Math.Cos(o), so = Math.Sin(o), ci = Math.Cos(i2), si = Math.Sin(i2);
         // 3-1-3 rotation: argument of perihelion, inclination, node
         double x = xp * cp - yp * sp, y = xp * sp + yp * cp;
@@ -151,7 +151,7 @@ public sealed class SmallBody
         // Angle at the body between the Sun-to-body and Earth-to-body vectors; the clamp keeps
         // rounding from pushing Acos out of [−1, 1] and returning NaN.
         double phase = Math.Acos(Math.Clamp(helio.Dot(geo) / (r * d), -1, 1));
-        return new SmallState(this, helio, geo, Magnitude(r, d, phase), phase * 57.29577951308232);
+        return new SmallState(this, helio, geo, Magnitude(r, d, phase), phase * AstroMath.Rad);
     }
 
     public double Magnitude(double r, double d, double phase)
@@ -184,14 +184,14 @@ public sealed class BodyState
     public required Vec3 Geo { get; init; }
     public required Vec3 Helio { get; init; }
     public double DistanceAu => Geo.Length;
-    public double DistanceKm => Geo.Length * 1.495978707e8;
+    public double DistanceKm => Geo.Length * AstroMath.AuKm;
     public double SunDistanceAu => Helio.Length;
     public double PhaseAngleDeg { get; init; }     // angle Sun–body as seen from Earth
     public double Illuminated { get; init; }        // 0..1
     public double ElongationDeg { get; init; }      // Sun–Earth–body angle
     public double Magnitude { get; init; }
     public double AngularRadiusDeg { get; init; }
-    public double LightTimeSeconds => DistanceKm / 299792.458;
+    public double LightTimeSeconds => DistanceKm / AstroMath.LightKmS;
     public double EclipticLongitude { get; init; }
     public double EclipticLatitude { get; init; }
 }
