@@ -43,11 +43,11 @@ public sealed class Exoplanet
     /// <summary>
     /// Parsecs to light years; NaN distance stays NaN.
     /// </summary>
-    public double DistLy => DistPc * 3.26156;
+    public double DistLy => DistPc * AstroMath.LyPerPc;
 
     /// <summary>Stjärnans strålning relativt solen, från radie och temperatur.</summary>
     public double StarLum => !double.IsNaN(StarRadius) && !double.IsNaN(StarTeff)
-        ? StarRadius * StarRadius * Math.Pow(StarTeff / 5772.0, 4) : double.NaN;
+        ? StarRadius * StarRadius * Math.Pow(StarTeff / StarPhysics.SunTemperature, 4) : double.NaN;
 
     /// <summary>Inre och yttre gränsen för det beboeliga avståndet.</summary>
     public (double Inre, double Yttre) HabitableZone

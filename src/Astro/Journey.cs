@@ -81,7 +81,7 @@ public static class Journey
             {
                 Name = b.Name, Dir = bs.Geo.Normalized(), DistanceLy = bs.DistanceKm / KmPerLy, RadiusLy = b.RadiusKm / KmPerLy,
                 Color = b.Color, Body = bs,
-                AbsMag = isSun ? 4.83 : double.NaN, Temperature = isSun ? 5772 : double.NaN, RadiusSolar = isSun ? 1 : double.NaN,
+                AbsMag = isSun ? 4.83 : double.NaN, Temperature = isSun ? StarPhysics.SunTemperature : double.NaN, RadiusSolar = isSun ? 1 : double.NaN,
                 Description = desc, Facts = facts,
             };
         }
@@ -260,7 +260,7 @@ public static class Journey
     /// <summary>Ljusets resa: det du ser då är ljus som farit i rymden i X år.</summary>
     public static string LightFact(JourneyTarget t)
     {
-        double s = t.DistanceKm / 299_792.458;
+        double s = t.DistanceKm / AstroMath.LightKmS;
         if (!t.Interstellar)
             return $"Ljuset från {t.Name} behöver {Duration(s)} för att nå oss – så ser vi {t.Name} som den var för {Duration(s)} sedan.";
         double ly = t.DistanceLy;

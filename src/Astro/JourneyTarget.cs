@@ -10,7 +10,7 @@ public sealed class JourneyTarget
     /// <summary>
     /// Kilometres per light year times DistanceLy.
     /// </summary>
-    public double DistanceKm => DistanceLy * 9.4607304725808e12;
+    public double DistanceKm => DistanceLy * Journey.KmPerLy;
     public required double RadiusLy { get; init; }
     public Color Color { get; init; } = Colors.White;
     /// <summary>
