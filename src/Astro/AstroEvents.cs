@@ -13,7 +13,7 @@ public static class AstroEvents
 
     /// <summary>Julian centuries since J2000 for a UTC instant (with ΔT ≈ 69.2 s).</summary>
     private static double T(DateTime utc)
-        => (SkyFrame.JulianDay(utc) + 69.2 / 86400.0 - 2451545.0) / 36525.0;
+        => (SkyFrame.JulianDay(utc) + SkyFrame.DeltaTSeconds / 86400.0 - 2451545.0) / 36525.0;
 
     /// <summary>
     /// Instants are stored in UTC and shown in the machine's local time zone, not the city's.
@@ -233,7 +233,7 @@ public static class AstroEvents
             // The Moon's distance is reduced by Earth's equatorial radius times the sine of its
             // altitude. This gives the observer's distance approximately, and the nearer Moon
             // looks larger, which decides total versus annular coverage.
-            double d = moon.DistanceKm - 6378.137 * Math.Sin(SkyFrame.AltAz(hm).altDeg * AstroMath.Deg);
+            double d = moon.DistanceKm - AstroMath.EarthRadiusKm * Math.Sin(SkyFrame.AltAz(hm).altDeg * AstroMath.Deg);
             double mr = Math.Asin(1737.4 / d) * AstroMath.Rad;
             double sep = Separation(hs, hm);
             // Coverage is measured as a fraction of the Sun's diameter. With sr = 0.27°, mr =
@@ -281,12 +281,12 @@ public static class AstroEvents
         double Dist(DateTime u) => SolarSystem.EarthHelio(T(u)).Length;
         foreach (var (when, d) in Extrema(Dist, from, to, TimeSpan.FromDays(1), +1, TimeSpan.FromHours(2)))
             list.Add(new AstroEvent(when, EventCategory.Sun, "Jorden närmast solen (perihelium)",
-                $"Avståndet är {N(d, 4)} AU ({N(d * 149597870.7 / 1e6, 1)} miljoner km). Solen ser 3 % större ut än i juli.",
+                $"Avståndet är {N(d, 4)} AU ({N(d * AstroMath.AuKm / 1e6, 1)} miljoner km). Solen ser 3 % större ut än i juli.",
                 "Märks inte med blotta ögat – och det är mitt i vintern här. Årstiderna beror på jordaxelns lutning, inte avståndet.",
                 new SkySelection(null, SolarSystem.Sun), when, "perihelion"));
         foreach (var (when, d) in Extrema(Dist, from, to, TimeSpan.FromDays(1), -1, TimeSpan.FromHours(2)))
             list.Add(new AstroEvent(when, EventCategory.Sun, "Jorden längst från solen (aphelium)",
-                $"Avståndet är {N(d, 4)} AU ({N(d * 149597870.7 / 1e6, 1)} miljoner km).",
+                $"Avståndet är {N(d, 4)} AU ({N(d * AstroMath.AuKm / 1e6, 1)} miljoner km).",
                 "Mitt i sommaren – avståndet spelar ingen roll för årstiderna.",
                 new SkySelection(null, SolarSystem.Sun), when, "perihelion"));
     }
