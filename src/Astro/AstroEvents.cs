@@ -162,7 +162,7 @@ public static class AstroEvents
             foreach (var when in Crossings(u => AstroMath.Norm180(SolarSystem.MoonPhaseAngle(T(u)) - target), from, to, TimeSpan.FromHours(6)))
             {
                 var mp = SolarSystem.MoonEclipticOfDate(T(when));
-                double diff = mp.lat, dist = mp.km;
+                double moonLat = mp.lat, dist = mp.km;
                 string ex = target == 0 ? "Månen står mellan jorden och solen och syns inte. Bra tid för att se svaga objekt som galaxer och nebulosor." :
                             target == 90 ? "Halvmåne på kvällshimlen. Längs gränsen mellan ljus och skugga syns kratrarna allra bäst i kikare." :
                             target == 180 ? "Månen står mitt emot solen och lyser hela natten." : "Halvmåne på morgonhimlen.";
@@ -185,8 +185,8 @@ public static class AstroEvents
                 // An eclipse needs the Moon near a node. The limits on the Moon's ecliptic
                 // latitude, 1.55° for new moon and 1.6° for full moon, are rough cut-offs, and the
                 // eclipse type is graded from the same latitude.
-                if (target == 0 && Math.Abs(diff) < 1.55) list.Add(SolarEclipse(when, diff, city));
-                if (target == 180 && Math.Abs(diff) < 1.6) list.Add(LunarEclipse(when, diff, city));
+                if (target == 0 && Math.Abs(moonLat) < 1.55) list.Add(SolarEclipse(when, moonLat, city));
+                if (target == 180 && Math.Abs(moonLat) < 1.6) list.Add(LunarEclipse(when, moonLat, city));
             }
         }
     }
@@ -345,21 +345,21 @@ public static class AstroEvents
         for (int i = 0; i < ps.Length; i++)
             for (int j = i + 1; j < ps.Length; j++)
             {
-                var a = ps[i]; var bb = ps[j];
-                foreach (var (when, sep) in Extrema(u => Separation(Body(a, u).Geo, Body(bb, u).Geo), from, to, TimeSpan.FromDays(1), +1, TimeSpan.FromHours(1)))
+                var a = ps[i]; var b = ps[j];
+                foreach (var (when, sep) in Extrema(u => Separation(Body(a, u).Geo, Body(b, u).Geo), from, to, TimeSpan.FromDays(1), +1, TimeSpan.FromHours(1)))
                 {
                     // Only pairs within 3° count, and both planets must be at least 12° from the
                     // Sun. The evening or morning side is judged from the first planet of the
                     // pair.
                     if (sep > 3) continue;
-                    var ba = Body(a, when); var bbb = Body(bb, when);
-                    if (Math.Min(ba.ElongationDeg, bbb.ElongationDeg) < 12) continue; // too close to the sun to see
-                    bool east = AstroMath.Norm180(ba.EclipticLongitude - SunLonJ2000(when)) > 0;
+                    var stateA = Body(a, when); var stateB = Body(b, when);
+                    if (Math.Min(stateA.ElongationDeg, stateB.ElongationDeg) < 12) continue; // too close to the sun to see
+                    bool east = AstroMath.Norm180(stateA.EclipticLongitude - SunLonJ2000(when)) > 0;
                     var rs = SunRiseSet(TimeZoneInfo.ConvertTimeFromUtc(when, TimeZoneInfo.Local), city);
                     DateTime look = east ? (rs.Set is DateTime s ? LocalToUtc(s.AddMinutes(45)) : when)
                                          : (rs.Rise is DateTime r ? LocalToUtc(r.AddMinutes(-45)) : when);
-                    list.Add(new AstroEvent(when, EventCategory.Planets, a.Name + " och " + bb.Name + " nära varandra",
-                        $"Planeterna står bara {N(sep, 1)}° från varandra på himlen ({N(sep * 2, 0)} måndiametrar) – en konjunktion. I verkligheten är de {N((ba.Geo - bbb.Geo).Length, 1)} AU från varandra; de råkar bara ligga i samma riktning.",
+                    list.Add(new AstroEvent(when, EventCategory.Planets, a.Name + " och " + b.Name + " nära varandra",
+                        $"Planeterna står bara {N(sep, 1)}° från varandra på himlen ({N(sep * 2, 0)} måndiametrar) – en konjunktion. I verkligheten är de {N((stateA.Geo - stateB.Geo).Length, 1)} AU från varandra; de råkar bara ligga i samma riktning.",
                         "Syns " + (east ? "på kvällshimlen efter solnedgången" : "på morgonhimlen före soluppgången") + ".",
                         new SkySelection(null, a), look, "conjunction"));
                 }
