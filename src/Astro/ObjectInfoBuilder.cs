@@ -181,8 +181,8 @@ public static class ObjectInfoBuilder
     {
         var info = new ObjectInfo { Title = s.DisplayName };
 
-        string concon = Constellations.SwedishName(s.Con);
-        var lines = new List<string> { $"Stjärna i {concon} ({Constellations.LatinName(s.Con)})" };
+        string conName = Constellations.SwedishName(s.Con);
+        var lines = new List<string> { $"Stjärna i {conName} ({Constellations.LatinName(s.Con)})" };
         // The Bayer designation is added to the subtitle only when the star also has a proper name
         // and the Bayer name is non-empty.
         if (s.Proper.Length > 0 && s.BayerName.Length > 0) lines.Add(s.BayerName);
@@ -580,8 +580,8 @@ public static class ObjectInfoBuilder
             double vel = Math.Sqrt(muSun * (2.0 / rKm - 1.0 / aKm));
             // The perihelion and aphelion speeds use r = a(1 − e) and r = a(1 + e) in the same
             // formula.
-            double rPeri = Math.Sqrt(muSun * (2.0 / (aKm * (1 - e)) - 1.0 / aKm));
-            double rAph = Math.Sqrt(muSun * (2.0 / (aKm * (1 + e)) - 1.0 / aKm));
+            double vPeri = Math.Sqrt(muSun * (2.0 / (aKm * (1 - e)) - 1.0 / aKm));
+            double vAph = Math.Sqrt(muSun * (2.0 / (aKm * (1 + e)) - 1.0 / aKm));
 
             info.Rows.Add(("Avstånd till solen", N(rAu, 3) + " AU (" + Big(rKm) + " km)"));
             info.Rows.Add(("Fart i banan just nu", N(vel, 1) + " km/s (" + N(vel * 3600, 0) + " km/h)"));
@@ -601,7 +601,7 @@ public static class ObjectInfoBuilder
                 "Farten i en ellipsbana ges av vis-viva-ekvationen, som följer av att rörelseenergi plus lägesenergi är konstant:\n\n"
                 + $"    v² = G·M☉ · (2/r − 1/a)\n\n"
                 + $"Med G·M☉ = 1,327 · 10¹¹ km³/s², r = {Big(rKm)} km och a = {Big(aKm)} km blir v ≈ {N(vel, 2)} km/s.\n\n"
-                + $"Närmast solen (perihelium) går {b.Name} {N(rPeri, 2)} km/s och längst bort (aphelium) {N(rAph, 2)} km/s. "
+                + $"Närmast solen (perihelium) går {b.Name} {N(vPeri, 2)} km/s och längst bort (aphelium) {N(vAph, 2)} km/s. "
                 + "Det är Keplers andra lag: en linje från solen till planeten sveper över lika stora ytor på lika lång tid."));
 
             info.Deep.Add(("Omloppstiden",
@@ -837,9 +837,9 @@ public static class ObjectInfoBuilder
             if (!double.IsNaN(d.SizeArcmin))
             {
                 // Small-angle size: distance × angle in radians. Because DistLy is in light-years,
-                // kpc holds light-years too. Example: 2,5 million ly and 180′ give ≈ 131 000 ly.
-                double kpc = d.DistLy * d.SizeArcmin / 60.0 * (Math.PI / 180.0);
-                info.Facts.Add(("Verklig storlek", "≈ " + N(kpc, kpc < 10 ? 1 : 0) + " ljusår tvärs över"));
+                // so is the size. Example: 2,5 million ly and 180′ give ≈ 131 000 ly.
+                double sizeLy = d.DistLy * d.SizeArcmin / 60.0 * AstroMath.Deg;
+                info.Facts.Add(("Verklig storlek", "≈ " + N(sizeLy, sizeLy < 10 ? 1 : 0) + " ljusår tvärs över"));
             }
             info.Facts.Add(("Ljuset lämnade det", d.DistLy >= 1e6 ? "för " + N(d.DistLy / 1e6, 1) + " miljoner år sedan" : "för " + N(d.DistLy, 0) + " år sedan"));
         }
