@@ -280,7 +280,7 @@ public static class ObjectInfoBuilder
             // and Mars (1,52 AU). The tests run from largest to smallest, so only the most
             // striking comparison is printed.
             double rkm = rsun * 696340;
-            double au = rkm / 1.495978707e8;
+            double au = rkm / AuKm;
             string comp = au > 1.52 ? " Om den låg där solen är skulle den sträcka sig förbi Mars bana!"
                 : au > 1 ? " Om den låg där solen är skulle jorden befinna sig inne i stjärnan!"
                 : au > 0.39 ? " Om den låg där solen är skulle Merkurius bana ligga inne i stjärnan."
@@ -476,7 +476,7 @@ public static class ObjectInfoBuilder
 
         // The maximum topocentric parallax is asin(Earth radius / distance), with the equatorial
         // radius 6 378,137 km. Example: 384 400 km gives ≈ 0,95°.
-        double parallaxDeg = Math.Asin(6378.137 / b.DistanceKm) * Rad2Deg;
+        double parallaxDeg = Math.Asin(AstroMath.EarthRadiusKm / b.DistanceKm) * Rad2Deg;
         info.Deep.Add(("Parallax – månen är nära",
             $"Månen är bara {N(b.DistanceKm, 0)} km bort (mellan ≈ 356 500 och 406 700 km under en månad, eftersom banan är elliptisk). "
             + $"Det är så nära att din plats på jorden spelar roll: sett från dig hamnar månen upp till {N(parallaxDeg, 2)}° lägre än sett från "
@@ -960,14 +960,14 @@ public static class ObjectInfoBuilder
             : "En konstgjord satellit. Den syns när solen lyser på den medan det är mörkt där du står.";
 
         // Fördjupning: varför faller den inte ned?
-        double r = l.HeightKm + 6378.135;
+        double r = l.HeightKm + Sgp4.EarthRadiusKm;
         double v = Math.Sqrt(398600.4418 / r);
         // The semi-major axis comes from the period: a = ∛(μ·(P/2π)²), with P in seconds. Example:
         // 92,9 min gives ≈ 6 795 km.
         double semi = Math.Cbrt(398600.4418 * Math.Pow(tle.PeriodMinutes * 60 / (2 * Math.PI), 2));
         info.Deep.Add(("Varför faller den inte ned?",
             "Den faller hela tiden – men den rör sig så fort i sidled att jordytan kröker sig bort lika fort som den faller. För en cirkelbana gäller\n\n    v = √(G·M_jorden / r)\n\n"
-            + $"Med r = {N(6378.135, 0)} + {N(l.HeightKm, 0)} = {N(r, 0)} km blir v = √(398 600 / {N(r, 0)}) ≈ {N(v, 2)} km/s – nästan exakt den uppmätta farten.\n\n"
+            + $"Med r = {N(Sgp4.EarthRadiusKm, 0)} + {N(l.HeightKm, 0)} = {N(r, 0)} km blir v = √(398 600 / {N(r, 0)}) ≈ {N(v, 2)} km/s – nästan exakt den uppmätta farten.\n\n"
             + "Keplers tredje lag gäller också satelliter: ur omloppstiden P fås banans storlek\n\n    a = ∛(G·M · (P / 2π)²)\n\n"
             + $"P = {N(tle.PeriodMinutes, 1)} min ger a ≈ {N(semi, 0)} km."));
 
