@@ -30,7 +30,7 @@ public static class Moons
     /// <param name="pole">Jupiters rotationsaxelriktning (ekliptisk J2000).</param>
     public static Vec3[] Galilean(double jdTt, Vec3 jupiterToEarth, Vec3 pole)
     {
-        double D(double d) => d * (Math.PI / 180);
+        double D(double d) => d * AstroMath.Deg;
         // Days since the J2000.0 epoch (JD 2451545.0 TT); every angle below is a linear function
         // of this count, in degrees.
         double d2 = jdTt - 2451545.0;
@@ -47,7 +47,7 @@ public static class Moons
         double rh = 5.20872 - 0.25208 * Math.Cos(D(i)) - 0.00611 * Math.Cos(D(2 * i));   // Jupiters avstånd (AU)
         double delt = Math.Sqrt(rh * rh + r * r - 2 * rh * r * Math.Cos(D(tr)));
         // The clamp keeps Asin from returning NaN when rounding pushes the ratio just past ±1.
-        double psi = Math.Asin(Math.Clamp(r / delt * Math.Sin(D(tr)), -1, 1)) * (180 / Math.PI);  // jord→Jupiter–vinkel
+        double psi = Math.Asin(Math.Clamp(r / delt * Math.Sin(D(tr)), -1, 1)) * AstroMath.Rad;  // jord→Jupiter–vinkel
         // Subtracts the light travel time to Earth: with delt in AU, delt / 173 is that time in
         // days, so at about 4.2 AU the moons are placed about 0.024 days earlier.
         double l0 = d2 - delt / 173.0;                                     // ljustid Jupiter–jord

@@ -6,16 +6,15 @@ namespace Astronomy.Astro {
 /// </summary>
 public sealed record OrbitalElements(double A, double E, double I, double L, double Peri,
     double Node, double DA, double DE, double DI, double DL, double DPeri, double DNode) {
-    private const double Rad = PI / 180;
     public Vec3 HeliocentricEcliptic(double t) {
         double a = A + DA * t, e = E + DE * t;
-        double inc = (I + DI * t) * Rad;
+        double inc = (I + DI * t) * AstroMath.Deg;
         // Argument of perihelion is longitude of perihelion minus node longitude, both advanced to
         // t before subtracting.
-        double L1 = L + DL * t, pm = Peri + DPeri * t, om = (pm - (Node + DNode * t)) * Rad;
+        double L1 = L + DL * t, pm = Peri + DPeri * t, om = (pm - (Node + DNode * t)) * AstroMath.Deg;
         // Mean anomaly is wrapped through Norm180 before Kepler's equation is solved.
-        double M = AstroMath.Norm180(L1 - pm) * Rad;
-        double node = (Node + DNode * t) * Rad;
+        double M = AstroMath.Norm180(L1 - pm) * AstroMath.Deg;
+        double node = (Node + DNode * t) * AstroMath.Deg;
         double E1 = SolveKepler(M, e);
         double x = a * (Cos(E1) - e), y = a * Sqrt(1 - e * e) * Sin(E1);
         double cw = Cos(om), sw = Sin(om), cO = Cos(node), sO = Sin(node), ci = Cos(inc), si = Sin(inc);
