@@ -308,10 +308,9 @@ public sealed class Sgp4
         Vec3 u1 = new(xmx * sinuk + cosnok * cosuk, xmy * sinuk + sinnok * cosuk, sinik * sinuk);
         Vec3 u2 = new(xmx * cosuk - cosnok * sinuk, xmy * cosuk - sinnok * sinuk, sinik * cosuk);
 
-        const double aeKm = EarthRadiusKm;
         // 6378.135 km per Earth radius divided by 60 s per minute gives about 106.30225.
         const double velKm = 106.30225;   // jordradier/min → km/s
-        Vec3 pos = u1 * (rk * aeKm);
+        Vec3 pos = u1 * (rk * EarthRadiusKm);
         Vec3 vel = u1 * rdotk + u2 * rfdotk; vel = vel * velKm;
         return (pos, vel);
     }
