@@ -1,4 +1,4 @@
-using System; using System. Globalization; using System. Collections. Concurrent; using System. Runtime. InteropServices;
+using System; using System.Globalization; using System.Collections.Concurrent; using System.Runtime.InteropServices;
 namespace Astronomy.Astro;
 /// <summary>En enskild händelse.</summary>
 public sealed record AstroEvent(DateTime Utc, EventCategory Category, string Title, string Text, string Visibility,
@@ -8,5 +8,5 @@ public sealed record AstroEvent(DateTime Utc, EventCategory Category, string Tit
    /// Converts using the machine's current time zone rules, so this value changes if the system
    /// zone changes.
    /// </summary>
-   public DateTime Local => TimeZoneInfo. ConvertTimeFromUtc(Utc, TimeZoneInfo. Local);
+   public DateTime Local => TimeZoneInfo.ConvertTimeFromUtc(Utc, TimeZoneInfo.Local);
 }
