@@ -55,15 +55,15 @@ public static class Moons
         // relative to the Earth–Jupiter direction rather than the Sun.
         double L1 = 163.8069 + 203.4058646 * l0 + psi - pe, L2 = 358.414 + 101.2916335 * l0 + psi - pe;
         double L3 = 5.7176 + 50.234518 * l0 + psi - pe, L4 = 224.8092 + 21.48798 * l0 + psi - pe;
-        double Gq = 331.18 + 50.310482 * l0, Gs = 87.45 + 21.569231 * l0;
+        double G = 331.18 + 50.310482 * l0, H = 87.45 + 21.569231 * l0;
         double e1 = 0.473 * Math.Sin(D(2 * (L1 - L2))), e2 = 1.065 * Math.Sin(D(2 * (L2 - L3)));
-        double e3 = 0.165 * Math.Sin(D(Gq)), e4 = 0.843 * Math.Sin(D(Gs));
+        double e3 = 0.165 * Math.Sin(D(G)), e4 = 0.843 * Math.Sin(D(H));
         // Orbit radii are in Jupiter radii with small periodic corrections; Io's runs from 5.8813
         // to 5.9301.
         double a1b = 5.9057 - 0.0244 * Math.Cos(D(2 * (L1 - L2)));
         double a2b = 9.3966 - 0.0882 * Math.Cos(D(2 * (L2 - L3)));
-        double a3b = 14.9883 - 0.0216 * Math.Cos(D(Gq));
-        double a4b = 26.3627 - 0.1939 * Math.Cos(D(Gs));
+        double a3b = 14.9883 - 0.0216 * Math.Cos(D(G));
+        double a4b = 26.3627 - 0.1939 * Math.Cos(D(H));
         var pn = pole.Normalized();
         // Removes the part of the Earth direction that lies along the pole, leaving a vector in
         // Jupiter's equatorial plane; longitude zero points along it.
