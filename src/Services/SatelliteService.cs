@@ -116,11 +116,11 @@ public sealed class SatelliteService
         var rel = pos - o;
         double range = rel.Length;
         // till horisontsystemet
-        double th = f.LstDeg * (Math.PI / 180), gs = Math.Cos(-th), si = Math.Sin(-th);
+        double th = f.LstDeg * AstroMath.Deg, ct = Math.Cos(-th), st = Math.Sin(-th);
         // Rotates the observer-to-satellite vector by minus the local sidereal angle, so the
         // observer's meridian becomes the x axis.
-        var eq = new Vec3(gs * rel.X - si * rel.Y, si * rel.X + gs * rel.Y, rel.Z);
-        var phi = latDeg * (Math.PI / 180); var sp = Math.Sin(phi); var cp = Math.Cos(phi);
+        var eq = new Vec3(ct * rel.X - st * rel.Y, st * rel.X + ct * rel.Y, rel.Z);
+        var phi = latDeg * AstroMath.Deg; var sp = Math.Sin(phi); var cp = Math.Cos(phi);
         // Tilts by the latitude into a local frame of south, east and up, which SkyFrame.AltAz
         // then turns into altitude and azimuth.
         var h = new Vec3(-sp * eq.X + cp * eq.Z, eq.Y, cp * eq.X + sp * eq.Z);
@@ -132,7 +132,7 @@ public sealed class SatelliteService
         // The satellite is treated as sunlit when it lies on the sunward side of Earth, or when
         // its distance from the Earth–Sun axis is more than 6378.135 km. This is a cylindrical
         // shadow without a penumbra.
-        bool lit = sdot > 0 || (pos - sun * sdot).Length > 6378.135;
+        bool lit = sdot > 0 || (pos - sun * sdot).Length > Sgp4.EarthRadiusKm;
         // ljusstyrka: standardmagnitud, avstånd och fasvinkel
         double intrinsic = sat.Tle.Norad == 25544 ? -1.8 : (sat.Tle.Norad == 48274 ? -0.8 : 4.0);
         var toObs = (-rel).Normalized();
@@ -148,17 +148,16 @@ public sealed class SatelliteService
         double gmst = f.GmstDeg;
         // The sub-satellite longitude is the right ascension of the position minus GMST, wrapped
         // into the range -180 to 180.
-        double ssLon = AstroMath.Norm180(Math.Atan2(pos.Y, pos.X) * (180 / Math.PI) - gmst);
-        double ssLat = Math.Asin(pos.Z / pos.Length) * (180 / Math.PI);
-        return new SatLook(sat, dirUnit, alt, az, range, pos.Length - 6378.135, vel.Length, lit, mag, ssLat, ssLon);
+        double ssLon = AstroMath.Norm180(Math.Atan2(pos.Y, pos.X) * AstroMath.Rad - gmst);
+        double ssLat = Math.Asin(pos.Z / pos.Length) * AstroMath.Rad;
+        return new SatLook(sat, dirUnit, alt, az, range, pos.Length - Sgp4.EarthRadiusKm, vel.Length, lit, mag, ssLat, ssLon);
     }
 
     public static Vec3 SunDir(SkyFrame frame)
     {
         // solens geocentriska enhetsvektor, precesserad till datumet
         var e = SolarSystem.ComputeBody(SolarSystem.Sun, frame.T).Geo;
-        var r = frame.Precession.Apply(e.Normalized());
-        return r;
+        return frame.Precession.Apply(e.Normalized());
     }
 
     /// <summary>Passager över en ort från <paramref name="fromUtc"/> och <paramref name="days"/> dagar framåt, med minst 10° maxhöjd.</summary>
