@@ -139,15 +139,15 @@ public sealed class SmallBodyService
         {
             foreach (var p in a.EnumerateArray())
                 if (p.GetProperty("name").GetString() == n && p.TryGetProperty("value", out var v)
-                    && v.ValueKind == System.Text.Json.JsonValueKind.String && double.TryParse(v.GetString(), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out var x)) return x;
+                    && v.ValueKind == System.Text.Json.JsonValueKind.String && double.TryParse(v.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var x)) return x;
             return double.NaN;
         }
-        double Physical(string n, System.Text.Json.JsonElement a, string one)
+        double Physical(string n, System.Text.Json.JsonElement a, string property)
         {
-            if (!a.TryGetProperty(one, out var arr) || arr.ValueKind != System.Text.Json.JsonValueKind.Array) return double.NaN;
+            if (!a.TryGetProperty(property, out var arr) || arr.ValueKind != System.Text.Json.JsonValueKind.Array) return double.NaN;
             foreach (var p in arr.EnumerateArray())
                 if (p.GetProperty("name").GetString() == n && p.TryGetProperty("value", out var v)
-                    && v.ValueKind == System.Text.Json.JsonValueKind.String && double.TryParse(v.GetString(), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out var x)) return x;
+                    && v.ValueKind == System.Text.Json.JsonValueKind.String && double.TryParse(v.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var x)) return x;
             return double.NaN;
         }
     }
