@@ -10,7 +10,7 @@ namespace Astronomy.Services;
 public static class Updater
 {
     /// <summary>Huvudadressen: en snabb textfil med versions uppgifter.</summary>
-    public const string RalroDex = "https://updates.example/program/astronomy/version.json";
+    public const string VersionFileUrl = "https://updates.example/program/astronomy/version.json";
 
     /// <summary>Reserv vägen: GitHubs uppgifter om den senaste utgåvan.</summary>
     public const string GitHub =
@@ -31,7 +31,7 @@ public static class Updater
             }
             else
             {
-                yield return AppSettings.Current.Route(RalroDex);
+                yield return AppSettings.Current.Route(VersionFileUrl);
                 yield return AppSettings.Current.Route(GitHub);
             }
         }
