@@ -17,7 +17,7 @@ public static class WeatherService
 
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd(
-            $"Astronomy/{AppInfo.Version} (+{"https://github.com/example-user/Astronomy"})");
+            $"Astronomy/{AppInfo.Version} (+https://github.com/example-user/Astronomy)");
         var inv = System.Globalization.CultureInfo.InvariantCulture;
         string lat = city.Lat.ToString("0.0000", inv);
         string lon = city.Lon.ToString("0.0000", inv);
