@@ -25,7 +25,7 @@ public static class Screenshots
     static string _dir = "";
 
     /// <summary>Första instrumentet vars namn börjar med <paramref name="start"/>.</summary>
-    internal static Instrument? mr(string start) => Instrument.All
+    internal static Instrument? InstrumentStartingWith(string start) => Instrument.All
         .FirstOrDefault(i => i is not null && i.Name.StartsWith(start, StringComparison.Ordinal));
 
     /// <summary>
@@ -53,27 +53,27 @@ public static class Screenshots
             await Wait(2500); // så fönstret hinner laddas innan första bilden
 
             // Tiderna anges i lokal tid och räknas om till UTC.
-            var cityTz = TimeZoneInfo.Local;
+            var localTz = TimeZoneInfo.Local;
             // Builds a local wall-clock time as Unspecified and converts it with the local time
             // zone. For example, 22:00 on 15 Jan 2027 in a UTC+1 zone becomes 21:00 UTC.
-            DateTime akt(int y, int mo, int d, int h)
-                => TimeZoneInfo.ConvertTimeToUtc(new DateTime(y, mo, d, h, 0, 0, DateTimeKind.Unspecified), cityTz);
+            DateTime localToUtc(int y, int mo, int d, int h)
+                => TimeZoneInfo.ConvertTimeToUtc(new DateTime(y, mo, d, h, 0, 0, DateTimeKind.Unspecified), localTz);
 
             await Shot(main, "01_himlen_kvall",
-                () => main.ShowSkyAt(akt(2027, 1, 15, 22), null));
+                () => main.ShowSkyAt(localToUtc(2027, 1, 15, 22), null));
 
             Func<string, Star?> star = name => StarCatalog.Instance.Stars
                 .FirstOrDefault(s => s.Proper == name);
             await Shot(main, "02_himlen_orion", () =>
             {
-                main.ShowSkyAt(akt(2027, 1, 15, 22), star("Betelgeuse") is { } b ? new SkySelection(b) : null);
+                main.ShowSkyAt(localToUtc(2027, 1, 15, 22), star("Betelgeuse") is { } b ? new SkySelection(b) : null);
                 var c = SkyCanvasOf(main);
                 if (c is not null) c.Fov = 60;
             });
 
             await Shot(main, "03_himlen_hela", () =>
             {
-                main.ShowSkyAt(akt(2027, 8, 15, 23), null);
+                main.ShowSkyAt(localToUtc(2027, 8, 15, 23), null);
                 var c = SkyCanvasOf(main);
                 if (c is not null) { c.ViewAlt = 35; c.Fov = 170; }
             });
@@ -81,7 +81,7 @@ public static class Screenshots
             var m31 = DeepSky.All.FirstOrDefault(d => d.M == 31);
             await Shot(main, "04_himlen_andromeda", () =>
             {
-                main.ShowSkyAt(akt(2027, 10, 15, 22), m31 is null ? null : new SkySelection(Dso: m31));
+                main.ShowSkyAt(localToUtc(2027, 10, 15, 22), m31 is null ? null : new SkySelection(Dso: m31));
                 var c = SkyCanvasOf(main);
                 if (c is not null) c.Fov = 12;
             });
@@ -90,7 +90,7 @@ public static class Screenshots
             var m42 = DeepSky.All.FirstOrDefault(d => d.M == 42);
             await Shot(main, "05_himlen_orionnebulosan", () =>
             {
-                main.ShowSkyAt(akt(2027, 1, 15, 22), m42 is null ? null : new SkySelection(Dso: m42));
+                main.ShowSkyAt(localToUtc(2027, 1, 15, 22), m42 is null ? null : new SkySelection(Dso: m42));
                 var c = SkyCanvasOf(main);
                 if (c is not null) c.Fov = 8;
             });
@@ -98,7 +98,7 @@ public static class Screenshots
             // Jupiter i närbild.
             await Shot(main, "05b_himlen_jupiter", () =>
             {
-                main.ShowSkyAt(akt(2027, 1, 15, 23), new SkySelection(Body: SolarSystem.Jupiter));
+                main.ShowSkyAt(localToUtc(2027, 1, 15, 23), new SkySelection(Body: SolarSystem.Jupiter));
                 var c = SkyCanvasOf(main);
                 if (c is not null) c.Fov = 1.0;
             });
@@ -112,20 +112,20 @@ public static class Screenshots
                     if (c is not null && ocular is not null) { c.Eyepiece = ocular; c.Fov = c.EyepieceFov(ocular); }
                 });
 
-            await teleskop("05c_teleskop_jupiter", akt(2027, 1, 15, 23),
-                new SkySelection(Body: SolarSystem.Jupiter), mr("Teleskop 200 mm, 10"));
-            await teleskop("05d_teleskop_saturnus", akt(2026, 11, 15, 19),
-                new SkySelection(Body: SolarSystem.Saturn), mr("Teleskop 200 mm, 10"));
-            await teleskop("05e_teleskop_manen", akt(2026, 11, 26, 18),
-                new SkySelection(Body: SolarSystem.Moon), mr("Teleskop 114"));
+            await teleskop("05c_teleskop_jupiter", localToUtc(2027, 1, 15, 23),
+                new SkySelection(Body: SolarSystem.Jupiter), InstrumentStartingWith("Teleskop 200 mm, 10"));
+            await teleskop("05d_teleskop_saturnus", localToUtc(2026, 11, 15, 19),
+                new SkySelection(Body: SolarSystem.Saturn), InstrumentStartingWith("Teleskop 200 mm, 10"));
+            await teleskop("05e_teleskop_manen", localToUtc(2026, 11, 26, 18),
+                new SkySelection(Body: SolarSystem.Moon), InstrumentStartingWith("Teleskop 114"));
             var plejader = DeepSky.All.FirstOrDefault(d => d.M == 45);
             if (plejader is not null)
-                await teleskop("05f_kikare_plejaderna", akt(2026, 12, 1, 22),
-                    new SkySelection(Dso: plejader), mr("Kikare 10"));
+                await teleskop("05f_kikare_plejaderna", localToUtc(2026, 12, 1, 22),
+                    new SkySelection(Dso: plejader), InstrumentStartingWith("Kikare 10"));
 
             // Dagtid: Jupiter på dagshimlen genom 114 mm-teleskopet.
-            await teleskop("05g_teleskop_dagtid", akt(2026, 11, 15, 8),
-                new SkySelection(Body: SolarSystem.Jupiter), mr("Teleskop 114"));
+            await teleskop("05g_teleskop_dagtid", localToUtc(2026, 11, 15, 8),
+                new SkySelection(Body: SolarSystem.Jupiter), InstrumentStartingWith("Teleskop 114"));
             // Clears the eyepiece left by the last telescope image, so the later sky views are
             // drawn without it.
             if (SkyCanvasOf(main) is { } sk) sk.Eyepiece = null;
