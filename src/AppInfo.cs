@@ -41,10 +41,10 @@ public static class AppInfo
         {
             // Built and created on every read. Creation errors are ignored, so the returned folder
             // may not exist.
-            var path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Astronomy");
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Astronomy");
             try
             {
-                System.IO.Directory.CreateDirectory(path);
+                Directory.CreateDirectory(path);
             }
             catch
             {
@@ -79,7 +79,7 @@ public static class AppInfo
             // Without a known program file, the time of the call is used instead.
             if (string.IsNullOrEmpty(path)) return DateTime.Now;
             // Local time, not UTC.
-            return System.IO.File.GetLastWriteTime(path);
+            return File.GetLastWriteTime(path);
         }
         catch
         {

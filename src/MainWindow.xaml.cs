@@ -214,7 +214,7 @@ public partial class MainWindow : Window
             UpdateProgress.Visibility = Visibility.Collapsed;
             UpdateText.Text = "Uppdateringen misslyckades.";
             Log.Error("Uppdateringen misslyckades", ex);
-            System.Windows.MessageBox.Show(this,
+            MessageBox.Show(this,
                 "Uppdateringen kunde inte laddas ner eller installeras.\n\n" + ex.Message,
                 AppInfo.Name, MessageBoxButton.OK, MessageBoxImage.Warning);
         }

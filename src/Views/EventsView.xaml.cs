@@ -21,7 +21,7 @@ public partial class EventsView : UserControl
         InitializeComponent();
         PeriodBox.Items.Add("Kommande 12 månader");
         var now = DateTime.Now.Year;
-        for (int y = now; y <= now + 3; y++) PeriodBox.Items.Add(y.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        for (int y = now; y <= now + 3; y++) PeriodBox.Items.Add(y.ToString(CultureInfo.InvariantCulture));
         PeriodBox.SelectedIndex = 0;
         // Set only after the first SelectedIndex assignment, so the SelectionChanged raised while
         // the constructor fills the box does not start a computation before the view is set up.
@@ -193,7 +193,7 @@ public partial class EventsView : UserControl
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
         var date = new StackPanel();
-        date.Children.Add(new TextBlock { Text = local.Day.ToString(System.Globalization.CultureInfo.InvariantCulture), FontSize = 20, FontWeight = FontWeights.SemiBold });
+        date.Children.Add(new TextBlock { Text = local.Day.ToString(CultureInfo.InvariantCulture), FontSize = 20, FontWeight = FontWeights.SemiBold });
         date.Children.Add(new TextBlock { Text = $"{local.ToString("ddd", Sv)} {local:HH:mm}", Style = (Style)FindResource("Muted"), FontSize = 11 });
         grid.Children.Add(date);
 

@@ -29,7 +29,7 @@ public partial class ExoplanetsView : UserControl
     /// would collapse it again.
     /// </summary>
     private bool _trDeepBuilt, _rvDeepBuilt;
-    static readonly System.Globalization.CultureInfo Sv = new("sv-SE");
+    static readonly CultureInfo Sv = new("sv-SE");
 
     public ExoplanetsView()
     {
@@ -222,7 +222,7 @@ public partial class ExoplanetsView : UserControl
         {
             Content = "Visa systemet",
             Style = (Style)FindResource("PrimaryButton"),
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+            HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(0, 12, 0, 0)
         };
         button.Click += (_, _) => OpenInCatalog(p);

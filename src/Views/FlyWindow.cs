@@ -287,5 +287,5 @@ public sealed class FlyWindow : Window
     /// A fixed Swedish culture, so number formatting and digit grouping match the Swedish UI text
     /// whatever the user's locale.
     /// </summary>
-    static readonly System.Globalization.CultureInfo Sv = new("sv-SE");
+    static readonly CultureInfo Sv = new("sv-SE");
 }

@@ -153,7 +153,7 @@ Från jorden 11,2 km/s, från månen bara 2,4 km/s – därför kunde Apollos li
         UpdateSpectrum();
     }
 
-    static void AddDeep(System.Windows.Controls.Panel host, string text, bool expanded = false)
+    static void AddDeep(Panel host, string text, bool expanded = false)
     {
         var body = new StackPanel();
         InfoRenderer.AddRichText(body, text);
@@ -275,7 +275,7 @@ Från jorden 11,2 km/s, från månen bara 2,4 km/s – därför kunde Apollos li
         string fluxStr = flux >= 1e6 ? (flux / 1e6).ToString("0.0", Sv) + " MW per m²" : flux >= 1e3 ? (flux / 1e3).ToString("0.0", Sv) + " kW per m²" : flux.ToString("0", Sv) + " W per m²";
         // Power relative to the Sun's 5 772 K surface. Doubling T gives 2⁴ = 16 times.
         double vsSun = Math.Pow(t / 5772, 4);
-        var c = Astronomy.Astro.StarPhysics.ColorFromTemperature(t);
+        var c = StarPhysics.ColorFromTemperature(t);
         // The thresholds compare byte channels (0–255) of the computed star colour. Blue has to
         // exceed red by more than 10 to count as "blåvit".
         string hue = c.B > c.R + 10 ? "blåvit" : c.R > c.B + 60 ? "orange–röd" : c.R > c.B + 15 ? "gulvit" : "vit";
@@ -410,11 +410,11 @@ Från jorden 11,2 km/s, från månen bara 2,4 km/s – därför kunde Apollos li
             // 40 px per factor of ten in g, with Earth at 18 + 40·2 = 98 px. Ratios below 0.01 are
             // floored, and the 4–600 px clamp caps the neutron star.
             var barLen = Math.Clamp(18 + 40 * Math.Log10(Math.Max(ratio, 0.01) * 100), 4, 600);
-            var bar = new System.Windows.Controls.Border
+            var bar = new Border
             {
                 Height = 4, Width = barLen, CornerRadius = new CornerRadius(2),
                 HorizontalAlignment = HorizontalAlignment.Left,
-                Background = (System.Windows.Media.Brush)FindResource(name == "Jorden" ? "GoodBrush" : "AccentBrush"),
+                Background = (Brush)FindResource(name == "Jorden" ? "GoodBrush" : "AccentBrush"),
                 Margin = new Thickness(0, 2, 0, 6), Opacity = 0.7,
             };
             var wrap = new StackPanel();
@@ -443,10 +443,10 @@ Från jorden 11,2 km/s, från månen bara 2,4 km/s – därför kunde Apollos li
             Text = text, TextWrapping = TextWrapping.Wrap, FontSize = 13,
             Margin = new Thickness(0, 0, 10, 0),
             FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
-            Foreground = (System.Windows.Media.Brush)FindResource(bold ? "TextBrush" : "MutedBrush"),
+            Foreground = (Brush)FindResource(bold ? "TextBrush" : "MutedBrush"),
         };
         // Only non-bold text in the name column stays muted. Values and headers use TextBrush.
-        if (col > 0 && !bold) tb.Foreground = (System.Windows.Media.Brush)FindResource("TextBrush");
+        if (col > 0 && !bold) tb.Foreground = (Brush)FindResource("TextBrush");
         Grid.SetColumn(tb, col);
         g.Children.Add(tb);
     }

@@ -228,7 +228,7 @@ public partial class QuizView : UserControl
         else if (prev > 0)
             Host.Children.Add(new TextBlock { Text = $"Ditt bästa resultat: {prev} av {total}", Style = St("Muted"), FontSize = 13 });
 
-        var actions = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 22, 0, 0) };
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 22, 0, 0) };
         var again = new Button { Style = St("PrimaryButton"), Content = "Nya frågor i samma ämne" };
         again.Click += (_, _) => Start(_topic);
         var other = new Button { Content = "Välj ett annat ämne", Margin = new Thickness(10, 0, 0, 0) };

@@ -181,7 +181,7 @@ public sealed class SkyScreenWindow : Window
     public bool AttachToDesktop()
         => DesktopScreens.AttachBehindIcons(new WindowInteropHelper(this).EnsureHandle(), _screen.Bounds);
 
-    private readonly System.Windows.Threading.DispatcherTimer _timer;
+    private readonly DispatcherTimer _timer;
 
     /// <summary>
     /// Skärmens klocka: starttiden plus förfluten tid gånger tidsfaktorn.
@@ -257,7 +257,7 @@ public sealed class SkyScreenWindow : Window
         };
         // The slider is not focusable, so keyboard focus stays on the sky and Esc/F11 keep
         // working.
-        var slider = new System.Windows.Controls.Slider
+        var slider = new Slider
         {
             Minimum = 2, Maximum = 8, Value = AppSettings.Current.StarMagLimit,
             Width = 110, TickFrequency = 0.5, IsSnapToTickEnabled = true,

@@ -53,7 +53,7 @@ public static class SkyScreens
         // Fullscreen during the loop.
         foreach (var w in Fullscreen.ToList()) w.Close();
         Fullscreen.Clear();
-        System.Windows.Application.Current.MainWindow?.Activate();
+        Application.Current.MainWindow?.Activate();
     }
 
     /// <summary>Startar den levande bakgrunden. Returnerar ett felmeddelande, eller null om allt gick bra.</summary>

@@ -62,13 +62,13 @@ public partial class StarChartView : UserControl
             if (!IsVisible) return;
             // Only a changed city is reselected, and that selection change goes through
             // Option_Changed, which recomputes the dark time.
-            if (CityBox.SelectedItem is Astro.City c && c.Name != AppSettings.Current.City)
+            if (CityBox.SelectedItem is City c && c.Name != AppSettings.Current.City)
                 CityBox.SelectedItem = Cities.Find(AppSettings.Current.City);
         };
     }
 
     private DateTime SelectedDay => (DateBox.SelectedItem as ComboBoxItem)?.Tag is DateTime d ? d : DateTime.Now.Date;
-    private Astro.City SelectedCity => CityBox.SelectedItem as Astro.City ?? Cities.Default;
+    private City SelectedCity => CityBox.SelectedItem as City ?? Cities.Default;
 
     /// <summary>Lokal tid till UTC; en tid som inte finns (vid byte till sommartid) flyttas en timme fram.</summary>
     private static DateTime LocalToUtc(DateTime local)
@@ -81,7 +81,7 @@ public partial class StarChartView : UserControl
     }
 
     /// <summary>Solens höjd över horisonten i grader.</summary>
-    private static double SunAltitude(DateTime utc, Astro.City city)
+    private static double SunAltitude(DateTime utc, City city)
     {
         var f = new SkyFrame(utc, city.Lat, city.Lon);
         var sun = Topocentric.Horizon(SolarSystem.ComputeBody(SolarSystem.All.First(b => b.Kind == BodyKind.Sun), f.T), f);

@@ -17,7 +17,7 @@ namespace Astronomy.Views;
 public partial class StarsView
 {
     private readonly DispatcherTimer _timer = new(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(33) };
-    private static readonly System.Globalization.CultureInfo Sv = new("sv-SE");
+    private static readonly CultureInfo Sv = new("sv-SE");
 
     private List<Stage> _stages = new();
     private double _pos, _anim;
