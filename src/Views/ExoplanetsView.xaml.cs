@@ -332,14 +332,14 @@ public partial class ExoplanetsView : UserControl
         double p = Math.Sqrt(a * a * a / ms);      // år
         // The semi-amplitude is scaled from 28.43 m/s, which is one Jupiter mass on a 1-year orbit
         // around one solar mass. The Jupiter preset gives 28.43 · 11.86^(−1/3) ≈ 12.5 m/s.
-        double k = 28.43 * (mp / 317.83) * Math.Pow(ms, -2.0 / 3.0) * Math.Pow(p, -1.0 / 3.0);
+        double k = 28.43 * (mp / Exoplanet.EarthMassesPerJupiter) * Math.Pow(ms, -2.0 / 3.0) * Math.Pow(p, -1.0 / 3.0);
 
         Rv.K = k;
 
         // From 300 Earth masses upward the label switches to Jupiter masses, where 317.83 Earth
         // masses equals 1.
         RvMassText.Text = mp >= 300
-            ? (mp / 317.83).ToString("0.00", Sv) + " Jupitermassor"
+            ? (mp / Exoplanet.EarthMassesPerJupiter).ToString("0.00", Sv) + " Jupitermassor"
             : mp.ToString(mp < 10 ? "0.00" : "0", Sv) + " jordmassor";
         RvDistText.Text = a.ToString(a < 0.1 ? "0.000" : "0.00", Sv) + " AU";
         RvStarText.Text = ms.ToString("0.00", Sv) + " solmassor";

@@ -274,7 +274,7 @@ Från jorden 11,2 km/s, från månen bara 2,4 km/s – därför kunde Apollos li
         double flux = 5.670374419e-8 * Math.Pow(t, 4);  // W/m²
         string fluxStr = flux >= 1e6 ? (flux / 1e6).ToString("0.0", Sv) + " MW per m²" : flux >= 1e3 ? (flux / 1e3).ToString("0.0", Sv) + " kW per m²" : flux.ToString("0", Sv) + " W per m²";
         // Power relative to the Sun's 5 772 K surface. Doubling T gives 2⁴ = 16 times.
-        double vsSun = Math.Pow(t / 5772, 4);
+        double vsSun = Math.Pow(t / StarPhysics.SunTemperature, 4);
         var c = StarPhysics.ColorFromTemperature(t);
         // The thresholds compare byte channels (0–255) of the computed star colour. Blue has to
         // exceed red by more than 10 to count as "blåvit".
@@ -405,7 +405,7 @@ Från jorden 11,2 km/s, från månen bara 2,4 km/s – därför kunde Apollos li
             // Example: the Moon's ratio ≈ 0.165 gives 0.5 / 0.165 ≈ 3.0 m.
             double jump = 0.5 / ratio;  // 50 cm på jorden, omvänt proportionellt mot g
             AddCell(row, 3, jump >= 1 ? jump.ToString("0.0", Sv) + " m" : jump >= 0.01 ? (jump * 100).ToString("0", Sv) + " cm" : jump >= 0.00001 ? (jump * 1000).ToString("0.00", Sv) + " mm" : "omöjligt");
-            AddCell(row, 4, esc >= 10000 ? $"{FmtBig(esc)} km/s ({(esc / 299792.458 * 100).ToString("0", Sv)} % av ljusfarten)" : esc.ToString(esc < 10 ? "0.00" : "N1", Sv) + " km/s");
+            AddCell(row, 4, esc >= 10000 ? $"{FmtBig(esc)} km/s ({(esc / AstroMath.LightKmS * 100).ToString("0", Sv)} % av ljusfarten)" : esc.ToString(esc < 10 ? "0.00" : "N1", Sv) + " km/s");
 
             // 40 px per factor of ten in g, with Earth at 18 + 40·2 = 98 px. Ratios below 0.01 are
             // floored, and the 4–600 px clamp caps the neutron star.

@@ -167,7 +167,7 @@ public partial class StarsView
             Subtitle = $"Skede {idx + 1} av {_stages.Count} · stjärna med {_mass.ToString("0.##", Sv)} solmassor",
             Accent = st.Kind == StageKind.Cloud ? Color.FromRgb(150, 110, 200)
                    : st.Kind == StageKind.BlackHole ? Color.FromRgb(255, 160, 80)
-                   : StarPhysics.ColorFromTemperature(T > 0 ? T : 5772)
+                   : StarPhysics.ColorFromTemperature(T > 0 ? T : StarPhysics.SunTemperature)
         };
         info.Rows.Add(("Ålder", age < 1 ? "nyss bildad" : StellarEvolution.Years(age)));
         info.Rows.Add(("Skedet varar", StellarEvolution.Years(st.Years) + (st.Kind is StageKind.WhiteDwarf or StageKind.NeutronStar or StageKind.BlackHole ? " och längre" : "")));
