@@ -20,8 +20,8 @@ public partial class EventsView : UserControl
     {
         InitializeComponent();
         PeriodBox.Items.Add("Kommande 12 månader");
-        var now = DateTime.Now.Year;
-        for (int y = now; y <= now + 3; y++) PeriodBox.Items.Add(y.ToString(CultureInfo.InvariantCulture));
+        var thisYear = DateTime.Now.Year;
+        for (int y = thisYear; y <= thisYear + 3; y++) PeriodBox.Items.Add(y.ToString(CultureInfo.InvariantCulture));
         PeriodBox.SelectedIndex = 0;
         // Set only after the first SelectedIndex assignment, so the SelectionChanged raised while
         // the constructor fills the box does not start a computation before the view is set up.
@@ -263,15 +263,15 @@ public partial class EventsView : UserControl
         var actions = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
         if (ev.Target != null)
         {
-            var buttonrow = new Button
+            var showButton = new Button
             {
                 Style = (Style)FindResource("PrimaryButton"),
                 HorizontalAlignment = HorizontalAlignment.Left,
                 Content = "Visa på himlen ("
                     + TimeZoneInfo.ConvertTimeFromUtc(ev.ViewUtc, TimeZoneInfo.Local).ToString("d MMM HH:mm", Sv) + ")",
             };
-            buttonrow.Click += (_, _) => MainWindow.Instance.ShowSkyAt(ev.ViewUtc, ev.Target);
-            actions.Children.Add(buttonrow);
+            showButton.Click += (_, _) => MainWindow.Instance.ShowSkyAt(ev.ViewUtc, ev.Target);
+            actions.Children.Add(showButton);
         }
 
         InfoRenderer.Render(DetailHost, info, true, _ => { }, actions);
