@@ -97,7 +97,7 @@ public partial class QuizView : UserControl
     {
         QuizQuestion q = _questions[_index];
         _answered = false;
-        string title = topicTitle();
+        string title = TopicTitle();
         // The question number is shown 1-based, while _index stays 0-based.
         SubText.Text = $"{title} · fråga {_index + 1} av {_questions.Count} · {_score} rätt hittills";
         Host.Children.Clear();
@@ -141,7 +141,7 @@ public partial class QuizView : UserControl
         }
     }
 
-    private string topicTitle()
+    private string TopicTitle()
     {
         if (_topic == "mix") return "Blandat";
         // The default tuple has a null Title when the key is unknown, so the result falls back to
@@ -196,7 +196,7 @@ public partial class QuizView : UserControl
 
         // This repeats the header from ShowQuestion so the running score includes the answer just
         // given.
-        SubText.Text = $"{topicTitle()} · fråga {_index + 1} av {_questions.Count} · {_score} rätt hittills";
+        SubText.Text = $"{TopicTitle()} · fråga {_index + 1} av {_questions.Count} · {_score} rätt hittills";
         // Focus moves to the next button so the keyboard can continue without clicking.
         nextBtn.Focus();
     }
@@ -213,7 +213,7 @@ public partial class QuizView : UserControl
         if (newBest) { s.QuizBest[_topic] = _score; s.Save(); }
 
         Host.Children.Clear();
-        SubText.Text = topicTitle() + " · klart";
+        SubText.Text = TopicTitle() + " · klart";
         Host.Children.Add(new TextBlock { Text = $"{_score} av {total} rätt", FontSize = 40, FontWeight = FontWeights.Bold });
         // The thresholds are fractions of the actual total, so they still work when a topic yields
         // fewer than ten questions. For example, with a total of 10, a score of 8 gives the
