@@ -37,7 +37,7 @@ public partial class TonightView : UserControl
 
     private void Refresh_Click(object sender, RoutedEventArgs e) => Build();
 
-    static string T(DateTime utc) =>
+    static string LocalTime(DateTime utc) =>
         TimeZoneInfo.ConvertTimeFromUtc(utc, TimeZoneInfo.Local).ToString("HH:mm", Sv);
 
     async void Build()
@@ -96,11 +96,11 @@ public partial class TonightView : UserControl
         // The first letter is upper-cased because Swedish weekday names are lower case, so "måndag
         // 3 mars" becomes "Måndag 3 mars".
         SubText.Text = $"{char.ToUpper(dark0.ToString("dddd d MMMM", Sv)[0])}" +
-                       $"{dark0.ToString("dddd d MMMM", Sv).Substring(1)} · mörkt {T(plan.DarkStartUtc)}–{T(plan.DarkEndUtc)} ({plan.DarkKind})";
+                       $"{dark0.ToString("dddd d MMMM", Sv).Substring(1)} · mörkt {LocalTime(plan.DarkStartUtc)}–{LocalTime(plan.DarkEndUtc)} ({plan.DarkKind})";
 
         // Mörkret och månen
         var top = new WrapPanel();
-        top.Children.Add(Card("MÖRKER", T(plan.DarkStartUtc) + " – " + T(plan.DarkEndUtc), plan.DarkKind, 260));
+        top.Children.Add(Card("MÖRKER", LocalTime(plan.DarkStartUtc) + " – " + LocalTime(plan.DarkEndUtc), plan.DarkKind, 260));
 
         // The checks run in order, so the moon being down all night wins over its phase, and a
         // short stay above the horizon wins over brightness.
@@ -108,8 +108,8 @@ public partial class TonightView : UserControl
             plan.MoonUpFraction < 0.25 ? "Månen står uppe bara en kort stund när det är mörkt – resten av natten är himlen mörk." :
             plan.MoonIllum > 0.6 ? "Ljus måne som bleker svaga nebulosor och galaxer. Planeter, månen själv och ljusa stjärnhopar går bra." :
             plan.MoonIllum > 0.25 ? "Halvmåne – svaga galaxer blir svåra medan den står uppe." : "Smal måne som stör lite.";
-        string rise = plan.MoonUpUtc is { } mu ? "upp " + T(mu) + " " : "";
-        string set = plan.MoonDownUtc is { } md ? "ned " + T(md) : "";
+        string rise = plan.MoonUpUtc is { } mu ? "upp " + LocalTime(mu) + " " : "";
+        string set = plan.MoonDownUtc is { } md ? "ned " + LocalTime(md) : "";
         top.Children.Add(Card("MÅNEN", (plan.MoonIllum * 100).ToString("0", Sv) + " % belyst " + rise + set, moonText, 340));
 
         // Vädret kommer i ett eget spår – molnen är det som oftast avgör om det
@@ -134,7 +134,7 @@ public partial class TonightView : UserControl
         foreach (SatPass p in iss)
         {
             Host.Children.Add(Row("Rymdstationen ISS",
-                $"syns {T(p.VisibleFromUtc ?? p.StartUtc)}–{T(p.VisibleToUtc ?? p.EndUtc)}, högst {p.MaxAlt.ToString("0", Sv)}° kl. {T(p.MaxUtc)}",
+                $"syns {LocalTime(p.VisibleFromUtc ?? p.StartUtc)}–{LocalTime(p.VisibleToUtc ?? p.EndUtc)}, högst {p.MaxAlt.ToString("0", Sv)}° kl. {LocalTime(p.MaxUtc)}",
                 $"från {TonightPlanner.Direction(p.StartAz)} mot {TonightPlanner.Direction(p.EndAz)} · ljusstyrka {p.BestMagnitude.ToString("0.0", Sv)}",
                 p.MaxUtc, new SkySelection(null, null, null, null, p.Sat, null)));
         }
@@ -179,7 +179,7 @@ public partial class TonightView : UserControl
 
         // Längsta sammanhängande klara stund under mörkret.
         DateTime? best = null, bestEnd = null, cur = null;
-        TimeSpan best2 = TimeSpan.Zero;
+        TimeSpan bestLength = TimeSpan.Zero;
         foreach (var h in dark)
         {
             // Hours with under 30 % cloud count as clear; any cloudier hour ends the current
@@ -189,9 +189,9 @@ public partial class TonightView : UserControl
                 cur ??= h.Utc;
                 // Only a strictly longer stretch replaces the best one, so among equal lengths the
                 // earliest stays.
-                if (h.Utc - cur.Value + TimeSpan.FromHours(1) > best2)
+                if (h.Utc - cur.Value + TimeSpan.FromHours(1) > bestLength)
                 {
-                    best2 = h.Utc - cur.Value + TimeSpan.FromHours(1);
+                    bestLength = h.Utc - cur.Value + TimeSpan.FromHours(1);
                     best = cur; bestEnd = h.Utc + TimeSpan.FromHours(1);
                 }
             }
@@ -200,8 +200,8 @@ public partial class TonightView : UserControl
 
         // Clear weather is reported only for a stretch of at least two hours; otherwise the
         // verdict falls back to the mean cloud cover.
-        string verdict = best != null && best2 >= TimeSpan.FromHours(2)
-            ? "Klart " + T(best.Value) + "–" + T(bestEnd!.Value)
+        string verdict = best != null && bestLength >= TimeSpan.FromHours(2)
+            ? "Klart " + LocalTime(best.Value) + "–" + LocalTime(bestEnd!.Value)
             : avg < 40 ? "Växlande molnighet"
             : avg < 75 ? "Mest molnigt – kanske glimtar"
             : "Mulet – en kväll för Flyg dit";
@@ -229,7 +229,7 @@ public partial class TonightView : UserControl
                 Height = barH,
                 Background = new SolidColorBrush(Color.FromArgb(inDark ? (byte)255 : (byte)110, c.R, c.G, c.B)),
                 CornerRadius = new CornerRadius(3, 3, 0, 0),
-                ToolTip = $"{T(h.Utc)}: {h.CloudPct.ToString("0", Sv)} % moln" + (h.TempC is { } tc ? $", {tc.ToString("0", Sv)} °C" : "")
+                ToolTip = $"{LocalTime(h.Utc)}: {h.CloudPct.ToString("0", Sv)} % moln" + (h.TempC is { } tc ? $", {tc.ToString("0", Sv)} °C" : "")
             });
             col.Children.Add(new TextBlock
             {
@@ -286,10 +286,10 @@ public partial class TonightView : UserControl
         if (items.Count == 0 && label != "ISS") Host.Children.Add(Muted("Inget i kväll."));
         foreach (TonightItem it in items)
         {
-            string when = $"bäst kl. {T(it.BestUtc)}, {it.BestAlt.ToString("0", Sv)}° högt i {TonightPlanner.Direction(it.BestAz)}";
+            string when = $"bäst kl. {LocalTime(it.BestUtc)}, {it.BestAlt.ToString("0", Sv)}° högt i {TonightPlanner.Direction(it.BestAz)}";
             string extra = $"{it.Kind} · magnitud {it.Magnitude.ToString("0.0", Sv)} · syns med {it.See}" +
-                           (it.RiseUtc is { } r ? " · går upp " + T(r) : "") +
-                           (it.SetUtc is { } s ? " · går ned " + T(s) : "");
+                           (it.RiseUtc is { } r ? " · går upp " + LocalTime(r) : "") +
+                           (it.SetUtc is { } s ? " · går ned " + LocalTime(s) : "");
             Host.Children.Add(Row(it.Name, when, extra, it.BestUtc, it.Target));
         }
     }
