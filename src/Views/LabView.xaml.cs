@@ -224,12 +224,12 @@ Från jorden 11,2 km/s, från månen bara 2,4 km/s – därför kunde Apollos li
     {
         // 1 AU/yr = 149 597 870.7 km / 31 557 600 s ≈ 4.7406 km/s. For example, 2π AU/yr × 4.7406
         // ≈ 29.8 km/s, Earth's orbital speed.
-        const double AUperSek = 4.7406;
+        const double KmSPerAuYear = 4.7406;
         var rows = new List<(string, string)>
         {
             ("Avstånd", s.R.ToString("0.000", Sv) + " AU"),
-            ("Fart", (s.V * AUperSek).ToString("0.0", Sv) + " km/s"),
-            ("Flykthastighet här", (s.EscapeV * AUperSek).ToString("0.0", Sv) + " km/s"),
+            ("Fart", (s.V * KmSPerAuYear).ToString("0.0", Sv) + " km/s"),
+            ("Flykthastighet här", (s.EscapeV * KmSPerAuYear).ToString("0.0", Sv) + " km/s"),
             ("Banans form", s.Crashed ? "kraschade i stjärnan"
                 : !s.Bound ? (Math.Abs(s.Ecc - 1) < 0.02 ? "parabel – flyr precis" : "hyperbel – flyr för gott")
                 : s.Ecc < 0.02 ? "cirkel" : "ellips"),
