@@ -52,7 +52,7 @@ public partial class CosmosView : UserControl
             "Mörk materia märks bara genom gravitationen: den lyser inte, absorberar inte ljus och har inte hittats i några partikelexperiment ännu. Den syns också i gravitationslinser och i bakgrundsstrålningens mönster.\n\n" +
             "Mörk energi är något annat: en egenskap hos själva rymden som får expansionen att accelerera. Vad den är vet ingen.");
 
-        BuildPie();
+        BuildCompositionBar();
         _ready = true;
         UpdateScaleText();
         // Runs only after _ready is set, because the XAML sets the sliders' initial values and
@@ -265,9 +265,9 @@ public partial class CosmosView : UserControl
             $"\n\nMassa innanför 82 000 ljusår: synlig ≈ {(mVis / 1e10).ToString("0", Sv)} · 10¹⁰ M☉, total enligt farten ≈ {(mFull / 1e10).ToString("0", Sv)} · 10¹⁰ M☉.";
     }
 
-    // ------------------------------------------------------------- cirkel­diagram
+    // ------------------------------------------------------------- stapeldiagram
 
-    private void BuildPie()
+    private void BuildCompositionBar()
     {
         var segs = new (string Name, double Pct, Color C, string Note)[]
         {
@@ -290,7 +290,7 @@ public partial class CosmosView : UserControl
             Grid.SetColumn(b, i);
             bar.Children.Add(b);
         }
-        PieHost.Children.Add(bar);
+        CompositionHost.Children.Add(bar);
         foreach (var s in segs)
         {
             var row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
@@ -306,9 +306,9 @@ public partial class CosmosView : UserControl
                 Text = $"{s.Name} {s.Pct.ToString("0.0", Sv)} % – {s.Note}",
                 TextWrapping = TextWrapping.Wrap, FontSize = 12.5,
             });
-            PieHost.Children.Add(row);
+            CompositionHost.Children.Add(row);
         }
-        PieHost.Children.Add(new TextBlock
+        CompositionHost.Children.Add(new TextBlock
         {
             Text = "Enligt Planck-satellitens mätningar (2018).",
             Style = (Style)FindResource("Muted"), FontSize = 11.5, Margin = new Thickness(0, 6, 0, 0),
