@@ -14,7 +14,7 @@ namespace Astronomy.Views
     {
         private static readonly System.Globalization.CultureInfo Sv = new("sv-SE");
         private SmallBody? _selected;
-        private bool _deep;
+        private bool _deepExpanded;
 
         public SmallBodiesView()
         {
@@ -141,9 +141,9 @@ namespace Astronomy.Views
                 extra.Children.Add(fly);
             }
 
-            // _deep is kept in this view so the expanded or collapsed detail level survives
+            // _deepExpanded is kept in this view so the expanded or collapsed detail level survives
             // rebuilds.
-            InfoRenderer.Render(InfoHost, info, _deep, v => _deep = v, extra);
+            InfoRenderer.Render(InfoHost, info, _deepExpanded, v => _deepExpanded = v, extra);
         }
     }
 }
