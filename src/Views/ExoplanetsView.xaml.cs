@@ -152,17 +152,17 @@ public partial class ExoplanetsView : UserControl
             if (trip != null)
             {
                 actions = new WrapPanel { Margin = new Thickness(0, 12, 0, 4) };
-                var whole = new Button
+                var fly = new Button
                 {
                     Content = "Flyg till " + p.Star,
                     Style = (Style)FindResource("PrimaryButton"),
                     ToolTip = "Res till stjärnan och se planeterna i sina banor"
                 };
-                whole.Click += (_, _) => FlyWindow.Open(
+                fly.Click += (_, _) => FlyWindow.Open(
                     trip,
                     SolarSystem.Compute(new SkyFrame(DateTime.UtcNow, 59.33, 18.07).T),
                     Window.GetWindow(this));
-                actions.Children.Add(whole);
+                actions.Children.Add(fly);
             }
             // _deepExpanded is passed in and written back, so an opened detail section stays open
             // when another planet is picked.
