@@ -33,8 +33,7 @@ public partial class StarsView
         foreach (var (text, m) in new (string, double)[] { ("Röd dvärg 0,2", 0.2), ("Solen 1", 1), ("Sirius 2", 2), ("Vega 2,1", 2.1), ("5 M☉", 5), ("Rigel 15", 15), ("Betelgeuse 18", 18), ("Jätte 40", 40) })
         {
             var b = new Button { Content = text, Style = (Style)FindResource("GhostButton"), Padding = new Thickness(6, 2, 6, 2), FontSize = 12 };
-            double mm = m;
-            b.Click += (_, _) => MassSlider.Value = Math.Log10(mm);
+            b.Click += (_, _) => MassSlider.Value = Math.Log10(m);
             Presets.Children.Add(b);
         }
         Hr.StarPicked += ShowPicked;
