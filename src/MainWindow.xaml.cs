@@ -11,7 +11,7 @@ namespace Astronomy;
 /// and a quiet bar that offers new versions when there are any.</summary>
 public partial class MainWindow : Window
 {
-    /// <summary>The one main window, so other views can move the sky view across them.</summary>
+    /// <summary>The one main window, so other views can reach it, for example to show the sky.</summary>
     public static MainWindow? Instance { get; private set; }
 
     private readonly Dictionary<string, FrameworkElement> _views = new();

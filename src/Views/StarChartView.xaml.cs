@@ -56,7 +56,7 @@ public partial class StarChartView : UserControl
         _ready = true;
         SelectDarkTime();
 
-        // Orten kan bytas på Inställningar-fliken utan att vyn byggs om
+        // Orten kan bytas i himlavyn utan att den här vyn byggs om
         IsVisibleChanged += (_, _) =>
         {
             if (!IsVisible) return;
