@@ -29,7 +29,7 @@ public partial class ExoplanetsView : UserControl
     /// would collapse it again.
     /// </summary>
     private bool _trDeepBuilt, _rvDeepBuilt;
-    static readonly System.Globalization.CultureInfo Sv = new("sv-SE");
+    static readonly CultureInfo Sv = new("sv-SE");
 
     public ExoplanetsView()
     {
@@ -152,17 +152,17 @@ public partial class ExoplanetsView : UserControl
             if (trip != null)
             {
                 actions = new WrapPanel { Margin = new Thickness(0, 12, 0, 4) };
-                var whole = new Button
+                var fly = new Button
                 {
                     Content = "Flyg till " + p.Star,
                     Style = (Style)FindResource("PrimaryButton"),
                     ToolTip = "Res till stjärnan och se planeterna i sina banor"
                 };
-                whole.Click += (_, _) => FlyWindow.Open(
+                fly.Click += (_, _) => FlyWindow.Open(
                     trip,
                     SolarSystem.Compute(new SkyFrame(DateTime.UtcNow, 59.33, 18.07).T),
                     Window.GetWindow(this));
-                actions.Children.Add(whole);
+                actions.Children.Add(fly);
             }
             // _deepExpanded is passed in and written back, so an opened detail section stays open
             // when another planet is picked.
@@ -222,7 +222,7 @@ public partial class ExoplanetsView : UserControl
         {
             Content = "Visa systemet",
             Style = (Style)FindResource("PrimaryButton"),
-            HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+            HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(0, 12, 0, 0)
         };
         button.Click += (_, _) => OpenInCatalog(p);
@@ -332,14 +332,14 @@ public partial class ExoplanetsView : UserControl
         double p = Math.Sqrt(a * a * a / ms);      // år
         // The semi-amplitude is scaled from 28.43 m/s, which is one Jupiter mass on a 1-year orbit
         // around one solar mass. The Jupiter preset gives 28.43 · 11.86^(−1/3) ≈ 12.5 m/s.
-        double k = 28.43 * (mp / 317.83) * Math.Pow(ms, -2.0 / 3.0) * Math.Pow(p, -1.0 / 3.0);
+        double k = 28.43 * (mp / Exoplanet.EarthMassesPerJupiter) * Math.Pow(ms, -2.0 / 3.0) * Math.Pow(p, -1.0 / 3.0);
 
         Rv.K = k;
 
         // From 300 Earth masses upward the label switches to Jupiter masses, where 317.83 Earth
         // masses equals 1.
         RvMassText.Text = mp >= 300
-            ? (mp / 317.83).ToString("0.00", Sv) + " Jupitermassor"
+            ? (mp / Exoplanet.EarthMassesPerJupiter).ToString("0.00", Sv) + " Jupitermassor"
             : mp.ToString(mp < 10 ? "0.00" : "0", Sv) + " jordmassor";
         RvDistText.Text = a.ToString(a < 0.1 ? "0.000" : "0.00", Sv) + " AU";
         RvStarText.Text = ms.ToString("0.00", Sv) + " solmassor";

@@ -17,7 +17,7 @@ namespace Astronomy.Views;
 public partial class StarsView
 {
     private readonly DispatcherTimer _timer = new(DispatcherPriority.Render) { Interval = TimeSpan.FromMilliseconds(33) };
-    private static readonly System.Globalization.CultureInfo Sv = new("sv-SE");
+    private static readonly CultureInfo Sv = new("sv-SE");
 
     private List<Stage> _stages = new();
     private double _pos, _anim;
@@ -33,8 +33,7 @@ public partial class StarsView
         foreach (var (text, m) in new (string, double)[] { ("Röd dvärg 0,2", 0.2), ("Solen 1", 1), ("Sirius 2", 2), ("Vega 2,1", 2.1), ("5 M☉", 5), ("Rigel 15", 15), ("Betelgeuse 18", 18), ("Jätte 40", 40) })
         {
             var b = new Button { Content = text, Style = (Style)FindResource("GhostButton"), Padding = new Thickness(6, 2, 6, 2), FontSize = 12 };
-            double mm = m;
-            b.Click += (_, _) => MassSlider.Value = Math.Log10(mm);
+            b.Click += (_, _) => MassSlider.Value = Math.Log10(m);
             Presets.Children.Add(b);
         }
         Hr.StarPicked += ShowPicked;
@@ -167,7 +166,7 @@ public partial class StarsView
             Subtitle = $"Skede {idx + 1} av {_stages.Count} · stjärna med {_mass.ToString("0.##", Sv)} solmassor",
             Accent = st.Kind == StageKind.Cloud ? Color.FromRgb(150, 110, 200)
                    : st.Kind == StageKind.BlackHole ? Color.FromRgb(255, 160, 80)
-                   : StarPhysics.ColorFromTemperature(T > 0 ? T : 5772)
+                   : StarPhysics.ColorFromTemperature(T > 0 ? T : StarPhysics.SunTemperature)
         };
         info.Rows.Add(("Ålder", age < 1 ? "nyss bildad" : StellarEvolution.Years(age)));
         info.Rows.Add(("Skedet varar", StellarEvolution.Years(st.Years) + (st.Kind is StageKind.WhiteDwarf or StageKind.NeutronStar or StageKind.BlackHole ? " och längre" : "")));
