@@ -127,7 +127,7 @@ public sealed class OrbitCanvas : FrameworkElement
         // At real scale the radius is the true size in AU. At readable scale the Sun is fixed at
         // 0.42, moons at 0.025, and planets at 0.07·(R/R_earth)^0.45. A Jupiter-sized radius of
         // about 11.2 Earth radii gives roughly 0.07·2.97 ≈ 0.21.
-        double bodyAU = b.RadiusKm / 1.495978707e8;
+        double bodyAU = b.RadiusKm / Journey.KmPerAu;
         double planetAU = b.Kind == BodyKind.Sun ? 0.42 : b.Kind == BodyKind.Moon ? 0.025 : 0.07 * Math.Pow(b.RadiusKm / 6371.0, 0.45);
         return bodyAU + (planetAU - bodyAU) * _readable;
     }
@@ -266,11 +266,11 @@ public sealed class OrbitCanvas : FrameworkElement
         {
             // Here _t·100 is years. Each asteroid advances 360°/r^1.5 per year, which is Kepler's
             // third law with r in AU.
-            double omega = _t * 100; // years since epoch
+            double years = _t * 100; // years since epoch
             var col = Frozen(A(Color.FromRgb(170, 160, 140), 0.55));
             foreach (var (r, a0, z, ph) in _belt)
             {
-                double a = (a0 + 360 * omega / Math.Pow(r, 1.5)) * AstroMath.Rad;
+                double a = (a0 + 360 * years / Math.Pow(r, 1.5)) * AstroMath.Rad;
                 var wpos = ScenePos(new Vec3(r * Math.Cos(a), r * Math.Sin(a), z));
                 if (!Project(wpos, out var p, out _) || !bounds.Contains(p)) continue;
                 double s = 0.6 + ph * 0.7;
@@ -362,14 +362,14 @@ public sealed class OrbitCanvas : FrameworkElement
         // Moons appear only once the planet is more than 12 px across. They fade in fully at 30
         // px, drawn in two passes around the disc for occlusion.
         bool moons = r > 12 && Moons.Of(b.Id).Count > 0;
-        double aupk = SceneRadius(b) / b.RadiusKm;
+        double auPerKm = SceneRadius(b) / b.RadiusKm;
         var board = new Size(ActualWidth, ActualHeight);
         double dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
         double fade = Math.Clamp((r - 12) / 18, 0, 1);            // moons ease in as the parent grows
         // The Julian date is JD = 2451545.0 + t·36525, so t = 0 is the J2000 epoch.
-        if (moons) PlanetRenderer.DrawMoons(dc, b, w, aupk, pole, sun, Project, _cam, _r, _u, _focal, p, r, true, fade, r > 25, board, dpi, 2451545.0 + _t * 36525.0, ScenePos(_pos[SolarSystem.Earth])); // far side
+        if (moons) PlanetRenderer.DrawMoons(dc, b, w, auPerKm, pole, sun, Project, _cam, _r, _u, _focal, p, r, true, fade, r > 25, board, dpi, 2451545.0 + _t * 36525.0, ScenePos(_pos[SolarSystem.Earth])); // far side
         PlanetRenderer.Draw(dc, b, p, r, w, SceneRadius(b), pole, toSun, toCam, Project, _r, _u);
-        if (moons) PlanetRenderer.DrawMoons(dc, b, w, aupk, pole, sun, Project, _cam, _r, _u, _focal, p, r, false, fade, r > 25, board, dpi, 2451545.0 + _t * 36525.0, ScenePos(_pos[SolarSystem.Earth])); // near side
+        if (moons) PlanetRenderer.DrawMoons(dc, b, w, auPerKm, pole, sun, Project, _cam, _r, _u, _focal, p, r, false, fade, r > 25, board, dpi, 2451545.0 + _t * 36525.0, ScenePos(_pos[SolarSystem.Earth])); // near side
     }
 
     /// <summary>Saturn's rings around center, far or near half.</summary>
