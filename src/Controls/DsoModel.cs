@@ -198,9 +198,8 @@ public sealed class DsoModel
             double rr = Math.Pow(r.NextDouble(), 2.4);
             double x = Gauss(r), y = Gauss(r), z = Gauss(r);
             double n = Math.Sqrt(x * x + y * y + z * z);
-            double f = rr;
             // The y and z extents are both squashed by the axis ratio, leaving x as the long axis.
-            Add(l, x / n * f, y / n * f * ratio, z / n * f * ratio, c, 1, 0.03);
+            Add(l, x / n * rr, y / n * rr * ratio, z / n * rr * ratio, c, 1, 0.03);
         }
     }
 
@@ -537,7 +536,7 @@ public sealed class DsoModel
         var buf = new byte[w * h * 4];
         // Each row writes only its own slice of buf and only reads the accumulators, so the rows
         // do not interfere.
-        System.Threading.Tasks.Parallel.For(0, h, y =>
+        Parallel.For(0, h, y =>
         {
             for (int x = 0; x < w; x++)
             {
@@ -546,14 +545,14 @@ public sealed class DsoModel
                 // so lanes darken consistently whatever the overall brightness. Zero dust gives
                 // ext 1.
                 double ext = Math.Exp(-_dust[idx] * expo * 0.35);
-                double cr = Stretch(_acc[idx * 3] * ext), cgch = Stretch(_acc[idx * 3 + 1] * ext), cb = Stretch(_acc[idx * 3 + 2] * ext);
-                double bright = Math.Max(cr, Math.Max(cgch, cb));
+                double cr = Stretch(_acc[idx * 3] * ext), cg = Stretch(_acc[idx * 3 + 1] * ext), cb = Stretch(_acc[idx * 3 + 2] * ext);
+                double bright = Math.Max(cr, Math.Max(cg, cb));
                 // Where dust dims the light, alpha still rises with the amount of extinction (at
                 // most 0.75), so lanes show as darkening of what lies behind the overlay.
                 double a = Math.Clamp(Math.Max(bright, (1.0 - ext) * 0.75), 0, 1) * opacity;
                 int o = idx * 4;
                 buf[o] = (byte)Math.Clamp(cb * 255 * opacity, 0, 255);
-                buf[o + 1] = (byte)Math.Clamp(cgch * 255 * opacity, 0, 255);
+                buf[o + 1] = (byte)Math.Clamp(cg * 255 * opacity, 0, 255);
                 buf[o + 2] = (byte)Math.Clamp(cr * 255 * opacity, 0, 255);
                 // Pbgra32 is premultiplied, so alpha must never be below any colour byte; the
                 // lower bound of the clamp enforces that even when dust extinction has driven the
