@@ -87,13 +87,13 @@ public static class PlanetRenderer
         }
 
         // Pole on screen
-        double sunAngle = -90;
+        double poleTipAngle = -90;
         // The projected pole tip gives the on-screen pole direction; if projection fails or tip
         // and centre coincide, -90° (straight up) is kept.
         if (project(center + pole * radius, out var pTip, out _))
         {
             var d = pTip - p;
-            if (d.Length > 1e-3) sunAngle = Math.Atan2(pTip.Y - p.Y, pTip.X - p.X) * 180 / Math.PI;
+            if (d.Length > 1e-3) poleTipAngle = Math.Atan2(pTip.Y - p.Y, pTip.X - p.X) * 180 / Math.PI;
         }
         var perp = pole.Cross(toCam);
         double inclView = Math.Clamp(perp.Length, 0, 1);
@@ -103,7 +103,7 @@ public static class PlanetRenderer
         double ov = 1 - Flattening(b.Id) * inclView;
         // Rotation is pole angle + 90 because the ellipse's Y axis, which carries the polar
         // semi-axis, should point along the pole.
-        double poleAng = sunAngle + 90;
+        double poleAng = poleTipAngle + 90;
 
         // Ring halves are drawn in two passes, back before the sphere and front after it, so the
         // planet hides only the far side of the rings.
@@ -149,17 +149,17 @@ public static class PlanetRenderer
         // Night side: the disc minus the lit half, with the terminator set by the Sun-camera angle
         // and oriented toward the Sun's direction on screen.
         double elongation = Math.Acos(Math.Clamp(toSun.Dot(toCam), -1, 1)) * 180 / Math.PI;
-        double sunAngle2 = 0;
+        double sunAngle = 0;
         // The Sun's screen direction is found by projecting a point three radii out along toSun;
         // if that fails or lands on the centre, 0° (to the right) is used.
         if (project(center + toSun * radius * 3, out var pSun, out _))
         {
             var d = pSun - p;
-            if (d.Length > 1e-3) sunAngle2 = Math.Atan2(pSun.Y - p.Y, pSun.X - p.X) * 180 / Math.PI;
+            if (d.Length > 1e-3) sunAngle = Math.Atan2(pSun.Y - p.Y, pSun.X - p.X) * 180 / Math.PI;
         }
         // elongation 0° gives a fully lit disc and 180° a fully dark one; the lit shape is
         // subtracted from the disc to get the night side.
-        var litArc = LitGeometry(pr, elongation, sunAngle2, p);
+        var litArc = LitGeometry(pr, elongation, sunAngle, p);
         var shadowed = Geometry.Combine(disc, litArc, GeometryCombineMode.Exclude, null);
         shadowed.Freeze();
         dc.DrawGeometry(Frozen(Color.FromArgb(238, 2, 2, 6)), null, shadowed);   // the night side is not fully black either
@@ -486,11 +486,11 @@ public static class PlanetRenderer
                     SoftBand(Color.FromRgb(195, 165, 135), 0.70, 0.08, 0.4);
                     for (int i = 0; i < 26; i++)
                     {
-                        double yy = -1 + rnd.NextDouble() * 2;
+                        double x = -1 + rnd.NextDouble() * 2;
                         double wob = (rnd.NextDouble() < 0.5 ? -0.13 : 0.14) + (rnd.NextDouble() - 0.5) * 0.06;
-                        // Blob takes x then y, so yy is spread along x and wob sets a narrow
-                        // latitude near ±0.13.
-                        Blob(Color.FromRgb(120, 95, 80), yy, wob, 0.06 + rnd.NextDouble() * 0.05, 0.015, 0.5);
+                        // x spreads the ovals along the band and wob sets a narrow latitude near
+                        // ±0.13.
+                        Blob(Color.FromRgb(120, 95, 80), x, wob, 0.06 + rnd.NextDouble() * 0.05, 0.015, 0.5);
                     }
                     for (int i = 0; i < 10; i++)
                         Blob(Color.FromRgb(255, 255, 255), -1 + rnd.NextDouble() * 2, 0.6 + (rnd.NextDouble() - 0.5) * 0.12, 0.05, 0.03, 0.55);
