@@ -87,7 +87,7 @@ public static class SphereTextures
     }
 
     /// <summary>Bilinear sample of the map at a normalised u (wraps), v (0..1).</summary>
-    private static (double R, double G, double B) Sample(Map m, double u, double v)
+    private static (double B, double G, double R) Sample(Map m, double u, double v)
     {
         u -= Math.Floor(u);
         // The half-pixel offset centres texels, so that u = 0 sits on the wrap seam between the
@@ -148,7 +148,7 @@ public static class SphereTextures
             // this is normally true whenever an entry exists.
             var bmp = entry.Bmp is { } existing && existing.PixelWidth == dim
                 ? existing
-                : new WriteableBitmap((int)dim, (int)dim, 96, 96, PixelFormats.Pbgra32, null);
+                : new WriteableBitmap(dim, dim, 96, 96, PixelFormats.Pbgra32, null);
             RenderPlanet(bmp, m, id, camRight, camUp, toCam, pole, toSun, ringShadow);
             entry = (bmp, sig);
             if (!Cache.ContainsKey(key) && Cache.Count >= 32) Cache.Clear();
@@ -199,9 +199,7 @@ public static class SphereTextures
                 var nrm = (R * dx) + (U * dy) + (V * nz);
                 var lat = Math.Asin(Math.Clamp(nrm.Dot(pole), -1, 1));
                 var u = Math.Atan2(nrm.Dot(e2), nrm.Dot(e1)) / (2 * Math.PI);
-                // Sample returns channels in B, G, R order, which matches this destructuring;
-                // RenderStar names them the other way round, which is harmless only because it
-                // averages them or writes them back in the same order.
+                // Sample returns channels in B, G, R order.
                 var (bb, gg, rr) = Sample(map, spin + u, (0.5 - (lat / Math.PI)));
 
                 var c = nrm.Dot(sun);
@@ -287,7 +285,7 @@ public static class SphereTextures
         {
             var bmp = entry.Bmp is { } existing && existing.PixelWidth == dim
                 ? existing
-                : new WriteableBitmap((int)dim, (int)dim, 96, 96, PixelFormats.Pbgra32, null);
+                : new WriteableBitmap(dim, dim, 96, 96, PixelFormats.Pbgra32, null);
             RenderStar(bmp, m, color, cellScale, seed, sunColors);
             entry = (bmp, sig);
             if (!Cache.ContainsKey(key) && Cache.Count >= 32) Cache.Clear();
@@ -332,8 +330,8 @@ public static class SphereTextures
                 var nz = Math.Sqrt(1 - q);
                 var lat = Math.Asin(dy);
                 var lon = Math.Atan2(dx, nz) / (2 * Math.PI);
-                var (rr, gg, bb) = Sample(map, spin + (lon * cellScale), (0.5 - (lat / Math.PI * cellScale)));
-                var lum = (rr + gg + bb) / 3.0 / mean;
+                var (bb, gg, rr) = Sample(map, spin + (lon * cellScale), (0.5 - (lat / Math.PI * cellScale)));
+                var lum = (bb + gg + rr) / 3.0 / mean;
                 var gExp = cellScale < 1 ? 1.6 : 1.0; // convection cells: boost the contrast
                 var ratio = Math.Clamp(1 + (((lum - 1) * gExp)), 0.30, 1.60);
                 var limb = 0.35 + (0.65 * Math.Pow(nz, 0.55));
@@ -343,9 +341,9 @@ public static class SphereTextures
                 {
                     // The photo's own colours with a gentle limb and the soft mask.
                     var s = (0.55 + (0.45 * Math.Pow(nz, 0.5))) * soft;
-                    buf[i + 0] = (byte)Math.Clamp(rr * s, 0, 255);
+                    buf[i + 0] = (byte)Math.Clamp(bb * s, 0, 255);
                     buf[i + 1] = (byte)Math.Clamp(gg * s, 0, 255);
-                    buf[i + 2] = (byte)Math.Clamp(bb * s, 0, 255);
+                    buf[i + 2] = (byte)Math.Clamp(rr * s, 0, 255);
                     buf[i + 3] = (byte)(soft * 255);
                     continue;
                 }
