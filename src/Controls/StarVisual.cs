@@ -136,13 +136,13 @@ public sealed class StarVisual : FrameworkElement
                 {
                     double a = rot + i * Math.PI;
                     var cone = new StreamGeometry();
-                    using (var cun = cone.Open())
+                    using (var ctx = cone.Open())
                     {
-                        cun.BeginFigure(center, true, true);
+                        ctx.BeginFigure(center, true, true);
                         // Multiplying y by 0.6 flattens the 140 px cones into a tilted view, and
                         // ±0.12 rad sets the beam's width.
-                        cun.LineTo(new Point(center.X + Math.Cos(a - .12) * 140, center.Y + Math.Sin(a - .12) * 140 * .6), false, false);
-                        cun.LineTo(new Point(center.X + Math.Cos(a + .12) * 140, center.Y + Math.Sin(a + .12) * 140 * .6), false, false);
+                        ctx.LineTo(new Point(center.X + Math.Cos(a - .12) * 140, center.Y + Math.Sin(a - .12) * 140 * .6), false, false);
+                        ctx.LineTo(new Point(center.X + Math.Cos(a + .12) * 140, center.Y + Math.Sin(a + .12) * 140 * .6), false, false);
                     }
                     cone.Freeze();
                     dc.DrawGeometry(Solid(A(Color.FromRgb(140, 200, 255), 0.35)), null, cone);
