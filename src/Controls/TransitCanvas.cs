@@ -17,7 +17,7 @@ public sealed class TransitCanvas : FrameworkElement
 
     private double _depth;                       // största djupet 1 - I
     private bool _animating;
-    private double _rpEarth = 11.2, _rStar = 1.0, _tStar = 5772, _b = 0.2;
+    private double _rpEarth = 11.2, _rStar = 1.0, _tStar = StarPhysics.SunTemperature, _b = 0.2;
     private double[] _curve = Array.Empty<double>();
     /// <summary>
     /// The animation phase is measured from construction, so every instance starts its transit at
@@ -129,7 +129,7 @@ public sealed class TransitCanvas : FrameworkElement
     private static Pen Pn(Color c, double w) { var p = new Pen(S(c), w); p.Freeze(); return p; }
     private FormattedText T(string s, double size, Color c, bool bold = false)
         => new(s, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
-            new Typeface(new System.Windows.Media.FontFamily("Segoe UI Variable Display, Segoe UI"),
+            new Typeface(new FontFamily("Segoe UI Variable Display, Segoe UI"),
                          FontStyles.Normal, bold ? FontWeights.SemiBold : FontWeights.Normal, FontStretches.Normal),
             size, S(c), VisualTreeHelper.GetDpi(this).PixelsPerDip);
 
@@ -152,8 +152,8 @@ public sealed class TransitCanvas : FrameworkElement
         // ── längst upp: stjärnans skiva med planeten ──────────
         double diskH = rect.Height * 0.48;
         Point center = new(rect.Width / 2, diskH / 2 + 8);
-        double R = Math.Min(diskH * U1 + 0.0, rect.Width * 0.18);
-        var temp = StarPhysics.ColorFromTemperature(_tStar);
+        double R = Math.Min(diskH * 0.42, rect.Width * 0.18);
+        var starColor = StarPhysics.ColorFromTemperature(_tStar);
 
         // mörknande skiva: radiell gradient med intensitetslagen
         var disk = new RadialGradientBrush();
@@ -162,10 +162,10 @@ public sealed class TransitCanvas : FrameworkElement
             double rr = i / 10.0;
             double inten = Intensity(Math.Min(rr, .999));
             disk.GradientStops.Add(new GradientStop(
-                Color.FromRgb((byte)(temp.R * inten), (byte)(temp.G * inten), (byte)(temp.B * inten)), rr));
+                Color.FromRgb((byte)(starColor.R * inten), (byte)(starColor.G * inten), (byte)(starColor.B * inten)), rr));
         }
         disk.Freeze();
-        var halo = new RadialGradientBrush(A(temp, 0.35), A(temp, 0));
+        var halo = new RadialGradientBrush(A(starColor, 0.35), A(starColor, 0));
         halo.Freeze();
         dc.DrawEllipse(halo, null, center, R * 1.5, R * 1.5);
         dc.DrawEllipse(disk, null, center, R, R);
@@ -186,7 +186,7 @@ public sealed class TransitCanvas : FrameworkElement
         // division in Y away from zero when there is no transit.
         double yMin = 1 - Math.Max(_depth * 1.35, 50e-6);        // y-skala nära djupet
         // Relative flux 1 maps to 5 % below the top of the plot and yMin to 90 % down.
-        double Y(double by) => plot.Top + (1 - by) / (1 - yMin) * plot.Height * 0.85 + plot.Height * 0.05;
+        double Y(double flux) => plot.Top + (1 - flux) / (1 - yMin) * plot.Height * 0.85 + plot.Height * 0.05;
         var axis = Color.FromRgb(142, 153, 184);
         dc.DrawRectangle(S(Color.FromRgb(7, 10, 22)), Pn(Color.FromRgb(38, 48, 79), 1), plot);
         foreach (double gy in new[] { 1, 1 - _depth / 2, 1 - _depth })
