@@ -13,9 +13,9 @@ public sealed class BlackbodyCanvas : FrameworkElement
 {
     private const double LMin = 100, LMax = 3000;   // nm shown on the axis
     private const double C2 = 1.438_776_877e7;        // hc/k in nm·K
-    private static readonly double[] CompareT = [3000, 5772, 10000];
+    private static readonly double[] CompareT = [3000, StarPhysics.SunTemperature, 10000];
 
-    private double _t = 5772;
+    private double _t = StarPhysics.SunTemperature;
     private bool _compare;
 
     public double Temperature

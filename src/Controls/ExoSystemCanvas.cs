@@ -95,7 +95,7 @@ public sealed class ExoSystemCanvas : FrameworkElement
         }
 
         // Stjärnan: i skala när den syns, annars en liten skiva
-        var sc = StarPhysics.ColorFromTemperature(double.IsNaN(star.StarTeff) ? 5772 : star.StarTeff);
+        var sc = StarPhysics.ColorFromTemperature(double.IsNaN(star.StarTeff) ? StarPhysics.SunTemperature : star.StarTeff);
         double rs = log ? 9 : Math.Clamp(starAu / hi * R, 6, R * 0.6);
         var glow = new RadialGradientBrush(A(sc, 0.5), A(sc, 0));
         glow.Freeze();

@@ -233,7 +233,7 @@ public sealed class GravityCanvas : FrameworkElement
         }
 
         var star = P(new Point(0, 0));
-        var sc = StarPhysics.ColorFromTemperature(5772 * Math.Pow(_mass, 0.5));
+        var sc = StarPhysics.ColorFromTemperature(StarPhysics.SunTemperature * Math.Pow(_mass, 0.5));
         double sr = Math.Max(4, StarRadius * scale);
         var glow = new RadialGradientBrush(A(sc, 0.45), A(sc, 0));
         glow.Freeze();
