@@ -61,7 +61,7 @@ public sealed class RvCanvas : FrameworkElement
         // a negative height, so only the background is drawn.
         if (b.Width < 200 || b.Height < 260) return;
         var sv = CultureInfo.GetCultureInfo("sv-SE");
-        var mu = Color.FromRgb(142, 153, 184);
+        var muted = Color.FromRgb(142, 153, 184);
 
         // Stjärna och följeslagare i övre delen
         double ph = 2 * Math.PI * (t() % 7.0) / 7.0;  // 7-second period
@@ -69,38 +69,37 @@ public sealed class RvCanvas : FrameworkElement
         // dot always agree at every frame.
         double v = _k * Math.Sin(ph);     // +: bort, −: mot oss
         var H = b.Height * 0.42;
-        var star = new Point(b.Width / 2, H / 2 + 4);
+        var center = new Point(b.Width / 2, H / 2 + 4);
         double r0 = Math.Min(H * 0.38, b.Width * 0.22);
 
         // Följeslagarens bana
-        dc.DrawEllipse(null, Pn(A(Color.FromRgb(0x78, 0x96, 0xD2), 0.4), 1), star, r0, r0);
+        dc.DrawEllipse(null, Pn(A(Color.FromRgb(0x78, 0x96, 0xD2), 0.4), 1), center, r0, r0);
         // Stjärnans lilla bana
-        dc.DrawEllipse(null, Pn(A(Color.FromRgb(0xFF, 0xE1, 0x78), 0.4), 1), star, 14, 14);
+        dc.DrawEllipse(null, Pn(A(Color.FromRgb(0xFF, 0xE1, 0x78), 0.4), 1), center, 14, 14);
         // Följeslagare och stjärna kretsar kring tyngdpunkten
-        double ph2 = ph;
-        var sat = new Point(star.X + r0 * Math.Sin(ph2), star.Y - r0 * Math.Cos(ph2));
+        var sat = new Point(center.X + r0 * Math.Sin(ph), center.Y - r0 * Math.Cos(ph));
         // The star sits opposite the companion on a fixed 14 px orbit, so the centre of mass stays
         // at the cross marker.
-        var g2 = new Point(star.X - 14 * Math.Sin(ph2), star.Y + 14 * Math.Cos(ph2));
+        var star = new Point(center.X - 14 * Math.Sin(ph), center.Y + 14 * Math.Cos(ph));
         var gloriole = new RadialGradientBrush(A(Color.FromRgb(0xFF, 0xE6, 0xA0), 0.7), A(Color.FromRgb(0xFF, 0xC8, 0x64), 0f)); gloriole.Freeze();
-        dc.DrawEllipse(gloriole, null, g2, 34, 34);
-        dc.DrawEllipse(S(Color.FromRgb(0xFF, 0xEC, 0xAA)), null, g2, 12, 12);
+        dc.DrawEllipse(gloriole, null, star, 34, 34);
+        dc.DrawEllipse(S(Color.FromRgb(0xFF, 0xEC, 0xAA)), null, star, 12, 12);
         dc.DrawEllipse(S(Color.FromRgb(0x6E, 0xA0, 0xFF)), null, sat, 6, 6);
-        dc.DrawLine(Pn(Colors.White, 1), new Point(star.X - 4, star.Y), new Point(star.X + 4, star.Y));
-        dc.DrawLine(Pn(Colors.White, 1), new Point(star.X, star.Y - 4), new Point(star.X, star.Y + 4));
+        dc.DrawLine(Pn(Colors.White, 1), new Point(center.X - 4, center.Y), new Point(center.X + 4, center.Y));
+        dc.DrawLine(Pn(Colors.White, 1), new Point(center.X, center.Y - 4), new Point(center.X, center.Y + 4));
         var tgpt = T("tyngdpunkt", 10, A(Colors.White, 0.6));
-        dc.DrawText(tgpt, new Point(star.X + 6, star.Y + 2));
+        dc.DrawText(tgpt, new Point(center.X + 6, center.Y + 2));
 
         // Pil som visar stjärnans rörelse längs synlinjen
         bool toUs = v < 0;
         var vc = toUs ? Color.FromRgb(0x5A, 0x96, 0xFF) : Color.FromRgb(0xFF, 0x64, 0x5A);
-        double amp = 26 * Math.Abs(Math.Sin(ph2));
+        double amp = 26 * Math.Abs(Math.Sin(ph));
         // Skips the arrow near the crossing points, where its length would be too short for the 6
         // px arrowhead to read.
         if (amp > 3)
         {
-            var p1 = new Point(g2.X + 22, g2.Y);
-            var p2 = new Point(g2.X + 22, g2.Y + (toUs ? amp : -amp));
+            var p1 = new Point(star.X + 22, star.Y);
+            var p2 = new Point(star.X + 22, star.Y + (toUs ? amp : -amp));
             dc.DrawLine(Pn(vc, 2.5), p1, p2);
             dc.DrawLine(Pn(vc, 2.5), p2, new Point(p2.X - 5, p2.Y + (toUs ? -6 : 6)));
             dc.DrawLine(Pn(vc, 2.5), p2, new Point(p2.X + 5, p2.Y + (toUs ? -6 : 6)));
@@ -111,7 +110,7 @@ public sealed class RvCanvas : FrameworkElement
                     : toUs ? "Stjärnan närmar sig oss → blåförskjutning"
                             : "Stjärnan rör sig bort → rödförskjutning", 12.5, vc, true);
         dc.DrawText(lab, new Point(b.Width / 2 - lab.Width / 2, H - 10));
-        var obs = T("▼  Hit, mot jorden", 11, mu);
+        var obs = T("▼  Hit, mot jorden", 11, muted);
         dc.DrawText(obs, new Point(b.Width - obs.Width - 12, H - 10));
 
         // Spektrum med absorptionslinjer som förskjuts
@@ -132,14 +131,14 @@ public sealed class RvCanvas : FrameworkElement
             double xx = xOf(nm); double x2 = xOf(nm + shiftPx);
             dc.DrawLine(Pn(A(Colors.White, 0.4), 1), new Point(xx, sp.Bottom), new Point(xx, sp.Bottom + 6));
             dc.DrawRectangle(S(Color.FromRgb(10, 10, 14)), null, new Rect(x2 - 1.5, sp.Top, 3, sp.Height));
-            var fl = T(name, 10.5, mu);
+            var fl = T(name, 10.5, muted);
             dc.DrawText(fl, new Point(xx - fl.Width / 2, sp.Bottom + 7));
         }
         // Hα at 656.3 nm is 656300 pm, so Δλ = λ·v/c in picometres; with _k = 12.5 m/s this gives
         // about 0.0274 pm, which the format below shows with four decimals.
-        double dll = 656300 * (_k / 2.99792458e+08);
+        double dLambda = 656300 * (_k / 2.99792458e+08);
         var capt = T("Förskjutningen är kraftigt förstorad. Verklig förskjutning av Hα: Δλ = λ·v/c = "
-            + dll.ToString(dll < 0.1 ? "0.0000" : "0.000", sv) + " pm (pikometer)", 11, A(Color.FromRgb(200, 210, 235), 0.75));
+            + dLambda.ToString(dLambda < 0.1 ? "0.0000" : "0.000", sv) + " pm (pikometer)", 11, A(Color.FromRgb(200, 210, 235), 0.75));
         dc.DrawText(capt, new Point(sp.Left, sp.Bottom + 24));
 
         var plot = new Rect(70, sp.Bottom + 50, b.Width - 90, b.Height - sp.Bottom - 80);
@@ -151,7 +150,7 @@ public sealed class RvCanvas : FrameworkElement
         {
             double y = Y(gv);
             dc.DrawLine(Pn(A(Color.FromRgb(60, 80, 130), 0.4), 1), new Point(plot.Left, y), new Point(plot.Right, y));
-            var lb = T((gv > 0 ? "+" : gv < 0 ? "−" : "") + Fmt(Math.Abs(gv), sv) + " m/s", 10.5, mu);
+            var lb = T((gv > 0 ? "+" : gv < 0 ? "−" : "") + Fmt(Math.Abs(gv), sv) + " m/s", 10.5, muted);
             dc.DrawText(lb, new Point(plot.Left - lb.Width - 6, y - lb.Height / 2));
         }
         var sg = new StreamGeometry();
@@ -170,7 +169,7 @@ public sealed class RvCanvas : FrameworkElement
         sg.Freeze();
         dc.DrawGeometry(null, Pn(A(Color.FromRgb(34, 211, 238), 0.9), 2), sg);
         dc.DrawEllipse(S(Colors.White), null, new Point(plot.Left + phase * plot.Width, Y(v)), 4.5, 4.5);
-        var xl = T("Stjärnans hastighet längs synlinjen under ett varv (positivt = bort från oss)", 11.5, mu, true);
+        var xl = T("Stjärnans hastighet längs synlinjen under ett varv (positivt = bort från oss)", 11.5, muted, true);
         dc.DrawText(xl, new Point(plot.Left, plot.Bottom + 6));
 
         double t() => (DateTime.UtcNow - _start).TotalSeconds;
