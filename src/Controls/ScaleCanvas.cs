@@ -84,14 +84,14 @@ public sealed class ScaleCanvas : CosmosCanvasBase
     protected override void OnRender(DrawingContext dc)
     {
         var bounds = new Rect(0, 0, ActualWidth, ActualHeight);
-        dc.DrawRectangle(S(Color.FromRgb(0x03, 0x05, 0x0C)), null, bounds);
+        dc.DrawRectangle(Back, null, bounds);
         if (bounds.Width < 100) return;
 
         var c = new Point(bounds.Width / 2, bounds.Height / 2);
-        double pow = Math.Pow(10, _log);
+        double widthM = Math.Pow(10, _log);
         // Pixels per metre: the view's shorter side times 0.9 spans 10^LogWidth metres, so the
         // widest drawn thing fits with a margin.
-        double scale = Math.Min(bounds.Width, bounds.Height) * 0.9 / pow;
+        double scale = Math.Min(bounds.Width, bounds.Height) * 0.9 / widthM;
 
         // Stjärnor i bakgrunden
         var rng = new Random(5);
@@ -159,14 +159,14 @@ public sealed class ScaleCanvas : CosmosCanvasBase
         }
 
         // Måttstock
-        double len = pow / 4, w = len * scale;
+        double len = widthM / 4, w = len * scale;
         var p = new Point(20, bounds.Height - 30);
         dc.DrawLine(Pn(Colors.White, 2), p, new Point(p.X + w, p.Y));
         dc.DrawLine(Pn(Colors.White, 2), p, new Point(p.X, p.Y - 6));
         dc.DrawLine(Pn(Colors.White, 2), new Point(p.X + w, p.Y), new Point(p.X + w, p.Y - 6));
         dc.DrawText(T(FormatLength(len), 12, Colors.White, true), new Point(p.X, p.Y + 4));
 
-        var head = T($"Bildens bredd: {FormatLength(pow)} · ljuset tar {LightTime(pow)} på sig", 13, Colors.White, true);
+        var head = T($"Bildens bredd: {FormatLength(widthM)} · ljuset tar {LightTime(widthM)} på sig", 13, Colors.White, true);
         dc.DrawText(head, new Point(14, 12));
         var exp = T($"10^{_log.ToString("0.0", Sv)} meter", 12, Muted, false);
         dc.DrawText(exp, new Point(14, 32));
