@@ -40,8 +40,8 @@ public static class ChartRenderer
 
         dc.DrawRectangle(SolidBrushFor(paper), null, new Rect(page));
 
-        var frame_ = new SkyFrame(o.Utc, o.City.Lat, o.City.Lon);
-        DateTime local = frame_.Local;
+        var skyFrame = new SkyFrame(o.Utc, o.City.Lat, o.City.Lon);
+        DateTime local = skyFrame.Local;
         double margin = page.Width * 0.07;
 
         // --- Rubrik, datum och plats ------------------------------------------------
@@ -82,7 +82,7 @@ public static class ChartRenderer
             // The loop includes 360 so that a fully visible ecliptic closes on itself.
             for (int deg = 0; deg <= 360; deg += 2)
             {
-                Vec3 h = SkyFrame.Refract(frame_.ToHorizon(AstroMath.EclipticToEquatorial(
+                Vec3 h = SkyFrame.Refract(skyFrame.ToHorizon(AstroMath.EclipticToEquatorial(
                     Vec3.FromSpherical(deg, 0))));
                 // When the ecliptic dips below the horizon, the current figure ends and a new one
                 // starts once it rises again, so no chord is drawn across the hidden part.
@@ -101,7 +101,7 @@ public static class ChartRenderer
         // at the first fainter star, so it assumes the catalogue is sorted by brightness. Entries
         // past that point stay as default Vec3.
         for (int i = 0; i < stars.Count && stars[i].Mag <= Math.Max(o.MagLimit, 6.5); i++)
-            pos[i] = SkyFrame.Refract(frame_.ToHorizon(stars[i].Dir));
+            pos[i] = SkyFrame.Refract(skyFrame.ToHorizon(stars[i].Dir));
 
         if (o.Lines)
         {
@@ -113,9 +113,9 @@ public static class ChartRenderer
                         // Constellation lines may use stars fainter than 6.5 that were never
                         // projected above, so those are computed here instead of read from pos.
                         Vec3 a = stars[chain[k]].Mag <= 6.5 ? pos[chain[k]]
-                               : SkyFrame.Refract(frame_.ToHorizon(stars[chain[k]].Dir));
+                               : SkyFrame.Refract(skyFrame.ToHorizon(stars[chain[k]].Dir));
                         Vec3 b = stars[chain[k + 1]].Mag <= 6.5 ? pos[chain[k + 1]]
-                               : SkyFrame.Refract(frame_.ToHorizon(stars[chain[k + 1]].Dir));
+                               : SkyFrame.Refract(skyFrame.ToHorizon(stars[chain[k + 1]].Dir));
                         if (Plot(a, out Point pa, c, radius) && Plot(b, out Point pb, c, radius))
                             dc.DrawLine(linePen, pa, pb);
                     }
@@ -128,7 +128,7 @@ public static class ChartRenderer
             {
                 // Objects with no magnitude are skipped along with faint ones.
                 if (double.IsNaN(dso.Mag) || dso.Mag > 7.5) continue;        // för svag även med kikare
-                if (!Plot(SkyFrame.Refract(frame_.ToHorizon(dso.Dir)), out Point p, c, radius)) continue;
+                if (!Plot(SkyFrame.Refract(skyFrame.ToHorizon(dso.Dir)), out Point p, c, radius)) continue;
 
                 double rr = 3.2;
                 switch (dso.Kind)
@@ -172,7 +172,7 @@ public static class ChartRenderer
         if (o.ConstellationNames)
             foreach (Constellation co in Constellations.All)
             {
-                if (!Plot(SkyFrame.Refract(frame_.ToHorizon(co.Center)), out Point p, c, radius)) continue;
+                if (!Plot(SkyFrame.Refract(skyFrame.ToHorizon(co.Center)), out Point p, c, radius)) continue;
                 FormattedText t = Text(co.Swedish.ToUpper(Sv), 7.5, Fade(frame, 1.0), false, px);
                 dc.DrawText(t, new Point(p.X - t.Width / 2, p.Y - t.Height / 2));
             }
@@ -189,12 +189,12 @@ public static class ChartRenderer
         // Planeterna och Månen (Solen ritas inte)
         var above = new List<string>();
         if (o.Planets)
-            foreach (BodyState b in SolarSystem.Compute(frame_.T))
+            foreach (BodyState b in SolarSystem.Compute(skyFrame.T))
             {
                 if (b.Info.Kind == BodyKind.Sun) continue;
                 // Planets and the Moon go through a topocentric correction before projection. For
                 // the Moon this parallax is noticeable.
-                if (!Plot(SkyFrame.Refract(Topocentric.Horizon(b, frame_)), out Point p, c, radius)) continue;
+                if (!Plot(SkyFrame.Refract(Topocentric.Horizon(b, skyFrame)), out Point p, c, radius)) continue;
                 above.Add(b.Info.Name);
                 if (b.Info.Kind == BodyKind.Moon)
                 {
