@@ -30,11 +30,11 @@ public sealed class WorldMapCanvas : FrameworkElement
          // A bad pair throws and stops the whole load, keeping the polygons read so far.
          while ((line = r.ReadLine()) is not null)
             if (line.Length > 0 && line[0] != '#')
-               all.Add(line.Split(' ', System.StringSplitOptions.RemoveEmptyEntries).Select(static p =>
+               all.Add(line.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(static p =>
                   {
                      string[] xy = p.Split(',');
-                     double x = double.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture),
-                        y = double.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture); return new Point(x, y);
+                     double x = double.Parse(xy[0], CultureInfo.InvariantCulture),
+                        y = double.Parse(xy[1], CultureInfo.InvariantCulture); return new Point(x, y);
                   }).ToArray());
       }
       catch (Exception ex) { Log.Error("Världskartan kunde inte läsas", ex); }
@@ -65,7 +65,7 @@ public sealed class WorldMapCanvas : FrameworkElement
    }
 
    FormattedText T(string s, double size, Color c, bool bold = false)
-       => new(s, System.Globalization.CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
+       => new(s, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
            new Typeface(new FontFamily("Segoe UI Variable Display, Segoe UI"), FontStyles.Normal,
                bold ? FontWeights.SemiBold : FontWeights.Normal, FontStretches.Normal),
            size, S(c), VisualTreeHelper.GetDpi(this).PixelsPerDip);
@@ -171,7 +171,7 @@ public sealed class WorldMapCanvas : FrameworkElement
          {
             // Horizon half-angle seen from height h is acos(R / (R + h)). At 420 km this is about
             // 20.5 degrees of arc.
-            double rangeDeg = Math.Acos(6378.135 / (6378.135 + cur.HeightKm)) * 180 / Math.PI;
+            double rangeDeg = Math.Acos(Sgp4.EarthRadiusKm / (Sgp4.EarthRadiusKm + cur.HeightKm)) * 180 / Math.PI;
             StreamGeometry cone = new();
             using (StreamGeometryContext x = cone.Open())
             {
