@@ -157,7 +157,7 @@ public sealed class OrbitCanvas : FrameworkElement
             _target += (goal - _target) * 0.25;
             if ((goal - _target).Length > 1e-4) EnsureAnimation();
         }
-        double yaw = _yaw * AstroMath.Rad, pitch = _pitch * AstroMath.Rad;
+        double yaw = _yaw * AstroMath.Deg, pitch = _pitch * AstroMath.Deg;
         var dir = new Vec3(Math.Cos(pitch) * Math.Cos(yaw), Math.Cos(pitch) * Math.Sin(yaw), Math.Sin(pitch));
         _cam = _target + dir * _dist;
         _f = (-dir).Normalized();
@@ -168,7 +168,7 @@ public sealed class OrbitCanvas : FrameworkElement
         _cx = ActualWidth / 2; _cy = ActualHeight / 2;
         // A vertical field of view of 50° gives focal = height/2 / tan 25°, which is about
         // 1.07·height.
-        _focal = ActualHeight / 2 / Math.Tan(FovDeg / 2 * AstroMath.Rad);
+        _focal = ActualHeight / 2 / Math.Tan(FovDeg / 2 * AstroMath.Deg);
     }
 
     private Vec3 _cam, _f, _r, _u;
@@ -270,7 +270,7 @@ public sealed class OrbitCanvas : FrameworkElement
             var col = Frozen(A(Color.FromRgb(170, 160, 140), 0.55));
             foreach (var (r, a0, z, ph) in _belt)
             {
-                double a = (a0 + 360 * years / Math.Pow(r, 1.5)) * AstroMath.Rad;
+                double a = (a0 + 360 * years / Math.Pow(r, 1.5)) * AstroMath.Deg;
                 var wpos = ScenePos(new Vec3(r * Math.Cos(a), r * Math.Sin(a), z));
                 if (!Project(wpos, out var p, out _) || !bounds.Contains(p)) continue;
                 double s = 0.6 + ph * 0.7;
